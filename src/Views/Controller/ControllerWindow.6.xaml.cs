@@ -1,0 +1,548 @@
+using AuthenticUdcap.ConfigManager;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using static VelbeDor.Services.DeviceManager;
+using VelbeDor.ViewModel;
+using System.Windows.Media.Animation;
+using VelbeDor.GlobalDatas;
+using System.Numerics;
+using VelbeDor.Helpers;
+using System.IO.Ports;
+using System.Linq;
+using VelbeDor.DataModels;
+using System.Timers;
+using VelbeDor.Views.Setting;
+using VelbeDor.Helpers.Json;
+using Newtonsoft.Json.Linq;
+using VelbeDor.Views.ML.Components;
+using VelbeDor.Models;
+using J = Newtonsoft.Json.JsonPropertyAttribute;
+using VelbeDor.Common;
+using VelbeDor.Helpers.ButtonSetCommon;
+using AvailableComObject = VelbeDor.Managers.AvailableComObject;
+using VelbeDor.Managers;
+
+namespace VelbeDor.Views.Controller
+{
+    public partial class ControllerWindow : Window
+    {
+
+        /// <summary>
+        /// Refreshes the four slots: 1 is the left receiver, 2 the left glove, 3 the right receiver
+        /// and 4 the right glove. Glove slots are filled first from gloves on their own serial
+        /// ports, then overwritten by glove data that a receiver reports. Any exception ends the
+        /// refresh in the empty catch, so controls set before the failure keep their new values and
+        /// later ones keep their old ones.
+        /// </summary>
+        async void UpdateDeviceInfo()
+        {
+            try
+            {
+                // Awaited before any comparison against targetVersion_Left, targetVersion_Right or
+                // targetVersion_Receiver below.
+                await CheckVersionsAsync();
+
+
+                UpdateDeviceButtons();
+
+                string[] gloveNames = _DeviceManager.GetGloveNames();
+
+                // With no glove ports listed, both glove slots go back to the disconnected
+                // placeholders. The serial loop below then has nothing to fill, so only receiver
+                // data can bring them back.
+                if (gloveNames.Length == 0)
+                {
+                    Text_Name_2.Text = $"{FindResource("FirmwareUpdate_VRName")}-";
+                    Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}-";
+                    Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}-";
+                    Text_CheckUpdate_2.Visibility = Visibility.Hidden;
+                    Text_Status_2.Text = $"{FindResource("FirmwareUpdate_Disconnected")}";
+                    Text_Status_2.Foreground = new BrushConverter().ConvertFromString("#6F6F6F") as Brush;
+                    Image_Status_2.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-disconect-30x30@1x.png"));
+
+                    Text_Name_4.Text = $"{FindResource("FirmwareUpdate_VRName")}-";
+                    Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}-";
+                    Text_FirmwareVersion_4.Text = $"{FindResource("FirmwareUpdate_Version")}-";
+                    Text_CheckUpdate_4.Visibility = Visibility.Hidden;
+                    Text_Status_4.Text = $"{FindResource("FirmwareUpdate_Disconnected")}";
+                    Text_Status_4.Foreground = new BrushConverter().ConvertFromString("#6F6F6F") as Brush;
+                    Image_Status_4.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-disconect-30x30@1x.png"));
+                }
+
+                // With exactly one glove port, the slot whose glove is absent is cleared. If the
+                // remembered left port is not in the single name, the left slot is cleared;
+                // otherwise the right one is. With no left port remembered, only the left slot is
+                // cleared and the right slot keeps whatever it showed.
+                if (gloveNames.Length == 1)
+                {
+                    //update glove info
+                    if (!string.IsNullOrEmpty(this.Glove_Port_Name_L))
+                    {
+                        // Contains is a substring test on the full display name, not an exact port
+                        // match.
+                        if (!gloveNames[0].Contains(this.Glove_Port_Name_L))
+                        {
+
+                            Text_Name_2.Text = $"{FindResource("FirmwareUpdate_VRName")}-";
+                            Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}-";
+                            Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}-";
+                            Text_CheckUpdate_2.Visibility = Visibility.Hidden;
+                            Text_Status_2.Text = $"{FindResource("FirmwareUpdate_Disconnected")}";
+                            Text_Status_2.Foreground = new BrushConverter().ConvertFromString("#6F6F6F") as Brush;
+                            Image_Status_2.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-disconect-30x30@1x.png"));
+                        }
+                        else
+                        {
+                            Text_Name_4.Text = $"{FindResource("FirmwareUpdate_VRName")}-";
+                            Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}-";
+                            Text_FirmwareVersion_4.Text = $"{FindResource("FirmwareUpdate_Version")}-";
+                            Text_CheckUpdate_4.Visibility = Visibility.Hidden;
+                            Text_Status_4.Text = $"{FindResource("FirmwareUpdate_Disconnected")}";
+                            Text_Status_4.Foreground = new BrushConverter().ConvertFromString("#6F6F6F") as Brush;
+                            Image_Status_4.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-disconect-30x30@1x.png"));
+                        }
+                    }
+                    else
+                    {
+                        Text_Name_2.Text = $"{FindResource("FirmwareUpdate_VRName")}-";
+                        Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}-";
+                        Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}-";
+                        Text_CheckUpdate_2.Visibility = Visibility.Hidden;
+                        Text_Status_2.Text = $"{FindResource("FirmwareUpdate_Disconnected")}";
+                        Text_Status_2.Foreground = new BrushConverter().ConvertFromString("#6F6F6F") as Brush;
+                        Image_Status_2.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-disconect-30x30@1x.png"));
+                    }
+                }
+
+
+                for (int i = 0; i < gloveNames.Length; i++)
+                {
+                    string s = gloveNames[i];
+                    int startIndex = s.IndexOf('(');
+                    int endIndex = s.IndexOf(')');
+                    // Takes the text between the first '(' and the first ')'. For example, "USB
+                    // Serial Device (COM5)" gives "COM5". A name without both brackets makes
+                    // Substring throw, which ends the whole refresh.
+                    string result = s.Substring(startIndex + 1, endIndex - startIndex - 1);
+                    // Ports are cached by name across refreshes. An existing entry is reused and
+                    // only reopened if it has been closed.
+                    if (!GlovePort.ContainsKey(result))
+                    {
+                        SerialPort _SerialPort = new SerialPort(result);
+                        _SerialPort.BaudRate = 115200;
+                        _SerialPort.Parity = Parity.None;
+                        _SerialPort.StopBits = StopBits.One;
+                        _SerialPort.DataBits = 8;
+                        // ReadLine splits replies on CRLF, so each of the three reads below takes
+                        // one line.
+                        _SerialPort.NewLine = "\r\n";
+                        _SerialPort.DtrEnable = true;
+                        // This runs on the UI thread, since the method sets controls directly.
+                        // Each ReadLine can therefore hold the window for up to 5 s. A timeout
+                        // throws TimeoutException and ends the refresh.
+                        _SerialPort.ReadTimeout = 5000;
+                        GlovePort.Add(result, _SerialPort);
+                    }
+                    if (!GlovePort[result].IsOpen)
+                    {
+                        GlovePort[result].Open();
+                    }
+                    // The code expects three lines in reply to this 4-byte request: an info line,
+                    // a line it ignores, then the version line.
+                    byte[] hc = new byte[4] { 0x44, 0x59, 0x04, 0xFF };
+                    GlovePort[result].Write(hc, 0, 4);
+                    string version;
+                    string hb = GlovePort[result].ReadLine();
+
+                    // Read only to consume it, so that the next read gets the version line.
+                    GlovePort[result].ReadLine();
+                    version = GlovePort[result].ReadLine();
+
+                    if (hb != null)
+                    {
+                        // Only an info line containing "channel" is parsed. Otherwise neither
+                        // glove slot is touched for this port.
+                        if (hb.Contains("channel") == true)
+                        {
+                            // Needs at least four comma-separated fields, each holding '='. Field
+                            // 0 gives the channel and field 3 the serial number.
+                            string[] hd = hb.Split(',');
+
+                            string he = hd[0].Split('=')[1];
+                            string hf = hd[3].Split('=')[1];
+                            // Takes the 5 characters that end just before the last one. For a
+                            // 12-character serial these are characters 6 to 10, so hg ends with
+                            // the next-to-last character. The serial must have at least 6
+                            // characters.
+                            string hg = "UDST" + hf.Substring(hf.Length - 6, 5);
+                            string hq = string.Empty;
+                            if (version != null)
+                            {
+                                if (version.Contains("Version") == true)
+                                {
+                                    // For a line like "Version:V1.2.3,x", this gives "V1.2.3". If
+                                    // the line lacks "Version", hq stays empty.
+                                    hq = version.Split(',')[0].Split(':')[1];
+                                }
+                            }
+
+                            // The side comes from the last character of hg. 'L' fills slot 2, and
+                            // anything else fills slot 4.
+                            if (hg.Last() == 'L')
+                            {
+                                // Remembered so that the next refresh can tell, in the
+                                // single-glove case, which side is missing.
+                                this.Glove_Port_Name_L = result;
+                                // short.Parse throws on a non-numeric channel, which ends the
+                                // refresh.
+                                this.Glove_Channel_1 = short.Parse(he);
+                                Text_Name_2.Text = $"{FindResource("FirmwareUpdate_VRName")}{hg}";
+                                Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{hf}";
+                                Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}{hq}";
+                                Text_CheckUpdate_2.Visibility = Visibility.Visible;
+                                Text_CheckUpdate_2.Text = $"{FindResource("Setting_Checking")}";
+                                Text_CheckUpdate_2.Foreground = new BrushConverter().ConvertFromString("#F2C55C") as Brush;
+                                // The button stays disabled while the label reads "checking",
+                                // until the comparison below decides.
+                                this.Btn_Update_2.IsEnabled = false;
+                                Text_Status_2.Text = $"{FindResource("FirmwareUpdate_Connected")}";
+                                Text_Status_2.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                Image_Status_2.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
+
+
+                                // Expects hq as "V" then a dotted version: "V1.2.3" gives "1.2.3".
+                                // An empty hq has no element [1], so indexing throws. An
+                                // unparsable version leaves currentVersion null.
+                                Version.TryParse(hq.Split('V')[1], out Version currentVersion);
+                                // A null currentVersion makes the lifted comparison false, so an
+                                // unreadable version is offered the update.
+                                if (currentVersion?.CompareTo(targetVersion_Left) >= 0)
+                                {
+                                    Btn_Update_2.IsEnabled = false;
+                                    Text_CheckUpdate_2.Visibility = Visibility.Visible;
+                                    Text_CheckUpdate_2.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                    Text_CheckUpdate_2.Text = $"{FindResource("Setting_LatestVersion")}";
+                                }
+                                else
+                                {
+                                    Text_CheckUpdate_2.Visibility = Visibility.Visible;
+                                    Text_CheckUpdate_2.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                    Text_CheckUpdate_2.Text = $"{FindResource("FirmwareUpdate_CanUpdate")}";
+                                    this.Btn_Update_2.IsEnabled = true;
+                                    this.Btn_Update_2.Visibility = Visibility.Visible;
+                                }
+
+
+                            }
+                            else
+                            {
+                                this.Glove_Port_Name_R = result;
+                                this.Glove_Channel_2 = short.Parse(he);
+                                Text_Name_4.Text = $"{FindResource("FirmwareUpdate_VRName")}{hg}";
+                                Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{hf}";
+                                Text_FirmwareVersion_4.Text = $"{FindResource("FirmwareUpdate_Version")}{hq}";
+                                this.Text_CheckUpdate_4.Visibility = Visibility.Visible;
+                                this.Text_CheckUpdate_4.Foreground = new BrushConverter().ConvertFromString("#F2C55C") as Brush;
+                                this.Text_CheckUpdate_4.Text = $"{FindResource("Setting_Checking")}";
+                                this.Btn_Update_4.IsEnabled = false;
+                                Text_Status_4.Text = $"{FindResource("FirmwareUpdate_Connected")}";
+                                Text_Status_4.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                Image_Status_4.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
+
+                                // Unlike the left side, an unparsable version here leaves the
+                                // label at "checking" and the button disabled.
+                                if (Version.TryParse(hq.Split('V')[1], out Version currentVersion))
+                                {
+                                    if (currentVersion.CompareTo(targetVersion_Right) >= 0)
+                                    {
+                                        this.Btn_Update_4.IsEnabled = false;
+                                        this.Text_CheckUpdate_4.Visibility = Visibility.Visible;
+                                        this.Text_CheckUpdate_4.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                        this.Text_CheckUpdate_4.Text = $"{FindResource("Setting_LatestVersion")}";
+                                    }
+                                    else
+                                    {
+                                        this.Text_CheckUpdate_4.Visibility = Visibility.Visible;
+                                        this.Text_CheckUpdate_4.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                        this.Text_CheckUpdate_4.Text = $"{FindResource("FirmwareUpdate_CanUpdate")}";
+                                        this.Btn_Update_4.IsEnabled = true;
+                                        this.Btn_Update_4.Visibility = Visibility.Visible;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+
+                // Index 0 is the left receiver (slot 1) and index 1 the right receiver (slot 3). A
+                // null entry means that receiver is disconnected. Entries past index 1 change
+                // nothing here.
+                _deviceModels = _DeviceManager.GetDevices();
+                for (int i = 0; i < _deviceModels.Count; i++)
+                {
+                    if (_deviceModels[i] == null)
+                    {
+                        //update dongle info
+                        if (i == 0)
+                        {
+                            Text_Name_1.Text = $"{FindResource("FirmwareUpdate_Name")}-";
+                            Text_SN_1.Text = $"{FindResource("FirmwareUpdate_PairingNumber")}-";
+                            Text_Channel_1.Text = $"{FindResource("FirmwareUpdate_Channel")}-";
+                            this.ChannelSelection_Left.Visibility = Visibility.Hidden;
+                            Text_FirmwareVersion_1.Text = $"{FindResource("FirmwareUpdate_Version")}-";
+                            Text_CheckUpdate_1.Visibility = Visibility.Hidden;
+                            Text_Status_1.Text = $"{FindResource("FirmwareUpdate_Disconnected")}";
+                            Text_Status_1.Foreground = new BrushConverter().ConvertFromString("#6F6F6F") as Brush;
+                            Image_Status_1.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-disconect-30x30@1x.png"));
+                        }
+
+                        if (i == 1)
+                        {
+                            Text_Name_3.Text = $"{FindResource("FirmwareUpdate_Name")}-";
+                            Text_SN_3.Text = $"{FindResource("FirmwareUpdate_PairingNumber")}-";
+                            Text_Channel_3.Text = $"{FindResource("FirmwareUpdate_Channel")}-";
+                            this.ChannelSelection_Right.Visibility = Visibility.Hidden;
+                            Text_FirmwareVersion_3.Text = $"{FindResource("FirmwareUpdate_Version")}-";
+                            Text_CheckUpdate_3.Visibility = Visibility.Hidden;
+                            Text_Status_3.Text = $"{FindResource("FirmwareUpdate_Disconnected")}";
+                            Text_Status_3.Foreground = new BrushConverter().ConvertFromString("#6F6F6F") as Brush;
+                            Image_Status_3.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-disconect-30x30@1x.png"));
+                        }
+                    }
+
+                    if (_deviceModels[i] != null)
+                    {
+                        if (i == 0)
+                        {
+                            // Start in the pending state. If the receiver version below does not
+                            // parse, slot 1 stays at "checking" with the update button disabled.
+                            this.Text_CheckUpdate_1.Visibility = Visibility.Visible;
+                            this.Text_CheckUpdate_1.Text = $"{FindResource("Setting_Checking")}";
+                            this.Text_CheckUpdate_1.Foreground = new BrushConverter().ConvertFromString("#F2C55C") as Brush;
+                            this.Btn_Update_1.IsEnabled = false;
+                            this.ChannelSelection_Left.Visibility = Visibility.Visible;
+                            Text_Name_1.Text = $"{FindResource("FirmwareUpdate_Name")}{_deviceModels[i].DeviceName}";
+                            Text_SN_1.Text = $"{FindResource("FirmwareUpdate_PairingNumber")}{_deviceModels[i].SerialNum}";
+                            Text_Channel_1.Text = $"{FindResource("FirmwareUpdate_Channel")}";
+
+                            // Channels are 1-based and the selector index is 0-based, so channel 3
+                            // selects index 2. It is set without the change event, so a refresh
+                            // does not act as a user choosing a channel.
+                            this.SetLeftChannelIndexWithoutTriggeringEvent(_deviceModels[i].Channel - 1);
+
+
+                            Text_FirmwareVersion_1.Text = $"{FindResource("FirmwareUpdate_Version")}V{_deviceModels[i].FirmwareVersion}";
+                            Text_Status_1.Text = $"{FindResource("FirmwareUpdate_Connected")}";
+                            Text_Status_1.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                            Image_Status_1.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
+                            // RssiValue is held as a positive magnitude and shown with a minus
+                            // sign, so 52 is displayed as "-52dBm".
+                            Text_dBm_Value_1.Text = $"-{_deviceModels[i].RssiValue}dBm";
+
+
+                            // Glove data from the receiver is used only when HandConnectStatus is
+                            // non-negative and the glove version string is not exactly "0.0.5". It
+                            // then overwrites what the serial loop wrote into slot 2. Otherwise
+                            // only the signal indicators are hidden, and slot 2 keeps its earlier
+                            // text.
+                            if (_deviceModels[i].HandConnectStatus >= 0 && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
+                            {
+
+                                Text_dBm_Value_1.Visibility = Visibility.Visible;
+                                Text_dBm_1.Visibility = Visibility.Visible;
+                                Image_LeftdBm.Visibility = Visibility.Visible;
+
+
+
+
+
+                                Text_Name_2.Text = $"{FindResource("FirmwareUpdate_VRName")}{_deviceModels[i].DeviceName}";
+                                Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{_deviceModels[i].SerialNum}";
+                                Text_Status_2.Text = $"{FindResource("FirmwareUpdate_Connected")}";
+                                Text_Status_2.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                Image_Status_2.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
+                                Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}V{_deviceModels[i].FirmwareVersionGlove}";
+                                Version.TryParse(_deviceModels[i].FirmwareVersionGlove, out Version currentVersion);
+                                // As in the serial path, an unparsable glove version gives a null
+                                // currentVersion and offers the update.
+                                if (currentVersion?.CompareTo(targetVersion_Left) >= 0)
+                                {
+                                    Btn_Update_2.IsEnabled = false;
+                                    Text_CheckUpdate_2.Visibility = Visibility.Visible;
+                                    Text_CheckUpdate_2.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                    Text_CheckUpdate_2.Text = $"{FindResource("Setting_LatestVersion")}";
+                                }
+                                else
+                                {
+                                    Text_CheckUpdate_2.Visibility = Visibility.Visible;
+                                    Text_CheckUpdate_2.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                    Text_CheckUpdate_2.Text = $"{FindResource("FirmwareUpdate_CanUpdate")}";
+                                    Btn_Update_2.IsEnabled = true;
+                                    Btn_Update_2.Visibility = Visibility.Visible;
+                                }
+                            }
+                            else
+                            {
+                                Text_dBm_Value_1.Visibility = Visibility.Hidden;
+                                Text_dBm_1.Visibility = Visibility.Hidden;
+                                Image_LeftdBm.Visibility = Visibility.Hidden;
+
+
+                            }
+
+
+
+                            // Lower magnitude is the stronger signal. Below 45 is green, 45 to 59
+                            // is yellow, and 60 or more is red, so 52 shows yellow. The icon is
+                            // set even while it is hidden.
+                            if (_deviceModels[i].RssiValue < 45)
+                            {
+                                Image_LeftdBm.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/green-icon-12x12@1x.png"));
+                            }
+                            else if (_deviceModels[i].RssiValue < 60)
+                            {
+                                Image_LeftdBm.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/yellow-icon-12x12@1x.png"));
+                            }
+                            else
+                            {
+                                Image_LeftdBm.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/red-icon-12x12@1x.png"));
+                            }
+
+                            // Update state for the receiver's own firmware, compared with
+                            // targetVersion_Receiver rather than a glove target.
+                            if (Version.TryParse(_deviceModels[i].FirmwareVersion, out Version currentVersion_Receiver))
+                            {
+                                if (currentVersion_Receiver?.CompareTo(targetVersion_Receiver) >= 0)
+                                {
+                                    this.Btn_Update_1.IsEnabled = false;
+                                    this.Text_CheckUpdate_1.Visibility = Visibility.Visible;
+                                    this.Text_CheckUpdate_1.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                    this.Text_CheckUpdate_1.Text = $"{FindResource("Setting_LatestVersion")}";
+                                }
+                                else
+                                {
+                                    this.Btn_Update_1.Visibility = Visibility.Visible;
+                                    this.Btn_Update_1.IsEnabled = true;
+                                    this.Text_CheckUpdate_1.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                    this.Text_CheckUpdate_1.Visibility = Visibility.Visible;
+                                    this.Text_CheckUpdate_1.Text = $"{FindResource("FirmwareUpdate_CanUpdate")}";
+                                }
+                            }
+
+                            this.Btn_Match_1.IsEnabled = true;
+                        }
+                        if (i == 1)
+                        {
+                            this.Text_CheckUpdate_3.Visibility = Visibility.Visible;
+                            this.Text_CheckUpdate_3.Foreground = new BrushConverter().ConvertFromString("#F2C55C") as Brush;
+                            this.Text_CheckUpdate_3.Text = $"{FindResource("Setting_Checking")}";
+                            this.Btn_Update_3.IsEnabled = false;
+                            this.ChannelSelection_Right.Visibility = Visibility.Visible;
+                            Text_Name_3.Text = $"{FindResource("FirmwareUpdate_Name")}{_deviceModels[i].DeviceName}";
+                            Text_SN_3.Text = $"{FindResource("FirmwareUpdate_PairingNumber")}{_deviceModels[i].SerialNum}";
+                            Text_Channel_3.Text = $"{FindResource("FirmwareUpdate_Channel")}";
+
+                            // Same 1-based to 0-based shift as the left channel.
+                            this.SetRightChannelIndexWithoutTriggeringEvent(_deviceModels[i].Channel - 1);
+
+                            Text_FirmwareVersion_3.Text = $"{FindResource("FirmwareUpdate_Version")}V{_deviceModels[i].FirmwareVersion}";
+                            Btn_Match_3.IsEnabled = true;
+                            Text_Status_3.Text = $"{FindResource("FirmwareUpdate_Connected")}";
+                            Text_Status_3.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                            Image_Status_3.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
+                            Text_dBm_Value_3.Text = $"-{_deviceModels[i].RssiValue}dBm";
+
+                            if (_deviceModels[i].HandConnectStatus >= 0 && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
+                            {
+
+
+                                Text_dBm_Value_3.Visibility = Visibility.Visible;
+                                Text_dBm_3.Visibility = Visibility.Visible;
+                                Image_RightdBm.Visibility = Visibility.Visible;
+
+                                Text_Name_4.Text = $"{FindResource("FirmwareUpdate_VRName")}{_deviceModels[i].DeviceName}";
+                                Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{_deviceModels[i].SerialNum}";
+                                Text_Status_4.Text = $"{FindResource("FirmwareUpdate_Connected")}";
+                                Text_Status_4.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                Image_Status_4.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
+                                Text_FirmwareVersion_4.Text = $"{FindResource("FirmwareUpdate_Version")}V{_deviceModels[i].FirmwareVersionGlove}";
+                                if (Version.TryParse(_deviceModels[i].FirmwareVersionGlove, out Version currentVersion))
+                                {
+                                    // On the right side a glove counts as up to date only if it is
+                                    // at least 0.0.5 as well as at least targetVersion_Right. A
+                                    // lower version is offered the update even when the target is
+                                    // lower.
+                                    if (currentVersion.CompareTo(targetVersion_Right) >= 0 && currentVersion.CompareTo(new Version("0.0.5")) >= 0)
+                                    {
+                                        this.Btn_Update_4.IsEnabled = false;
+                                        this.Text_CheckUpdate_4.Visibility = Visibility.Visible;
+                                        this.Text_CheckUpdate_4.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                        this.Text_CheckUpdate_4.Text = $"{FindResource("Setting_LatestVersion")}";
+                                    }
+                                    else
+                                    {
+                                        this.Text_CheckUpdate_4.Visibility = Visibility.Visible;
+                                        this.Text_CheckUpdate_4.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                        this.Text_CheckUpdate_4.Text = $"{FindResource("FirmwareUpdate_CanUpdate")}";
+                                        this.Btn_Update_4.IsEnabled = true;
+                                        this.Btn_Update_4.Visibility = Visibility.Visible;
+                                    }
+                                }
+
+                            }
+                            else
+                            {
+                                Text_dBm_Value_3.Visibility = Visibility.Hidden;
+                                Text_dBm_3.Visibility = Visibility.Hidden;
+                                Image_RightdBm.Visibility = Visibility.Hidden;
+
+                            }
+
+                            if (_deviceModels[i].RssiValue < 45)
+                            {
+                                Image_RightdBm.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/green-icon-12x12@1x.png"));
+                            }
+                            else if (_deviceModels[i].RssiValue < 60)
+                            {
+                                Image_RightdBm.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/yellow-icon-12x12@1x.png"));
+                            }
+                            else
+                            {
+                                Image_RightdBm.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/red-icon-12x12@1x.png"));
+                            }
+
+                            if (Version.TryParse(_deviceModels[i].FirmwareVersion, out Version currentVersion_Receiver))
+                            {
+                                if (currentVersion_Receiver.CompareTo(targetVersion_Receiver) >= 0)
+                                {
+                                    this.Btn_Update_3.IsEnabled = false;
+                                    this.Text_CheckUpdate_3.Visibility = Visibility.Visible;
+                                    this.Text_CheckUpdate_3.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                    this.Text_CheckUpdate_3.Text = $"{FindResource("Setting_LatestVersion")}";
+                                }
+                                else
+                                {
+                                    this.Btn_Update_3.Visibility = Visibility.Visible;
+                                    this.Btn_Update_3.IsEnabled = true;
+                                    this.Text_CheckUpdate_3.Foreground = new BrushConverter().ConvertFromString("#24CD81") as Brush;
+                                    this.Text_CheckUpdate_3.Visibility = Visibility.Visible;
+                                    this.Text_CheckUpdate_3.Text = $"{FindResource("FirmwareUpdate_CanUpdate")}";
+                                }
+                            }
+                        }
+                    }
+                }
+                // Runs after both channel selectors have been set from the receivers.
+                UpdateChannelItemsState();
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+    }
+}
