@@ -307,6 +307,8 @@ namespace VelbeDor {
             {
                 { "Language", "" },
 
+                { "IP", "127.0.0.1" },
+
                 { "L_Rocky_X_Center", "0" },{ "L_Rocky_X_Min", "0" } ,{ "L_Rocky_X_Max", "0" },
                 { "L_Rocky_Y_Center", "0" },{ "L_Rocky_Y_Max", "0" } ,{ "L_Rocky_Y_Min", "0" },
                 { "R_Rocky_X_Center", "0" },{ "R_Rocky_X_Min", "0" },{ "R_Rocky_X_Max", "0" },
@@ -404,6 +406,7 @@ namespace VelbeDor {
 {"L_Vibartion_Enable","True" },{"R_Vibartion_Enable","True" },
 
     {"HandView","False" },
+    {"HandViewerPath","HandViewer\\HandViewer.exe" },
 
     {"VRDefault","False" },
 

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Timers;
 using Microsoft.Extensions.Logging;
 using VelbeDor.Events;
-using VelbeDor.Helpers;
 using VelbeDor.Services;
 using static VelbeDor.Models.Pc2McuProto;
 

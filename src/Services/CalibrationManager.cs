@@ -44,6 +44,7 @@ public class CalibrationManager : ModelBase
     private void RegisterDeviceReadEvent()
     {
         _deviceManager.DeviceRead += OnDeviceRead;
+        _deviceManager.DeviceDisconnect += OnDeviceDisconnected;
     }
 
     private void OnDeviceDisconnected(object? sender, DeviceDisconnectEventArgs e)
@@ -59,6 +60,7 @@ public class CalibrationManager : ModelBase
         }
 
         _deviceCalibrationDatas.Remove(device.HandType, out CalibrationDataModel? removedDevice);
+        removedDevice?.DisconnectGloveLink();
     }
 
     public event CalibrationEventHandler? Calibration;
@@ -286,7 +288,7 @@ public class CalibrationManager : ModelBase
     {
         // Both hands must already have entries. With only one glove reading, the link is reported
         // as down even if that glove is linked.
-        if (!_deviceCalibrationDatas.ContainsKey(HandType.Left) || !_deviceCalibrationDatas.ContainsKey(HandType.Right) || _deviceCalibrationDatas[HandType.Left] == null || _deviceCalibrationDatas[HandType.Left] == null) return false;
+        if (!_deviceCalibrationDatas.ContainsKey(HandType.Left) || !_deviceCalibrationDatas.ContainsKey(HandType.Right) || _deviceCalibrationDatas[HandType.Left] == null || _deviceCalibrationDatas[HandType.Right] == null) return false;
         return _deviceCalibrationDatas[HandType.Left].GetGloveLinkStatus() && _deviceCalibrationDatas[HandType.Right].GetGloveLinkStatus();
     }
 
@@ -294,7 +296,7 @@ public class CalibrationManager : ModelBase
     {
         // Like the range steps below, this runs only when both hands have entries. Otherwise it
         // returns silently and calibrates neither hand.
-        if (!_deviceCalibrationDatas.ContainsKey(HandType.Left) || !_deviceCalibrationDatas.ContainsKey(HandType.Right) || _deviceCalibrationDatas[HandType.Left] == null || _deviceCalibrationDatas[HandType.Left] == null) return;
+        if (!_deviceCalibrationDatas.ContainsKey(HandType.Left) || !_deviceCalibrationDatas.ContainsKey(HandType.Right) || _deviceCalibrationDatas[HandType.Left] == null || _deviceCalibrationDatas[HandType.Right] == null) return;
         _deviceCalibrationDatas[HandType.Left]?.CalibrationCenterData();
         _deviceCalibrationDatas[HandType.Right]?.CalibrationCenterData();
     }
@@ -302,7 +304,7 @@ public class CalibrationManager : ModelBase
     public void StartCalibrationRangeData()
     {
         // Starts on both hands or neither.
-        if (!_deviceCalibrationDatas.ContainsKey(HandType.Left) || !_deviceCalibrationDatas.ContainsKey(HandType.Right) || _deviceCalibrationDatas[HandType.Left] == null || _deviceCalibrationDatas[HandType.Left] == null) return;
+        if (!_deviceCalibrationDatas.ContainsKey(HandType.Left) || !_deviceCalibrationDatas.ContainsKey(HandType.Right) || _deviceCalibrationDatas[HandType.Left] == null || _deviceCalibrationDatas[HandType.Right] == null) return;
         _deviceCalibrationDatas[HandType.Left]?.StartCalibrationRangeData();
         _deviceCalibrationDatas[HandType.Right]?.StartCalibrationRangeData();
     }
@@ -310,7 +312,7 @@ public class CalibrationManager : ModelBase
     public void StopCalibrationRangeData()
     {
         // Stops on both hands or neither, under the same condition as the start.
-        if (!_deviceCalibrationDatas.ContainsKey(HandType.Left) || !_deviceCalibrationDatas.ContainsKey(HandType.Right) || _deviceCalibrationDatas[HandType.Left] == null || _deviceCalibrationDatas[HandType.Left] == null) return;
+        if (!_deviceCalibrationDatas.ContainsKey(HandType.Left) || !_deviceCalibrationDatas.ContainsKey(HandType.Right) || _deviceCalibrationDatas[HandType.Left] == null || _deviceCalibrationDatas[HandType.Right] == null) return;
         _deviceCalibrationDatas[HandType.Left]?.StopCalibrationRangeData();
         _deviceCalibrationDatas[HandType.Right]?.StopCalibrationRangeData();
     }

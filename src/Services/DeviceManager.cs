@@ -114,6 +114,7 @@ namespace VelbeDor.Services
                                         // Dropping the id lets a reconnected glove be opened again
                                         // as a new model on a later scan.
                                         _devicesByDevId.TryRemove(d.DeviceIdentifier, out var removed);
+                                        Disconnect(d);
                                     }
                                     else
                                     {
@@ -190,6 +191,7 @@ namespace VelbeDor.Services
                                     _devices[d.HandType]!.Dispose();
                                     _devices[d.HandType] = null;
                                     _devicesByDevId.TryRemove(d.DeviceIdentifier, out var removed);
+                                    Disconnect(d);
                                 }
                                 else
                                 {
@@ -256,7 +258,7 @@ namespace VelbeDor.Services
                             // Only entries whose DeviceID contains one of these three VID/PID
                             // strings become serial-port names returned to Scan.
                             if (share.Properties["DeviceID"].Value.ToString().Contains("VID_1A86&PID_7523") ||
-                                share.Properties["DeviceID"].Value.ToString().Contains("VID_1A85&PID_7524") ||
+                                share.Properties["DeviceID"].Value.ToString().Contains("VID_1A86&PID_7524") ||
                                 share.Properties["DeviceID"].Value.ToString().Contains("VID_1A86&PID_0001"))
                             {
                                 string pna = share.Properties[propKey].Value.ToString();

@@ -15,7 +15,7 @@ using System.Windows.Input;
 using VelbeDor.Extensions;
 using VelbeDor.Views;
 using VelbeDor.Views.Setting;
-using static VelbeDor.OSCManager;
+using static VelbeDor.Setting.OSCManager;
 
 namespace VelbeDor.Setting
 {
@@ -423,6 +423,18 @@ namespace VelbeDor.Setting
                     e.Handled = true;
                     return;
                 }
+            }
+        }
+        /// <summary>
+        /// Cancels a paste into a port box unless the pasted text is all digits, as
+        /// NumberValidationTextBox does for typing.
+        /// </summary>
+        private void TextBox_Pasting(object sender, DataObjectPastingEventArgs e)
+        {
+            if (!e.DataObject.GetDataPresent(DataFormats.UnicodeText) ||
+                !(e.DataObject.GetData(DataFormats.UnicodeText) is string text) || !text.All(char.IsDigit))
+            {
+                e.CancelCommand();
             }
         }
         private void TextBox_PreviewKeyDown(object? sender, KeyEventArgs e)

@@ -11,7 +11,6 @@ using System.Net.WebSockets;
 using System.Reflection.Metadata.Ecma335;
 using System.Text;
 using TouchSocket.Core;
-using Udcap.Utilities;
 
 namespace VelbeDor.libs
 {

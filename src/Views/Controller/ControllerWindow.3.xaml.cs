@@ -689,7 +689,6 @@ namespace VelbeDor.Views.Controller
 
         private void VRSetting_Show()
         {
-            Show();
             System.Globalization.CultureInfo changedCulture;
             changedCulture = new System.Globalization.CultureInfo("en-US");
             System.Threading.Thread.CurrentThread.CurrentCulture = changedCulture;

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Globalization;
 using System.Timers;
 using System.Windows;
@@ -10,12 +11,6 @@ namespace VelbeDor.Views.Controller
 {
     public partial class ControllerWindow : Window
     {
-        /// <summary>
-        /// Index of the chosen plan: 0 to 3 are the fixed presets copied in the switches below, and
-        /// 4 is the custom set held in Custom. Static, so every ControllerWindow instance shares
-        /// it.
-        /// </summary>
-        static int SelectionIndex;
         /// <summary>
         /// Also runs when code below sets SelectedIndex to 4, so every switch to the custom plan
         /// reloads through VRSetting_InitialData.
@@ -706,6 +701,58 @@ namespace VelbeDor.Views.Controller
                 Custom[5] = value;
                 Save();
             }
+        }
+
+        /// <summary>
+        /// Right Z rotation down by 1 into Custom[5].
+        /// </summary>
+        private void OnRZDeg_Min(object sender, RoutedEventArgs e) {
+            var customCulture = new CultureInfo("en-US");
+            System.Threading.Thread.CurrentThread.CurrentCulture = customCulture;
+            System.Threading.Thread.CurrentThread.CurrentUICulture = customCulture;
+            for (int i = 0; i < Custom.Count; i++) {
+                switch (PlanSelection.SelectedIndex) {
+                    case 0: Custom[i] = VivePlan[i]; break;
+                    case 1: Custom[i] = TundraPlan[i]; break;
+                    case 2: Custom[i] = QuestPlan[i]; break;
+                    case 3: Custom[i] = UTKPlan[i]; break;
+                }
+            }
+            if (float.TryParse(RZDeg.Text, out float value)) {
+                value = value - 1f;
+                RZDeg.Text = value.ToString("F2", CultureInfo.InvariantCulture);
+                PlanSelection.SelectedIndex = 4;
+                Custom[5] = value;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// Shows the values of the plan selected in PlanSelection (4 is Custom). With no selection
+        /// the boxes keep what they show.
+        /// </summary>
+        private void VRSetting_InitialData() {
+            switch (PlanSelection.SelectedIndex) {
+                case 0: SetCurrentProgramme(VivePlan); break;
+                case 1: SetCurrentProgramme(TundraPlan); break;
+                case 2: SetCurrentProgramme(QuestPlan); break;
+                case 3: SetCurrentProgramme(UTKPlan); break;
+                case 4: SetCurrentProgramme(Custom); break;
+            }
+        }
+
+        /// <summary>
+        /// Stores the 12 custom values (comma-separated, '.' decimals, the order VRSetting_Show
+        /// reads), marks them present and stores the selected plan. Then shows the selected plan
+        /// again, so a nudge that switched to Custom before writing its slot is shown as stored.
+        /// </summary>
+        private void Save() {
+            Configuration cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            cfg.AppSettings.Settings["VRSpaceCustom"].Value = "True";
+            cfg.AppSettings.Settings["VRSpaceCustomValueStr"].Value = string.Join(",", Custom.Select(v => v.ToString(CultureInfo.InvariantCulture)));
+            cfg.AppSettings.Settings["VRSpaceSelectedIndex"].Value = PlanSelection.SelectedIndex.ToString();
+            cfg.Save();
+            VRSetting_InitialData();
         }
     }
 }

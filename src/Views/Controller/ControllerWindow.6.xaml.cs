@@ -1,4 +1,3 @@
-using AuthenticUdcap.ConfigManager;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -6,25 +5,17 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using static VelbeDor.Services.DeviceManager;
-using VelbeDor.ViewModel;
 using System.Windows.Media.Animation;
-using VelbeDor.GlobalDatas;
 using System.Numerics;
-using VelbeDor.Helpers;
 using System.IO.Ports;
 using System.Linq;
-using VelbeDor.DataModels;
 using System.Timers;
 using VelbeDor.Views.Setting;
-using VelbeDor.Helpers.Json;
 using Newtonsoft.Json.Linq;
-using VelbeDor.Views.ML.Components;
 using VelbeDor.Models;
 using J = Newtonsoft.Json.JsonPropertyAttribute;
-using VelbeDor.Common;
-using VelbeDor.Helpers.ButtonSetCommon;
-using AvailableComObject = VelbeDor.Managers.AvailableComObject;
-using VelbeDor.Managers;
+using VelbeDor.Extensions;
+using VelbeDor.Setting;
 
 namespace VelbeDor.Views.Controller
 {
@@ -543,6 +534,277 @@ namespace VelbeDor.Views.Controller
             {
 
             }
+        }
+
+        /// <summary>
+        /// Page 4 part of the constructor, as in FirmwareUpdateWindow's: the glove port cache, the
+        /// update and pairing windows, and the channel item rule once the window is loaded.
+        /// </summary>
+        private void FirmwareSetting_Constructor()
+        {
+            GlovePort = new Dictionary<string, SerialPort>();
+            _FirmwareUpdateSubWindow = new FirmwareUpdateSubWindow();
+            _ChannelSettingWindow = new ChannelSettingWindow();
+            Loaded += (sender, e) => UpdateChannelItemsState();
+        }
+
+        /// <summary>
+        /// As FirmwareUpdateWindow.Init: shows all four slots as disconnected, keeps the two channel
+        /// boxes apart, forces a fresh version check and starts the 2-second refresh once. The
+        /// refresh runs on the UI thread while the firmware page is on screen and no update runs.
+        /// </summary>
+        private void FirmwareSetting_Init()
+        {
+            for (int n = 1; n <= 4; n++)
+            {
+                // Odd slots are receivers, even slots gloves.
+                bool receiver = n % 2 == 1;
+                ((TextBlock)FindName($"Text_Name_{n}")).Text = $"{FindResource(receiver ? "FirmwareUpdate_Name" : "FirmwareUpdate_VRName")}-";
+                ((TextBlock)FindName($"Text_SN_{n}")).Text = $"{FindResource(receiver ? "FirmwareUpdate_PairingNumber" : "FirmwareUpdate_SerialNum")}-";
+                ((TextBlock)FindName($"Text_FirmwareVersion_{n}")).Text = $"{FindResource("FirmwareUpdate_Version")}-";
+                var status = (TextBlock)FindName($"Text_Status_{n}");
+                status.Text = $"{FindResource("FirmwareUpdate_Disconnected")}";
+                status.Foreground = new BrushConverter().ConvertFromString("#6F6F6F") as Brush;
+                ((Image)FindName($"Image_Status_{n}")).Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-disconect-30x30@1x.png"));
+            }
+            Text_Channel_1.Text = Text_Channel_3.Text = $"{FindResource("FirmwareUpdate_Channel")}-";
+            Text_dBm_Value_1.Text = Text_dBm_Value_3.Text = "-";
+            Image_LeftdBm.Visibility = Image_RightdBm.Visibility = Visibility.Hidden;
+
+            if (ChannelSelection_Left.SelectedIndex == ChannelSelection_Right.SelectedIndex)
+            {
+                SetRightChannelIndexWithoutTriggeringEvent(ChannelSelection_Left.SelectedIndex + 1);
+            }
+            UpdateChannelItemsState();
+
+            targetVersion_Receiver = null;
+            targetVersion_Left = null;
+            targetVersion_Right = null;
+            _lastVersionCheck = DateTime.MinValue;
+
+            _Timer ??= new System.Threading.Timer(state =>
+            {
+                if (!isFirmwareUpdating)
+                {
+                    Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
+                    {
+                        if (FirmwareSetting.IsVisible)
+                            UpdateDeviceInfo();
+                    }));
+                }
+            }, null, 0, 2000);
+        }
+
+        /// <summary>
+        /// At most once an hour, fetches the receiver, left and right firmware versions from the
+        /// update server (the same addresses as FirmwareUpdateWindow). A failed fetch leaves its
+        /// target null, and every device version then counts as latest.
+        /// </summary>
+        private async Task CheckVersionsAsync()
+        {
+            if ((DateTime.Now - _lastVersionCheck).TotalSeconds < VERSION_CHECK_INTERVAL)
+                return;
+
+            var results = await Task.WhenAll(new[] { "receiver", "left", "right" }.Select(part =>
+                Task.Run(() => GetVersion($"http://{ServiceCollectionExtensions.IP}/lorritra/get_firmware_version_{part}"))));
+            Version.TryParse(results[0], out targetVersion_Receiver);
+            Version.TryParse(results[1], out targetVersion_Left);
+            Version.TryParse(results[2], out targetVersion_Right);
+            _lastVersionCheck = DateTime.Now;
+        }
+
+        /// <summary>
+        /// Disables every update and pairing button; each refresh then enables the buttons of the
+        /// devices it finds.
+        /// </summary>
+        private void UpdateDeviceButtons()
+        {
+            Btn_Update_1.IsEnabled = Btn_Update_2.IsEnabled = Btn_Update_3.IsEnabled = Btn_Update_4.IsEnabled = false;
+            Btn_Match_1.IsEnabled = Btn_Match_3.IsEnabled = false;
+        }
+
+        /// <summary>
+        /// Sets the right channel box with the flag up, so its SelectionChanged handler sends nothing.
+        /// </summary>
+        private void SetRightChannelIndexWithoutTriggeringEvent(int index)
+        {
+            try
+            {
+                _isRightChannelProgrammaticallyChanged = true;
+                ChannelSelection_Right.SelectedIndex = index;
+            }
+            finally
+            {
+                _isRightChannelProgrammaticallyChanged = false;
+            }
+        }
+
+        /// <summary>
+        /// Left twin of SetRightChannelIndexWithoutTriggeringEvent.
+        /// </summary>
+        private void SetLeftChannelIndexWithoutTriggeringEvent(int index)
+        {
+            try
+            {
+                _isLeftChannelProgrammaticallyChanged = true;
+                ChannelSelection_Left.SelectedIndex = index;
+            }
+            finally
+            {
+                _isLeftChannelProgrammaticallyChanged = false;
+            }
+        }
+
+        /// <summary>
+        /// Keeps the two receivers on different channels: each box disables the item the other box
+        /// has selected.
+        /// </summary>
+        private void UpdateChannelItemsState()
+        {
+            if (ChannelSelection_Right == null || ChannelSelection_Left == null)
+                return;
+
+            for (int i = 0; i < ChannelSelection_Right.Items.Count; i++)
+                ((ComboBoxItem)ChannelSelection_Right.Items[i]).IsEnabled = i != ChannelSelection_Left.SelectedIndex;
+            for (int i = 0; i < ChannelSelection_Left.Items.Count; i++)
+                ((ComboBoxItem)ChannelSelection_Left.Items[i]).IsEnabled = i != ChannelSelection_Right.SelectedIndex;
+        }
+
+        /// <summary>
+        /// Shows a new update sub-window over this window. isFirmwareUpdating stops the refresh
+        /// until the sub-window clears it.
+        /// </summary>
+        private FirmwareUpdateSubWindow StartFirmwareUpdate()
+        {
+            _FirmwareUpdateSubWindow = new FirmwareUpdateSubWindow();
+            isFirmwareUpdating = true;
+            _FirmwareUpdateSubWindow.ShowWithMask(this);
+            return _FirmwareUpdateSubWindow;
+        }
+
+        /// <summary>
+        /// Updates a glove through its own serial port when that is open, otherwise through its
+        /// receiver (index 0 left, 1 right) when the receiver reports the glove; else does nothing.
+        /// </summary>
+        private void StartGloveUpdate(string portName, int index, bool isLeft)
+        {
+            if (portName != null && GlovePort.ContainsKey(portName) && GlovePort[portName].IsOpen)
+            {
+                StartFirmwareUpdate().Init(GlovePort[portName], isLeft, false);
+            }
+            else if (_deviceModels[index] != null && _deviceModels[index].HandConnectStatus >= 0)
+            {
+                _deviceModels[index].isLock = true;
+                StartFirmwareUpdate().Init(_deviceModels[index].serialPort, isLeft, true);
+            }
+        }
+
+        private void OnBtn_Update_1(object sender, RoutedEventArgs e)
+        {
+            _deviceModels[0].isLock = true;
+            StartFirmwareUpdate().Init(_deviceModels[0], true);
+        }
+
+        private void OnBtn_Update_2(object sender, RoutedEventArgs e)
+        {
+            StartGloveUpdate(Glove_Port_Name_L, 0, true);
+        }
+
+        private void OnBtn_Update_3(object sender, RoutedEventArgs e)
+        {
+            _deviceModels[1].isLock = true;
+            StartFirmwareUpdate().Init(_deviceModels[1], false);
+        }
+
+        private void OnBtn_Update_4(object sender, RoutedEventArgs e)
+        {
+            StartGloveUpdate(Glove_Port_Name_R, 1, false);
+        }
+
+        /// <summary>
+        /// Puts the receiver into pairing mode and shows the pairing window with the instructions in
+        /// the current language, passing the glove channel last read from its serial port.
+        /// </summary>
+        private void StartPairing(DeviceModel device, short gloveChannel)
+        {
+            device.Pc2Mcu_EnterPairingMode();
+            _ChannelSettingWindow.Init(device, gloveChannel);
+            if (OSCManager.LanguageIndex is "0" or "1" or "2")
+            {
+                _ChannelSettingWindow.Grid_Match_ZH.Visibility = OSCManager.LanguageIndex == "0" ? Visibility.Visible : Visibility.Hidden;
+                _ChannelSettingWindow.Grid_Match_EN.Visibility = OSCManager.LanguageIndex == "1" ? Visibility.Visible : Visibility.Hidden;
+                _ChannelSettingWindow.Grid_Match_JP.Visibility = OSCManager.LanguageIndex == "2" ? Visibility.Visible : Visibility.Hidden;
+            }
+            _ChannelSettingWindow.Grid_MatchFailed.Visibility = Visibility.Hidden;
+            _ChannelSettingWindow.Grid_MatchSucceed.Visibility = Visibility.Hidden;
+            _ChannelSettingWindow.ShowWithMask(this);
+        }
+
+        private void OnBtn_Match_1(object sender, RoutedEventArgs e)
+        {
+            StartPairing(_deviceModels[0], Glove_Channel_1);
+        }
+
+        private void OnBtn_Match_3(object sender, RoutedEventArgs e)
+        {
+            StartPairing(_deviceModels[1], Glove_Channel_2);
+        }
+
+        /// <summary>
+        /// A user's choice in the right channel box: a disabled (the left's) item is undone;
+        /// otherwise the right receiver is set to the channel (index + 1) and the change window shown.
+        /// </summary>
+        private void ComboBox_RightChannelSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_deviceModels == null || _isRightChannelProgrammaticallyChanged)
+                return;
+
+            if (ChannelSelection_Right.SelectedItem is ComboBoxItem selectedItem && !selectedItem.IsEnabled)
+            {
+                if (e.RemovedItems.Count > 0)
+                    ChannelSelection_Right.SelectedItem = e.RemovedItems[0];
+                else
+                    SetRightChannelIndexWithoutTriggeringEvent(ChannelSelection_Left.SelectedIndex + 1);
+                return;
+            }
+
+            UpdateChannelItemsState();
+            _deviceModels[1]?.Pc2Mcu_StopReceive(1);
+            System.Threading.Thread.Sleep(50);
+            _deviceModels[1]?.Pc2Mcu_SetChannel((short)(ChannelSelection_Right.SelectedIndex + 1));
+            _deviceModels[1].isLock = true;
+            if (_ChannelChangeWindow == null && _ChannelSettingWindow._isPairing == false)
+            {
+                _ChannelChangeWindow = new ChannelChangeWindow();
+            }
+            _ChannelChangeWindow.ShowWithMask(this, _deviceModels[1]);
+        }
+
+        /// <summary>
+        /// A user's choice in the left channel box: moves the right box off the same channel, sets
+        /// the left receiver to the channel (index + 1) and, unless pairing is on screen, shows the
+        /// change window.
+        /// </summary>
+        private void ComboBox_LeftChannelSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_deviceModels == null || _isLeftChannelProgrammaticallyChanged)
+                return;
+
+            UpdateChannelItemsState();
+            if (ChannelSelection_Left.SelectedIndex == ChannelSelection_Right.SelectedIndex)
+            {
+                SetRightChannelIndexWithoutTriggeringEvent(ChannelSelection_Left.SelectedIndex + 1);
+            }
+
+            _deviceModels[0]?.Pc2Mcu_StopReceive(1);
+            System.Threading.Thread.Sleep(50);
+            _deviceModels[0]?.Pc2Mcu_SetChannel((short)(ChannelSelection_Left.SelectedIndex + 1));
+            _deviceModels[0].isLock = true;
+            if (_ChannelSettingWindow.IsActive)
+                return;
+
+            _ChannelChangeWindow ??= new ChannelChangeWindow();
+            _ChannelChangeWindow.ShowWithMask(this, _deviceModels[0]);
         }
     }
 }

@@ -119,13 +119,10 @@ namespace VelbeDor.Views.Controller
         private bool _isLeftChannelProgrammaticallyChanged = false;
 
         //手套固件版本检查
-        private static readonly HttpClient httpClient = new HttpClient();
         // 目标版本
         private Version targetVersion_Receiver;
         private Version targetVersion_Left;
         private Version targetVersion_Right;
-        static bool InPage = false;
-        private static int SelectionIndex;
 
         public ControllerWindow(
             ControllerCalibrationWindow controllerCalibrationWindow,
@@ -181,9 +178,7 @@ namespace VelbeDor.Views.Controller
                 }
                 catch
                 {
-                    // If the post throws, the constructor returns here. The module checkbox and
-                    // FirmwareSetting_Constructor below are then not run.
-                    return;
+                    // The driver may not be running; the window works without it.
                 }
             }
             else
@@ -197,7 +192,6 @@ namespace VelbeDor.Views.Controller
                 }
                 catch
                 {
-                    return;
                 }
             }
 

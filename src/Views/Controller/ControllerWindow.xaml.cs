@@ -1,18 +1,12 @@
-using AR1_linear;
-using CoreOSC;
 using Microsoft.Extensions.Logging;
 using Serilog.Core;
 using System;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
-using VelbeDor.Config;
-using VelbeDor.Models.Comm;
 using VelbeDor.Services;
 using VelbeDor.Setting;
-using VelbeDor.ViewModels;
 using VelbeDor.Views.Controller;
-using BluetoothStatus = VelbeDor.Services.BluetoothStatus;
 using MessageBox = System.Windows.MessageBox;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfMessageBoxButton = System.Windows.MessageBoxButton;
@@ -123,11 +117,6 @@ namespace VelbeDor.Views.Controller
                 Item_VRSetting.IsEnabled = true;
             }
         }
-        /// <summary>
-        /// One client is shared by every window instance and is never disposed with a window, so
-        /// connections are reused across calls.
-        /// </summary>
-        private static readonly HttpClient httpClient = new HttpClient();
 
         /// <summary>
         /// Blocks the calling thread until the response body has been read. Called from the UI

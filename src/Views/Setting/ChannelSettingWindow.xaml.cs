@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using VelbeDor.Models;
 using VelbeDor.Setting;
-using VelbeDor.Utils;
 
 namespace VelbeDor.Views.Setting
 {

@@ -29,7 +29,6 @@ using VelbeDor.Models;
 using VelbeDor.Services;
 using VelbeDor.Setting;
 using VelbeDor.Views.Setting;
-using VelbeDor.Windows;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Image = System.Windows.Controls.Image;

@@ -35,7 +35,7 @@ namespace VelbeDor.Calibration
             {
                 SoundPlayerHelper.PlayCalibrationSoundAsync("Calib_Step1");
                 await Task.Delay(100);
-                Navigate(new Uri("Views/Calibration/Calib_Step1.xaml", UriKind.Relative));
+                Navigate(new Uri("/Views/Calibration/Calib_Step1.xaml", UriKind.Relative));
                 this.Navigated += CalibrationWindow_Navigated;
             }
         }

@@ -1,0 +1,53 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging.Abstractions;
+using VelbeDor.Models;
+using VelbeDor.Services;
+using Xunit;
+
+namespace VelbeDor.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void PostDeliversJsonAndThrowsWhenNothingListens()
+        {
+            var port = FreeTcpPort();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var received = Task.Run(() =>
+            {
+                var context = listener.GetContext();
+                var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                context.Response.Close();
+                return body;
+            });
+
+            HttpRequestHelper.Post($"http://127.0.0.1:{port}/lorritra_settings", "{\"a\":1}");
+            Assert.Equal("{\"a\":1}", received.Result);
+
+            listener.Stop();
+            Assert.ThrowsAny<Exception>(() => HttpRequestHelper.Post($"http://127.0.0.1:{port}/x", "{}"));
+        }
+
+        [Fact]
+        public void VibrationIsRefusedForADisabledHand()
+        {
+            var deviceManager = new DeviceManager(NullLogger<DeviceManager>.Instance);
+            deviceManager.SetVibrationEnable(HandType.Left, false);
+
+            Assert.False(deviceManager.SendVibration(HandType.Left, 1, 10, 100));
+            Assert.True(deviceManager.SendVibration(HandType.Right, 1, 10, 100));
+        }
+
+        private static int FreeTcpPort()
+        {
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+            socket.Stop();
+            return port;
+        }
+    }
+}
