@@ -1,11 +1,15 @@
 using System;
 using System.Configuration;
+using System.Net.Http;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using AutoUpdaterDotNET;
+using VelbeDor.Extensions;
 using VelbeDor.Calibration;
 using VelbeDor.libs;
 using VelbeDor.Models;
@@ -176,9 +180,35 @@ namespace VelbeDor
             CloseHandView();
         }
 
-        private void Window_Loaded(object sender, RoutedEventArgs e)
+        private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             if (bool.TryParse(ConfigurationManager.AppSettings["HandView"], out bool show) && show) HandViewShow();
+            try
+            {
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
+                var version = new Version(await http.GetStringAsync($"http://{ServiceCollectionExtensions.IP}/udcap/get_version"));
+                if (Assembly.GetExecutingAssembly().GetName().Version.CompareTo(version) < 0)
+                {
+                    Notification.Init(false);
+                    Notification.Visibility = Visibility.Visible;
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Version check failed");
+            }
+        }
+
+        private void Notification_Update(object sender, EventArgs e)
+        {
+            AutoUpdater.DownloadPath = Environment.CurrentDirectory;
+            AutoUpdater.Start($"http://{ServiceCollectionExtensions.IP}/udcap/get_autoupdater_xml");
+            Notification.Visibility = Visibility.Collapsed;
+        }
+
+        private void Notification_Close(object sender, EventArgs e)
+        {
+            Notification.Visibility = Visibility.Collapsed;
         }
 
         /// <summary>

@@ -45,8 +45,8 @@ namespace VelbeDor.Tests
         private bool ReceiverGot(byte command) => Receiver.Received.Any(f => f.Command == command);
 
         /// <summary>
-        /// Sends a frame and waits until the model has handled it. Used only within the first 2 s,
-        /// before the model's info timer makes the receiver answer anything.
+        /// Sends a frame and waits until the model has read it to the end (LastReadTime is set last).
+        /// Used only within the first 2 s, before the model's info timer makes the receiver answer.
         /// </summary>
         private void SendAndWait(Action send)
         {
@@ -56,10 +56,11 @@ namespace VelbeDor.Tests
         }
 
         [Theory]
-        [InlineData("VDHD2024001L", HandType.Left)]
-        [InlineData("VDBT2024002R", HandType.Right)]
-        public void LinkReportNamesTheGloveAndStreamedFramesRaiseTheReadEvent(string serial, HandType hand)
+        [InlineData("VDHD2024001L", true)]
+        [InlineData("VDBT2024002R", false)]
+        public void LinkReportNamesTheGloveAndStreamedFramesRaiseTheReadEvent(string serial, bool left)
         {
+            HandType hand = left ? HandType.Left : HandType.Right;
             short[] pose = MakePose(900, 120, 3000, 1000, GloveButtons.A | GloveButtons.PowerKey);
             Receiver.Pose = pose;
 
@@ -78,9 +79,9 @@ namespace VelbeDor.Tests
         [Fact]
         public void SerialWithoutProductCodeIsRejected()
         {
-            SendAndWait(() => Receiver.SendLinkStatus(0, "VDXX2024001L"));
+            Receiver.SendLinkStatus(0, "VDXX2024001L");
 
-            Assert.Equal(HandConnectStatus.SerialNumError, _model.HandConnectStatus);
+            Wait.Assert(() => _model.HandConnectStatus == HandConnectStatus.SerialNumError, "the serial to be refused");
             Assert.Equal("", _model.DeviceName);
         }
 
