@@ -104,7 +104,7 @@ namespace VelbeDor.Views.Controller
 
         private Dictionary<string, SerialPort> GlovePort;
         private FirmwareUpdateSubWindow _FirmwareUpdateSubWindow;
-        private IList<DeviceModel> _deviceModels;
+        internal IList<DeviceModel> _deviceModels;
         private ChannelSettingWindow _ChannelSettingWindow;
         private ChannelChangeWindow _ChannelChangeWindow;
         private Timer _Timer;

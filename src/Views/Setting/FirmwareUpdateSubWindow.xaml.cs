@@ -12,7 +12,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using VelbeDor.Extensions;
@@ -83,11 +82,14 @@ namespace VelbeDor.Views.Setting
         {
             if (viaReceiver)
             {
-                // The caller passes only the receiver's port; its receivers sit in the opener's
-                // _deviceModels (FirmwareUpdateWindow and ControllerWindow alike).
-                var field = _ownerWindow?.GetType().GetField("_deviceModels", BindingFlags.NonPublic | BindingFlags.Instance);
-                if (field?.GetValue(_ownerWindow) is IEnumerable<DeviceModel> deviceModels)
-                    _DeviceModel = deviceModels.FirstOrDefault(d => d != null && d.serialPort == serialPort);
+                // The caller passes only the receiver's port; the receiver is in the opener's list.
+                IList<DeviceModel> deviceModels = _ownerWindow switch
+                {
+                    FirmwareUpdateWindow window => window._deviceModels,
+                    ControllerWindow window => window._deviceModels,
+                    _ => null
+                };
+                _DeviceModel = deviceModels?.FirstOrDefault(d => d != null && d.serialPort == serialPort);
             }
             Update(serialPort, isLeft ? "left" : "right");
         }

@@ -69,7 +69,7 @@ namespace VelbeDor.Views.Setting
         private DeviceManager _DeviceManager;      //连接的设备管理
 
         //客户端连接的设备服务信息
-        private IList<DeviceModel?>? _deviceModels;
+        internal IList<DeviceModel?>? _deviceModels;
 
         /// <summary>
         /// Created in the constructor and reused for every pairing; its IsActive and _isPairing
