@@ -8,7 +8,7 @@ namespace VelbeDor
     /// </summary>
     public static class HttpRequestHelper
     {
-        private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(1) };
+        private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
 
         /// <summary>
         /// Posts json and waits for the answer. Throws when nothing answers or the answer is an

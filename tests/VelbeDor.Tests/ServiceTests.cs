@@ -16,11 +16,10 @@ namespace VelbeDor.Tests
             using var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
-            var received = Task.Run(() =>
+            var received = listener.GetContextAsync().ContinueWith(task =>
             {
-                var context = listener.GetContext();
-                var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                context.Response.Close();
+                var body = new StreamReader(task.Result.Request.InputStream).ReadToEnd();
+                task.Result.Response.Close();
                 return body;
             });
 
