@@ -3,7 +3,6 @@ using System.IO.Pipes;
 using System.Text.Json;
 using GloveInputLib;
 using Microsoft.Extensions.Logging.Abstractions;
-using VelbeDor.Events;
 using VelbeDor.Models;
 using VelbeDor.Services;
 using Xunit;
@@ -29,19 +28,11 @@ namespace VelbeDor.Tests
             _manager = new CalibrationManager(NullLogger<CalibrationManager>.Instance, _devices);
         }
 
-        /// <summary>
-        /// A glove as DeviceManager.Scan wires it. Scan finds ports through WMI, which this host
-        /// lacks, so the test subscribes DeviceManager's (private) read handler itself.
-        /// </summary>
         private DeviceModel Glove(HandType hand)
         {
-            var device = new DeviceModel("TEST" + hand, NullLogger<DeviceManager>.Instance)
-            {
-                HandType = hand,
-                SerialNum = "SN" + hand,
-                HandConnectStatus = HandConnectStatus.PendingCalibration
-            };
-            device.OnDeviceRead += (DeviceReadEventHandler)Delegate.CreateDelegate(typeof(DeviceReadEventHandler), _devices, "OnDeviceRead");
+            var device = Tests.Glove.Connect(_devices, "SN" + hand);
+            device.HandType = hand;
+            device.HandConnectStatus = HandConnectStatus.PendingCalibration;
             return device;
         }
 
