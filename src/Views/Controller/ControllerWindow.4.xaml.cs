@@ -39,8 +39,8 @@ namespace VelbeDor.Views.Controller
         }
 
         /// <summary>
-        /// Fires for typed text and for text set by code. Only typing into a focused box while a
-        /// preset is selected changes Custom and the selection.
+        /// Fires for typed text and for text set by code. Only typing into a focused box changes
+        /// Custom and selects it.
         /// </summary>
         private void TextChanged(object sender, TextChangedEventArgs e) {
             // en-US makes '.' the decimal separator for the culture-free TryParse and ToString
@@ -73,8 +73,8 @@ namespace VelbeDor.Views.Controller
             }
 
             // Text set by code into an unfocused box never changes Custom or the selection.
-            if (PlanSelection.SelectedIndex < 4 && input.IsKeyboardFocused) {
-                // Custom starts as a copy of the selected preset, so the eleven untouched values
+            if (input.IsKeyboardFocused) {
+                // From a preset, Custom starts as a copy of it, so the eleven untouched values
                 // carry over into the custom plan. Each preset must have at least Custom.Count
                 // entries.
                 for (int i = 0; i < Custom.Count; i++) {
