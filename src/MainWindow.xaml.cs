@@ -107,11 +107,9 @@ namespace VelbeDor
             Text_RightGlove.Text = GloveText(devices[1]);
 
             int gloves = _calibrationManager.GetCalibrationCount();
-            if (gloves > _linkedGloves)
-            {
-                _calibrationManager.ConnectGloveInputLink();
-                _linkedGloves = gloves;
-            }
+            // A glove that comes back after a disconnect gets a new model, which needs linking again.
+            if (gloves > _linkedGloves) _calibrationManager.ConnectGloveInputLink();
+            _linkedGloves = gloves;
 
             if (_calibrationManager.GetPowerKeyOn())
             {
@@ -218,6 +216,7 @@ namespace VelbeDor
         public void HandViewShow()
         {
             SaveHandView(true);
+            OSCManager.UnityWin = "Min";
             HandViewArea.Visibility = Visibility.Visible;
             try
             {

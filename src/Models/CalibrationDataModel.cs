@@ -100,6 +100,8 @@ namespace VelbeDor.Models
 
         // Joystick calibration: centre/min/max of the raw X and Y.
         private int _joyXCenter, _joyXMin, _joyXMax, _joyYCenter, _joyYMin, _joyYMax;
+        /// <summary>The range being learned; it replaces the one in use only when learning stops.</summary>
+        private int _learnXMin, _learnXMax, _learnYMin, _learnYMax;
         private bool _rangeLearning;
 
         // Controller settings (defaults as CalibrationManager.ResetControllerValue).
@@ -164,10 +166,10 @@ namespace VelbeDor.Models
 
                     if (_rangeLearning)
                     {
-                        _joyXMin = Math.Min(_joyXMin, frame[JoyXIndex]);
-                        _joyXMax = Math.Max(_joyXMax, frame[JoyXIndex]);
-                        _joyYMin = Math.Min(_joyYMin, frame[JoyYIndex]);
-                        _joyYMax = Math.Max(_joyYMax, frame[JoyYIndex]);
+                        _learnXMin = Math.Min(_learnXMin, frame[JoyXIndex]);
+                        _learnXMax = Math.Max(_learnXMax, frame[JoyXIndex]);
+                        _learnYMin = Math.Min(_learnYMin, frame[JoyYIndex]);
+                        _learnYMax = Math.Max(_learnYMax, frame[JoyYIndex]);
                     }
 
                     int pressed = frame[ButtonIndex] & ~_lastButtons;
@@ -433,22 +435,29 @@ namespace VelbeDor.Models
             SaveSettings(("Rocky_X_Center", _joyXCenter), ("Rocky_Y_Center", _joyYCenter));
         }
 
-        /// <summary>Starts learning the stick's range from the centre outwards.</summary>
+        /// <summary>
+        /// Starts learning the stick's range from the centre outwards; the range in use stays
+        /// until StopCalibrationRangeData, so a cancelled run changes nothing.
+        /// </summary>
         public void StartCalibrationRangeData()
         {
             lock (_sync)
             {
-                _joyXMin = _joyXMax = _joyXCenter;
-                _joyYMin = _joyYMax = _joyYCenter;
+                _learnXMin = _learnXMax = _joyXCenter;
+                _learnYMin = _learnYMax = _joyYCenter;
                 _rangeLearning = true;
             }
         }
 
-        /// <summary>Stops learning the range and saves the stick calibration.</summary>
+        /// <summary>Stops learning, puts the learned range in use and saves the stick calibration.</summary>
         public void StopCalibrationRangeData()
         {
             lock (_sync)
             {
+                if (_rangeLearning)
+                {
+                    (_joyXMin, _joyXMax, _joyYMin, _joyYMax) = (_learnXMin, _learnXMax, _learnYMin, _learnYMax);
+                }
                 _rangeLearning = false;
             }
             SaveSettings(("Rocky_X_Center", _joyXCenter), ("Rocky_X_Min", _joyXMin), ("Rocky_X_Max", _joyXMax),

@@ -127,9 +127,13 @@ namespace VelbeDor.Tests
             Assert.Equal(("2000", "1000", "3000"), (Setting("L_Rocky_X_Center"), Setting("L_Rocky_X_Min"), Setting("L_Rocky_X_Max")));
             Assert.Equal("3000", Setting("R_Rocky_Y_Max"));
 
+            // A range run that is left without stopping keeps the range in use.
+            _manager.StartCalibrationRangeData();
+            Read(left, Frame(joyX: 2100, joyY: 1900));
             Read(left, Frame(joyX: 2800, joyY: 1400));
             var input = _manager.GetGloveInputData(HandType.Left);
             Assert.True(input.joyX > 0.5f && input.joyY < -0.4f);
+            Assert.True(input.joyX < 1f);
 
             Read(left, Frame());
             Assert.Equal((0f, 0f), (_manager.GetGloveInputData(HandType.Left).joyX, _manager.GetGloveInputData(HandType.Left).joyY));

@@ -120,15 +120,9 @@ namespace VelbeDor.Calibration
             timer.Dispose();
             var mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
             mainWindow.isCalibrated = false;
-            // Keeps an earlier completed calibration (status 3); otherwise the status becomes -1.
-            if (_CalibrationManager.GetLastCalibrationStatus() == 3)
-            {
-                _CalibrationManager.SetCalibrationStatus(3);
-            }
-            else
-            {
-                _CalibrationManager.SetCalibrationStatus(-1);
-            }
+            // -1 drops this run's poses and keeps an earlier completed calibration; status 3 here
+            // would commit the poses of the cancelled run, all three being taken by now.
+            _CalibrationManager.SetCalibrationStatus(-1);
             var window = ((Window)this.Parent);
             window.Hide();
         }
