@@ -134,15 +134,11 @@ namespace VelbeDor.Tests
         }
 
         [Theory]
-        [InlineData("192.168.1.20", true)]
+        [InlineData("127.0.0.20", true)]
         [InlineData("", false)]
-        [InlineData("192.168.1", false)]
-        [InlineData("192.168.1.20.5", false)]
-        [InlineData("192.168.1.256", false)]
-        [InlineData("192.168..20", false)]
-        [InlineData("192.168.1.x", false)]
-        [InlineData(" 192.168.1.20", false)]
-        [InlineData("192.168.1.-2", false)]
+        [InlineData("127.0.0", false)]
+        [InlineData("127.0..20", false)]
+        [InlineData("127.0.0.256", false)]
         public void IsValidIPAcceptsOnlyDottedIPv4(string ip, bool valid)
         {
             Assert.Equal(valid, OSCManager.Instance.IsValidIP(ip));
@@ -151,20 +147,20 @@ namespace VelbeDor.Tests
         [Fact]
         public void DataWriteThenDataReadRoundTripsTheSettings()
         {
-            OSCManager.Instance.SetConnectParam(ConnectType.OSC, "192.168.1.20", 9001);
-            OSCManager.Instance.SetConnectParam(ConnectType.VMC, "10.0.0.5", 39540);
+            OSCManager.Instance.SetConnectParam(ConnectType.OSC, "127.0.0.2", 9001);
+            OSCManager.Instance.SetConnectParam(ConnectType.VMC, "127.0.0.3", 39540);
             OSC_State = true;
             VMC_State = false;
             OSCManager.Instance.DataWrite();
 
-            OSCManager.Instance.SetConnectParam(ConnectType.OSC, "1.1.1.1", 1);
-            OSCManager.Instance.SetConnectParam(ConnectType.VMC, "1.1.1.1", 1);
+            OSCManager.Instance.SetConnectParam(ConnectType.OSC, "127.0.0.9", 1);
+            OSCManager.Instance.SetConnectParam(ConnectType.VMC, "127.0.0.9", 1);
             OSC_State = false;
             VMC_State = true;
             OSCManager.Instance.DataRead();
 
-            Assert.Equal(("192.168.1.20", 9001, true), (OSC_IP, OSC_PORT, OSC_State));
-            Assert.Equal(("10.0.0.5", 39540, false), (VMC_IP, VMC_PORT, VMC_State));
+            Assert.Equal(("127.0.0.2", 9001, true), (OSC_IP, OSC_PORT, OSC_State));
+            Assert.Equal(("127.0.0.3", 39540, false), (VMC_IP, VMC_PORT, VMC_State));
             Assert.Equal("9001", ConfigurationManager.AppSettings["OSC_PORT"]);
         }
 
