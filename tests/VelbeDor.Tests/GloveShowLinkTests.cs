@@ -17,7 +17,7 @@ namespace VelbeDor.Tests
     public class GloveShowLinkTests
     {
         [Fact]
-        public void SendsTheSnapshotOfAGloveThatHasSentData()
+        public async Task SendsTheSnapshotOfAGloveThatHasSentData()
         {
             TestSettings.Ensure();
             var deviceManager = new DeviceManager(NullLogger<DeviceManager>.Instance);
@@ -38,9 +38,8 @@ namespace VelbeDor.Tests
             try
             {
                 typeof(GloveShowLink).GetMethod("SendData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, null);
-                var receive = viewer.ReceiveAsync();
-                Assert.True(receive.Wait(2000));
-                var data = JObject.Parse(Encoding.UTF8.GetString(receive.Result.Buffer));
+                var receive = await viewer.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(2));
+                var data = JObject.Parse(Encoding.UTF8.GetString(receive.Buffer));
                 Assert.Equal("VDHD0000001L", (string)data["LeftSerialNumber"]);
                 Assert.Equal(45, data["left_angle_data"].Count());
                 Assert.True(data["left_runtime_data"].HasValues);

@@ -10,7 +10,7 @@ namespace VelbeDor.Tests
     public class ServiceTests
     {
         [Fact]
-        public void PostDeliversJsonAndThrowsWhenNothingListens()
+        public async Task PostDeliversJsonAndThrowsWhenNothingListens()
         {
             var port = FreeTcpPort();
             using var listener = new HttpListener();
@@ -24,7 +24,7 @@ namespace VelbeDor.Tests
             });
 
             HttpRequestHelper.Post($"http://127.0.0.1:{port}/lorritra_settings", "{\"a\":1}");
-            Assert.Equal("{\"a\":1}", received.Result);
+            Assert.Equal("{\"a\":1}", await received);
 
             listener.Stop();
             Assert.ThrowsAny<Exception>(() => HttpRequestHelper.Post($"http://127.0.0.1:{port}/x", "{}"));
