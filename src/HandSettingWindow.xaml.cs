@@ -18,18 +18,6 @@ namespace VelbeDor
     /// </summary>
     public partial class HandSettingWindow : Window
     {
-        /// <summary>
-        /// The joints that have degree parameters (the appSettings keys): Pitch of every bone,
-        /// Yaw of each finger's first bone, Roll of Thumb1.
-        /// </summary>
-        private static readonly (BoneType Bone, EulerType Axis)[] Joints = Enum.GetValues<BoneType>()
-            .SelectMany(b => Enum.GetValues<EulerType>()
-                .Where(a => a == EulerType.Pitch
-                    || (a == EulerType.Yaw && b.ToString().EndsWith("1"))
-                    || (a == EulerType.Roll && b == BoneType.Thumb1))
-                .Select(a => (b, a)))
-            .ToArray();
-
         private readonly CalibrationManager _calibrationManager;
         private readonly ControllerWindow _controllerWindow;
         private readonly SettingWindow _settingWindow;
@@ -40,7 +28,7 @@ namespace VelbeDor
             _calibrationManager = calibrationManager;
             _controllerWindow = controllerWindow;
             _settingWindow = settingWindow;
-            JointSelection.ItemsSource = Joints.Select(j => $"{j.Bone} {j.Axis}").ToArray();
+            JointSelection.ItemsSource = MeasuredJoints.Select(j => $"{j.Bone} {j.Axis}").ToArray();
             JointSelection.SelectedIndex = 0;
         }
 
@@ -54,7 +42,7 @@ namespace VelbeDor
         public void Reload()
         {
             if (JointSelection == null || JointSelection.SelectedIndex < 0) return;
-            var (bone, axis) = Joints[JointSelection.SelectedIndex];
+            var (bone, axis) = MeasuredJoints[JointSelection.SelectedIndex];
             bool present = _calibrationManager.GetDeviceCalibrationData(SelectedHand) != null;
             CoefficientBox.Text = present ? Read(bone, axis, ParamType.Coefficient) : "-";
             OffsetBox.Text = present ? Read(bone, axis, ParamType.Offset) : "-";
@@ -78,7 +66,7 @@ namespace VelbeDor
         /// </summary>
         private void Apply_Click(object sender, RoutedEventArgs e)
         {
-            var (bone, axis) = Joints[JointSelection.SelectedIndex];
+            var (bone, axis) = MeasuredJoints[JointSelection.SelectedIndex];
             Write(CoefficientBox.Text, bone, axis, ParamType.Coefficient);
             Write(OffsetBox.Text, bone, axis, ParamType.Offset);
             Write(BalanceBox.Text, bone, axis, ParamType.Balance);

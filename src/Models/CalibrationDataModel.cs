@@ -545,7 +545,7 @@ namespace VelbeDor.Models
                 SetIdentityDegreeParameters();
             }
             var settings = new List<(string, string)>();
-            foreach (var (bone, euler) in DegreePairs())
+            foreach (var (bone, euler) in MeasuredJoints)
             {
                 foreach (ParamType param in Enum.GetValues<ParamType>())
                 {
@@ -568,20 +568,15 @@ namespace VelbeDor.Models
             }
         }
 
-        /// <summary>The bone/axis pairs the glove measures (and appSettings has keys for).</summary>
-        private static IEnumerable<(BoneType, EulerType)> DegreePairs()
-        {
-            foreach (BoneType bone in Enum.GetValues<BoneType>())
-            {
-                foreach (EulerType euler in Enum.GetValues<EulerType>())
-                {
-                    if (ChannelOf(bone, euler) >= 0)
-                    {
-                        yield return (bone, euler);
-                    }
-                }
-            }
-        }
+        /// <summary>
+        /// The bone/axis pairs the glove measures (and appSettings has keys for), bone by bone in
+        /// BoneType order.
+        /// </summary>
+        public static readonly (BoneType Bone, EulerType Axis)[] MeasuredJoints =
+            Enum.GetValues<BoneType>()
+                .SelectMany(bone => Enum.GetValues<EulerType>().Select(axis => (bone, axis)))
+                .Where(joint => ChannelOf(joint.bone, joint.axis) >= 0)
+                .ToArray();
         #endregion
 
         #region appSettings
@@ -615,7 +610,7 @@ namespace VelbeDor.Models
                 _joyYMin = ReadInt("Rocky_Y_Min");
                 _joyYMax = ReadInt("Rocky_Y_Max");
 
-                foreach (var (bone, euler) in DegreePairs())
+                foreach (var (bone, euler) in MeasuredJoints)
                 {
                     foreach (ParamType param in Enum.GetValues<ParamType>())
                     {

@@ -45,16 +45,8 @@ namespace VelbeDor.Setting
         }
 
         private const int SendInterval = 20;
-        private static readonly string[] Fingers = { "Thumb", "Index", "Middle", "Ring", "Pinky" };
         private static readonly string[] UnityFingers = { "Thumb", "Index", "Middle", "Ring", "Little" };
         private static readonly string[] UnityJoints = { "Proximal", "Intermediate", "Distal" };
-        private static readonly string[] Axes = { "Pitch", "Yaw", "Roll" };
-        /// <summary>
-        /// Indices (bone * 3 + axis) of the angles the glove measures: every bone's Pitch, the
-        /// five *1 bones' Yaw and Thumb1's Roll.
-        /// </summary>
-        private static readonly int[] MeasuredAngles =
-            Enumerable.Range(0, 45).Where(i => i % 3 == 0 || (i % 3 == 1 && i / 3 % 3 == 0) || i == 2).ToArray();
 
         private readonly object _lock = new object();
         private CalibrationManager _calibrationManager;
@@ -217,10 +209,9 @@ namespace VelbeDor.Setting
             }
             if (_oscSender != null)
             {
-                foreach (int i in MeasuredAngles)
+                foreach (var (bone, axis) in CalibrationDataModel.MeasuredJoints)
                 {
-                    string bone = Fingers[i / 9] + (i / 3 % 3 + 1);
-                    _oscSender.Send(new OscMessage($"/avatar/parameters/{side}{bone}{Axes[i % 3]}", angles[i]));
+                    _oscSender.Send(new OscMessage($"/avatar/parameters/{side}{bone}{axis}", angles[(int)bone * 3 + (int)axis]));
                 }
             }
             if (_vmcSender != null)
