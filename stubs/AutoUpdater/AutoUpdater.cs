@@ -36,23 +36,19 @@ namespace AutoUpdaterDotNET
             });
         }
 
-        /// <summary>
-        /// Returns the path of the downloaded installer, or null when the program is up to date.
-        /// </summary>
-        public static async Task<string> CheckAndInstall(string appCast)
+        private static async Task CheckAndInstall(string appCast)
         {
             var item = XDocument.Parse(await httpClient.GetStringAsync(appCast)).Root;
             var version = new Version(item.Element("version").Value.Trim());
             var current = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
             if (version <= current)
             {
-                return null;
+                return;
             }
             var url = new Uri(new Uri(appCast), item.Element("url").Value.Trim());
             var path = Path.Combine(DownloadPath ?? Path.GetTempPath(), Path.GetFileName(url.LocalPath));
             await File.WriteAllBytesAsync(path, await httpClient.GetByteArrayAsync(url));
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-            return path;
         }
     }
 }
