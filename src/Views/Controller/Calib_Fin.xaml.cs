@@ -26,6 +26,7 @@ namespace VelbeDor.Views.Controller
 
         private void Calib_Restart(object sender, RoutedEventArgs e)
         {
+            base.NavigationService.Navigate(new Uri("/Views/Controller/Calib_CenterPoint.xaml", UriKind.Relative));
         }
 
         private void Calib_Finish(object sender, RoutedEventArgs e)
