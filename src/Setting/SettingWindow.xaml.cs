@@ -263,9 +263,19 @@ namespace VelbeDor.Setting
         }
         private void Click_UserAppr(object sender, RoutedEventArgs e)
         {
+            Grid_UserAgree.Visibility = Visibility.Visible;
         }
         private void Click_PrivacyAppr(object sender, RoutedEventArgs e)
         {
+            Grid_Privacy.Visibility = Visibility.Visible;
+        }
+        private void UserAgree_Exit_Btn(object sender, MouseButtonEventArgs e)
+        {
+            Grid_UserAgree.Visibility = Visibility.Hidden;
+        }
+        private void Privacy_Exit_Btn(object sender, MouseButtonEventArgs e)
+        {
+            Grid_Privacy.Visibility = Visibility.Hidden;
         }
         private void Click_AboutUs(object sender, RoutedEventArgs e)
         {
