@@ -76,9 +76,19 @@ namespace TouchSocket.Sockets
             }
         }
 
+        // A datagram sent to a session that is stopped, or that stops during the send, is dropped.
         public void Send(IPEndPoint endPoint, byte[] data)
         {
-            _client?.Send(data, data.Length, endPoint);
+            try
+            {
+                _client?.Send(data, data.Length, endPoint);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            catch (SocketException)
+            {
+            }
         }
 
         public void Stop()
