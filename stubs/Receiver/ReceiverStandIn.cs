@@ -58,9 +58,10 @@ namespace Stubs.Receiver
         /// <summary>Answer to entering pairing mode: 10 success, 11 failure.</summary>
         public byte PairingResult { get; set; } = 10;
 
-        /// <summary>Battery voltage (mV scale as the glove reports it) and signal strength.</summary>
+        /// <summary>Battery voltage (mV scale as the glove reports it) and signal strength, sent as
+        /// the positive magnitude that the program shows with a minus sign.</summary>
         public short BatteryVoltage { get; set; } = 2400;
-        public sbyte Rssi { get; set; } = -60;
+        public sbyte Rssi { get; set; } = 60;
 
         /// <summary>True between the PC's start (ADC_IMU_16) and stop commands.</summary>
         public bool Streaming { get; private set; }

@@ -117,14 +117,14 @@ namespace VelbeDor.Tests
             {
                 (2300, 2), (2340, 3), (2300, 3), (2290, 2), (2320, 2), (2600, 5), (2100, 1)
             };
-            Receiver.Rssi = -70;
+            Receiver.Rssi = 70;
             foreach (var (voltage, level) in readings)
             {
                 Receiver.BatteryVoltage = voltage;
                 SendAndWait(Receiver.SendBattery);
                 Assert.True(level == _model.BatteryType, $"{voltage}: level {_model.BatteryType}, expected {level}");
             }
-            Assert.Equal(-70, _model.RssiValue);
+            Assert.Equal(70, _model.RssiValue);
         }
 
         [Theory]
