@@ -3,8 +3,9 @@
  * Standby counts down and fills the ring, then progress fills it while the user is told to keep
  * still. On completion, the UI callback stops the timer and records status 3. It also plays the
  * finish prompt, clears isCalibrated on the main window, sets SendOffset on the OSC manager and
- * hides the calibration window instead of navigating on. Exit cancels the step the same way as in
- * step 2.
+ * hides the calibration window instead of navigating on. Exit stops the timer, clears isCalibrated,
+ * sets status -1, which drops this run's poses and keeps an earlier completed calibration, and
+ * hides the window.
  */
 using System;
 using System.Threading;

@@ -31,6 +31,11 @@ namespace VelbeDor.Views.Controller
         /// One HttpClient is reused by all instances.
         /// </summary>
         private static readonly HttpClient httpClient = new HttpClient();
+        /// <summary>
+        /// Index of the chosen plan: 0 to 3 are the fixed presets copied in the switches below, and
+        /// 4 is the custom set held in Custom. Static, so every ControllerWindow instance shares
+        /// it.
+        /// </summary>
         private static int SelectionIndex = 0;
         /// <summary>
         /// Public, so code outside this window can read and set it.
