@@ -1,5 +1,5 @@
 // Stand-in for the CoreOSC library (not served here): only what OSCManager calls, an OSC 1.0
-// message with int32/float32/string arguments and a UDP sender, written from the OSC 1.0 spec.
+// message with float32/string arguments and a UDP sender, written from the OSC 1.0 spec.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -8,7 +8,7 @@ using System.Text;
 namespace CoreOSC
 {
     /// <summary>
-    /// One OSC message: an address pattern and its arguments (int, float or string).
+    /// One OSC message: an address pattern and its arguments (float or string).
     /// </summary>
     public class OscMessage
     {
@@ -23,7 +23,7 @@ namespace CoreOSC
 
         /// <summary>
         /// Encodes the message: address, type tag string (",f..."), then the arguments; strings
-        /// null-terminated and padded to 4 bytes, numbers big-endian 32-bit.
+        /// null-terminated and padded to 4 bytes, floats big-endian 32-bit.
         /// </summary>
         public byte[] GetBytes()
         {
@@ -34,11 +34,6 @@ namespace CoreOSC
                 var word = new byte[4];
                 switch (argument)
                 {
-                    case int i:
-                        tags.Append('i');
-                        BinaryPrimitives.WriteInt32BigEndian(word, i);
-                        data.AddRange(word);
-                        break;
                     case float f:
                         tags.Append('f');
                         BinaryPrimitives.WriteSingleBigEndian(word, f);
@@ -73,7 +68,7 @@ namespace CoreOSC
     /// <summary>
     /// Sends OSC messages as UDP datagrams to one address and port.
     /// </summary>
-    public class UDPSender : IDisposable
+    public class UDPSender
     {
         private readonly UdpClient _client = new UdpClient();
         private readonly IPEndPoint _target;
@@ -97,11 +92,6 @@ namespace CoreOSC
         public void Close()
         {
             _client.Close();
-        }
-
-        public void Dispose()
-        {
-            Close();
         }
     }
 }

@@ -42,7 +42,7 @@ namespace GloveInputLib
     /// Named-pipe client to the driver for one hand. Connect starts a background loop that
     /// (re)connects and writes each new InputData; Disconnect ends it.
     /// </summary>
-    public sealed class GloveInputLink : IDisposable
+    public sealed class GloveInputLink
     {
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { IncludeFields = true };
         private readonly string _pipeName;
@@ -148,11 +148,6 @@ namespace GloveInputLib
                     pipe.Dispose();
                 }
             }
-        }
-
-        public void Dispose()
-        {
-            Disconnect();
         }
     }
 }

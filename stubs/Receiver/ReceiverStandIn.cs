@@ -16,11 +16,8 @@ namespace Stubs.Receiver
     public enum GloveButtons : short
     {
         None = 0,
-        StickClick = 1,
         A = 2,
-        B = 4,
-        PowerKey = 8,
-        ThumbSwitch = 16
+        PowerKey = 8
     }
 
     /// <summary>
@@ -44,6 +41,8 @@ namespace Stubs.Receiver
         private readonly object _writeLock = new object();
         private readonly List<(byte Address, byte Command, byte[] Data)> _received = new List<(byte, byte, byte[])>();
         private volatile bool _disposed;
+        // True between the PC's start (ADC_IMU_16) and stop commands.
+        private volatile bool _streaming;
         private short[] _pose = OpenHand;
 
         /// <summary>Dongle firmware version, four ASCII digits ("1234" reads as 12.3.4).</summary>
@@ -63,9 +62,6 @@ namespace Stubs.Receiver
         public short BatteryVoltage { get; set; } = 2400;
         public sbyte Rssi { get; set; } = 60;
 
-        /// <summary>True between the PC's start (ADC_IMU_16) and stop commands.</summary>
-        public bool Streaming { get; private set; }
-
         /// <summary>The 30 values sent in each angle frame (layout: see <see cref="MakePose"/>).</summary>
         public short[] Pose
         {
@@ -73,10 +69,8 @@ namespace Stubs.Receiver
             set => _pose = (short[])value.Clone();
         }
 
-        /// <summary>Open flat hand, fist and spread fingers, joystick at rest, no buttons.</summary>
+        /// <summary>Open flat hand, joystick at rest, no buttons.</summary>
         public static short[] OpenHand => MakePose(0, 0);
-        public static short[] Fist => MakePose(900, 0);
-        public static short[] Spread => MakePose(0, 300);
 
         /// <summary>
         /// Builds a pose: 0-14 bend of Thumb1..3, Index1..3, Middle1..3, Ring1..3, Pinky1..3; 15-19
@@ -218,10 +212,10 @@ namespace Stubs.Receiver
             switch (command)
             {
                 case Cmd.ADC_IMU_16:
-                    Streaming = true;
+                    _streaming = true;
                     break;
                 case Cmd.STOP_SEND_DATA_COMMAND:
-                    Streaming = false;
+                    _streaming = false;
                     break;
                 case Cmd.GET_DEVICE_INFO:
                     if (arg == 1 || arg == 2)
@@ -250,7 +244,7 @@ namespace Stubs.Receiver
             {
                 for (int n = 0; !_disposed; n++)
                 {
-                    if (Streaming)
+                    if (_streaming)
                     {
                         SendAngles();
                         if (n % 100 == 0)
@@ -268,7 +262,7 @@ namespace Stubs.Receiver
         public void Dispose()
         {
             _disposed = true;
-            Streaming = false;
+            _streaming = false;
             lock (_writeLock)
                 _out.Dispose();
             _in.Dispose();
