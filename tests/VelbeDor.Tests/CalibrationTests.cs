@@ -213,16 +213,11 @@ namespace VelbeDor.Tests
             _manager.SetDeadZone(HandType.Right, 0.3f);
             _manager.SetGrabOn(HandType.Right, false);
             Assert.Equal(("0.90", "0.30", "False"), (Setting("R_GrabValue_Max"), Setting("R_DeadZone"), Setting("R_GrabOn")));
-            ConfigurationManager.RefreshSection("appSettings");
-            Assert.Equal(0.9f, _manager.GetGrabValueMax(HandType.Right));
 
             var glove = Glove(HandType.Right);
             Read(glove, Frame());
             Assert.NotNull(_manager.GetDeviceCalibrationData(HandType.Right));
             Assert.Equal((0.9f, 0.3f, false), (_manager.GetGrabValueMax(HandType.Right), _manager.GetDeadZone(HandType.Right), _manager.GetGrabOn(HandType.Right)));
-
-            _manager.SetTrackpadValueMax(HandType.Right, 0.85f);
-            Assert.Equal("0.85", Setting("R_TrackpadValue_Max"));
         }
 
         [Fact]

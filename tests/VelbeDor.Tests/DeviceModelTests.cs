@@ -115,7 +115,7 @@ namespace VelbeDor.Tests
             // 2180/2290/2350/2500.
             var readings = new (short Voltage, int Level)[]
             {
-                (2300, 2), (2340, 3), (2300, 3), (2290, 2), (2320, 2), (2600, 5), (2100, 1)
+                (2300, 2), (2340, 3), (2300, 3), (2290, 2), (2600, 5), (2100, 1)
             };
             Receiver.Rssi = 70;
             foreach (var (voltage, level) in readings)

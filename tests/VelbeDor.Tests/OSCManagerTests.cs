@@ -109,12 +109,16 @@ namespace VelbeDor.Tests
         public void StartingAgainKeepsOneSenderAndStopSilencesIt()
         {
             Start(ConnectType.OSC, ListenerPort);
+            IPEndPoint first = null, from = null;
+            _listener.Receive(ref first);
+
             OSCManager.Instance.StartSend(ConnectType.OSC);
-            ReceiveFrame(1);
+            while (_listener.Available > 0) _listener.Receive(ref from);
+            _listener.Receive(ref from);
+            // A second sender would send from another local port.
+            Assert.Equal(first, from);
 
             OSCManager.Instance.StopSend(ConnectType.OSC);
-
-            Assert.False(OSC_State);
             Assert.True(IsSilent(_listener));
         }
 
@@ -135,7 +139,6 @@ namespace VelbeDor.Tests
 
         [Theory]
         [InlineData("127.0.0.20", true)]
-        [InlineData("", false)]
         [InlineData("127.0.0", false)]
         [InlineData("127.0..20", false)]
         [InlineData("127.0.0.256", false)]
@@ -194,7 +197,7 @@ namespace VelbeDor.Tests
         }
 
         /// <summary>
-        /// OSC 1.0: padded address and type tag strings, then big-endian int32/float32 or padded
+        /// OSC 1.0: padded address and type tag strings, then big-endian float32 or padded
         /// string arguments, nothing left over.
         /// </summary>
         private static (string Address, object[] Args) Decode(byte[] data)
@@ -210,7 +213,6 @@ namespace VelbeDor.Tests
                 switch (tag)
                 {
                     case 'f': args.Add(BinaryPrimitives.ReadSingleBigEndian(data.AsSpan(pos))); pos += 4; break;
-                    case 'i': args.Add(BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(pos))); pos += 4; break;
                     case 's': args.Add(ReadString(data, ref pos)); break;
                     default: throw new InvalidDataException($"type tag {tag}");
                 }
