@@ -432,7 +432,7 @@ namespace VelbeDor.Models
                 _joyXCenter = _raw[JoyXIndex];
                 _joyYCenter = _raw[JoyYIndex];
             }
-            SaveSettings(("Rocky_X_Center", _joyXCenter), ("Rocky_Y_Center", _joyYCenter));
+            SaveSettings(JoystickSetting("Rocky_X_Center", _joyXCenter), JoystickSetting("Rocky_Y_Center", _joyYCenter));
         }
 
         /// <summary>
@@ -460,8 +460,9 @@ namespace VelbeDor.Models
                 }
                 _rangeLearning = false;
             }
-            SaveSettings(("Rocky_X_Center", _joyXCenter), ("Rocky_X_Min", _joyXMin), ("Rocky_X_Max", _joyXMax),
-                ("Rocky_Y_Center", _joyYCenter), ("Rocky_Y_Min", _joyYMin), ("Rocky_Y_Max", _joyYMax));
+            SaveSettings(JoystickSetting("Rocky_X_Center", _joyXCenter), JoystickSetting("Rocky_X_Min", _joyXMin),
+                JoystickSetting("Rocky_X_Max", _joyXMax), JoystickSetting("Rocky_Y_Center", _joyYCenter),
+                JoystickSetting("Rocky_Y_Min", _joyYMin), JoystickSetting("Rocky_Y_Max", _joyYMax));
         }
         #endregion
 
@@ -586,36 +587,30 @@ namespace VelbeDor.Models
             try
             {
                 var settings = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings;
-                float ReadFloat(string key, float fallback) =>
-                    float.TryParse(settings[key]?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : fallback;
-                bool ReadBool(string key, bool fallback) => bool.TryParse(settings[key]?.Value, out var v) ? v : fallback;
-                int ReadInt(string key) => (int)ReadFloat(_prefix + key, 0);
+                _deadZone = ReadFloat(settings, _prefix + "DeadZone", _deadZone);
+                _thumbOn = ReadBool(settings, _prefix + "ThumbOn", _thumbOn);
+                _triggerValue = ReadFloat(settings, _prefix + "TriggerValue", _triggerValue);
+                _triggerValueMin = ReadFloat(settings, _prefix + "TriggerValue_Min", _triggerValueMin);
+                _triggerOn = ReadBool(settings, _prefix + "TriggerOn", _triggerOn);
+                _grabValue = ReadFloat(settings, _prefix + "GrabValue", _grabValue);
+                _grabValueMax = ReadFloat(settings, _prefix + "GrabValue_Max", _grabValueMax);
+                _grabOn = ReadBool(settings, _prefix + "GrabOn", _grabOn);
+                _trackpadValue = ReadFloat(settings, _prefix + "TrackpadValue", _trackpadValue);
+                _trackpadValueMax = ReadFloat(settings, _prefix + "TrackpadValue_Max", _trackpadValueMax);
+                _trackpadOn = ReadBool(settings, _prefix + "TrackpadOn", _trackpadOn);
 
-                _deadZone = ReadFloat(_prefix + "DeadZone", _deadZone);
-                _thumbOn = ReadBool(_prefix + "ThumbOn", _thumbOn);
-                _triggerValue = ReadFloat(_prefix + "TriggerValue", _triggerValue);
-                _triggerValueMin = ReadFloat(_prefix + "TriggerValue_Min", _triggerValueMin);
-                _triggerOn = ReadBool(_prefix + "TriggerOn", _triggerOn);
-                _grabValue = ReadFloat(_prefix + "GrabValue", _grabValue);
-                _grabValueMax = ReadFloat(_prefix + "GrabValue_Max", _grabValueMax);
-                _grabOn = ReadBool(_prefix + "GrabOn", _grabOn);
-                _trackpadValue = ReadFloat(_prefix + "TrackpadValue", _trackpadValue);
-                _trackpadValueMax = ReadFloat(_prefix + "TrackpadValue_Max", _trackpadValueMax);
-                _trackpadOn = ReadBool(_prefix + "TrackpadOn", _trackpadOn);
-
-                _joyXCenter = ReadInt("Rocky_X_Center");
-                _joyXMin = ReadInt("Rocky_X_Min");
-                _joyXMax = ReadInt("Rocky_X_Max");
-                _joyYCenter = ReadInt("Rocky_Y_Center");
-                _joyYMin = ReadInt("Rocky_Y_Min");
-                _joyYMax = ReadInt("Rocky_Y_Max");
+                _joyXCenter = (int)ReadFloat(settings, _prefix + "Rocky_X_Center", 0);
+                _joyXMin = (int)ReadFloat(settings, _prefix + "Rocky_X_Min", 0);
+                _joyXMax = (int)ReadFloat(settings, _prefix + "Rocky_X_Max", 0);
+                _joyYCenter = (int)ReadFloat(settings, _prefix + "Rocky_Y_Center", 0);
+                _joyYMin = (int)ReadFloat(settings, _prefix + "Rocky_Y_Min", 0);
+                _joyYMax = (int)ReadFloat(settings, _prefix + "Rocky_Y_Max", 0);
 
                 foreach (var (bone, euler) in MeasuredJoints)
                 {
                     foreach (ParamType param in Enum.GetValues<ParamType>())
                     {
-                        ref float value = ref _degree[(int)bone, (int)euler, (int)param];
-                        value = ReadFloat(DegreeKey(bone, euler, param), value);
+                        _degree[(int)bone, (int)euler, (int)param] = ReadFloat(settings, DegreeKey(bone, euler, param), _degree[(int)bone, (int)euler, (int)param]);
                     }
                 }
             }
@@ -625,9 +620,19 @@ namespace VelbeDor.Models
             }
         }
 
-        private void SaveSettings(params (string Key, int Value)[] joystick)
+        private static float ReadFloat(KeyValueConfigurationCollection settings, string key, float fallback)
         {
-            SaveSettings(joystick.Select(s => (_prefix + s.Key, s.Value.ToString(CultureInfo.InvariantCulture))).ToArray());
+            return float.TryParse(settings[key]?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : fallback;
+        }
+
+        private static bool ReadBool(KeyValueConfigurationCollection settings, string key, bool fallback)
+        {
+            return bool.TryParse(settings[key]?.Value, out bool value) ? value : fallback;
+        }
+
+        private (string, string) JoystickSetting(string key, int value)
+        {
+            return (_prefix + key, value.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>Writes keys to the config file and refreshes the cached appSettings.</summary>

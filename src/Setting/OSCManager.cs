@@ -136,13 +136,22 @@ namespace VelbeDor.Setting
             }
             lock (_lock)
             {
-                ref UDPSender sender = ref (type == ConnectType.OSC ? ref _oscSender : ref _vmcSender);
+                UDPSender sender = type == ConnectType.OSC ? _oscSender : _vmcSender;
                 if (sender == null || sender.Address != ip || sender.Port != port)
                 {
                     sender?.Close();
                     sender = new UDPSender(ip, port);
                 }
-                if (type == ConnectType.OSC) OSC_State = true; else VMC_State = true;
+                if (type == ConnectType.OSC)
+                {
+                    _oscSender = sender;
+                    OSC_State = true;
+                }
+                else
+                {
+                    _vmcSender = sender;
+                    VMC_State = true;
+                }
                 _timer ??= new System.Threading.Timer(_ => Send(), null, SendInterval, SendInterval);
             }
         }
@@ -151,10 +160,18 @@ namespace VelbeDor.Setting
         {
             lock (_lock)
             {
-                ref UDPSender sender = ref (type == ConnectType.OSC ? ref _oscSender : ref _vmcSender);
-                sender?.Close();
-                sender = null;
-                if (type == ConnectType.OSC) OSC_State = false; else VMC_State = false;
+                if (type == ConnectType.OSC)
+                {
+                    _oscSender?.Close();
+                    _oscSender = null;
+                    OSC_State = false;
+                }
+                else
+                {
+                    _vmcSender?.Close();
+                    _vmcSender = null;
+                    VMC_State = false;
+                }
                 if (_oscSender == null && _vmcSender == null)
                 {
                     _timer?.Dispose();
