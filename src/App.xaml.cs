@@ -179,7 +179,8 @@ namespace VelbeDor {
             // while it is built are logged.
             AppDomain.CurrentDomain.UnhandledException += (s, @do) => {
                 LogUnhandledException(@do.ExceptionObject as Exception, "AppDomain.CurrentDomain.UnhandledException");
-                MainWindow?.Close();
+                // The exception may come from any thread; the window is closed on its own.
+                Dispatcher.Invoke(() => MainWindow?.Close());
             };
             // Handled is not set here, so a dispatcher exception is still fatal after it is
             // logged.
@@ -278,6 +279,9 @@ namespace VelbeDor {
             var text = File.ReadAllText(path);
             var jObject = JObject.Parse(text);
             var jArray = jObject["external_drivers"] as JArray;
+            if (jArray == null) {
+                return;
+            }
             // This removes every entry containing "udcap", whatever its folder, using the same
             // step-back so adjacent matches are all removed.
             for (var i = 0; i < jArray.Count; i++) {
@@ -291,10 +295,10 @@ namespace VelbeDor {
             File.WriteAllText(path, text);
         }
 
-        protected override async void OnExit(ExitEventArgs e) {
+        protected override void OnExit(ExitEventArgs e) {
             // The host is stopped before it is disposed, and base.OnExit runs only after the stop
-            // completes.
-            await _host.StopAsync();
+            // completes. The stop is waited for here: the process may end as soon as this returns.
+            _host.StopAsync().GetAwaiter().GetResult();
             _host.Dispose();
             base.OnExit(e);
         }

@@ -234,14 +234,15 @@ namespace VelbeDor.Models
                     serialPort.Open();
                 }
          
-                // Reads only what is already buffered.
-                int n = serialPort.BytesToRead;
-                byte[] buff = new byte[n];
-                serialPort.Read(buff, 0, n);
                 // Frame state lives across ticks, so a frame split between two reads is completed
-                // on the next one. Overlapping timer ticks are serialized here.
+                // on the next one. Overlapping timer ticks are serialized here, read included, so
+                // their chunks are parsed in the order they were read.
                 lock (one_buff)
                 {
+                    // Reads only what is already buffered.
+                    int n = serialPort.BytesToRead;
+                    byte[] buff = new byte[n];
+                    n = serialPort.Read(buff, 0, n);
                     // Incoming frame: AA 55, address, command, data type, length n, n payload
                     // bytes, checksum. That is n + 7 bytes in all.
                     for (int i = 0; i < n; i++)
@@ -284,8 +285,15 @@ namespace VelbeDor.Models
                         index = 0;
                         buff_len = int.MaxValue;
                         // Decoding and the OnDeviceRead handlers run inside this lock, on the
-                        // timer thread.
-                        ReadBuffAnalysis(one_buff);
+                        // timer thread. A frame that fails to decode is logged and dropped alone.
+                        try
+                        {
+                            ReadBuffAnalysis(one_buff);
+                        }
+                        catch (Exception e)
+                        {
+                            _logger?.LogError($"{e.ToString()}");
+                        }
                         one_buff.Clear();
                     }
                 }
@@ -293,8 +301,7 @@ namespace VelbeDor.Models
             }
             catch (Exception e)
             {
-                // Exceptions, including ones thrown while decoding a frame, are logged and end the
-                // tick.
+                // Exceptions from the port are logged and end the tick.
                 _logger?.LogError($"{e.ToString()}");
             }
         }
@@ -476,8 +483,8 @@ namespace VelbeDor.Models
                     return;
                 }
 
-                // Takes the last seven characters. A shorter serial throws here, and OnRead's
-                // catch drops the frame.
+                // Takes the last seven characters. A shorter serial throws here, and OnRead drops
+                // the frame.
                 string udstSerial = serialNum.Substring(serialNum.Length - 7, 7);
                 DeviceName = "UDST" + udstSerial;
 

@@ -347,6 +347,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["L_DeadZone"].Value = dead_zone.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 //保存配置 
                 config_json.Save();
+                ConfigurationManager.RefreshSection("appSettings");
                 return true;
             }else if (hand_type == HandType.Right)
             {
@@ -354,6 +355,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_DeadZone"].Value = dead_zone.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 //保存配置 
                 config_json.Save();
+                ConfigurationManager.RefreshSection("appSettings");
                 return true;
             }
         }
@@ -384,6 +386,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_ThumbOn"].Value = thumb_on.ToString();
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -410,10 +413,10 @@ public class CalibrationManager : ModelBase
                 case HandType.Left:
                     // A missing or unparsable setting leaves the out value at 0, so an absent
                     // glove with no stored dead zone reports 0.
-                    float.TryParse(ConfigurationManager.AppSettings["L_DeadZone"], out float L_DeadZone);
+                    float.TryParse(ConfigurationManager.AppSettings["L_DeadZone"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float L_DeadZone);
                     return L_DeadZone;
                 case HandType.Right:
-                    float.TryParse(ConfigurationManager.AppSettings["R_DeadZone"], out float R_DeadZone);
+                    float.TryParse(ConfigurationManager.AppSettings["R_DeadZone"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float R_DeadZone);
                     return R_DeadZone;
             }
         }
@@ -474,6 +477,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_TriggerValue"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -494,6 +498,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_TriggerValue_Min"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -520,6 +525,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_TriggerOn"].Value = trg_on.ToString();
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -543,10 +549,10 @@ public class CalibrationManager : ModelBase
                 case HandType.None:
                     return 0;
                 case HandType.Left:
-                    float.TryParse(ConfigurationManager.AppSettings["L_TriggerValue"], out float L_TriggerValue);
+                    float.TryParse(ConfigurationManager.AppSettings["L_TriggerValue"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float L_TriggerValue);
                     return L_TriggerValue;
                 case HandType.Right:
-                    float.TryParse(ConfigurationManager.AppSettings["R_TriggerValue"], out float R_TriggerValue);
+                    float.TryParse(ConfigurationManager.AppSettings["R_TriggerValue"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float R_TriggerValue);
                     return R_TriggerValue;
             }
         }
@@ -566,10 +572,10 @@ public class CalibrationManager : ModelBase
                 case HandType.None:
                     return 0;
                 case HandType.Left:
-                    float.TryParse(ConfigurationManager.AppSettings["L_TriggerValue_Min"], out float L_TriggerValueMin);
+                    float.TryParse(ConfigurationManager.AppSettings["L_TriggerValue_Min"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float L_TriggerValueMin);
                     return L_TriggerValueMin;
                 case HandType.Right:
-                    float.TryParse(ConfigurationManager.AppSettings["R_TriggerValue_Min"], out float R_TriggerValueMin);
+                    float.TryParse(ConfigurationManager.AppSettings["R_TriggerValue_Min"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float R_TriggerValueMin);
                     return R_TriggerValueMin;
             }
         }
@@ -625,6 +631,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_GrabValue"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -645,6 +652,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_GrabValue_Max"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -671,6 +679,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_GrabOn"].Value = grab_on.ToString();
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -694,10 +703,10 @@ public class CalibrationManager : ModelBase
                 case HandType.None:
                     return 0;
                 case HandType.Left:
-                    float.TryParse(ConfigurationManager.AppSettings["L_GrabValue"], out float L_GrabValue);
+                    float.TryParse(ConfigurationManager.AppSettings["L_GrabValue"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float L_GrabValue);
                     return L_GrabValue;
                 case HandType.Right:
-                    float.TryParse(ConfigurationManager.AppSettings["R_GrabValue"], out float R_GrabValue);
+                    float.TryParse(ConfigurationManager.AppSettings["R_GrabValue"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float R_GrabValue);
                     return R_GrabValue;
             }
         }
@@ -717,10 +726,10 @@ public class CalibrationManager : ModelBase
                 case HandType.None:
                     return 0;
                 case HandType.Left:
-                    float.TryParse(ConfigurationManager.AppSettings["L_GrabValue_Max"], out float L_GrabValue_Max);
+                    float.TryParse(ConfigurationManager.AppSettings["L_GrabValue_Max"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float L_GrabValue_Max);
                     return L_GrabValue_Max;
                 case HandType.Right:
-                    float.TryParse(ConfigurationManager.AppSettings["R_GrabValue_Max"], out float R_GrabValue_Max);
+                    float.TryParse(ConfigurationManager.AppSettings["R_GrabValue_Max"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float R_GrabValue_Max);
                     return R_GrabValue_Max;
             }
         }
@@ -776,6 +785,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_TrackpadValue"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -796,6 +806,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_TrackpadValue_Max"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -822,6 +833,7 @@ public class CalibrationManager : ModelBase
                 config_json.AppSettings.Settings["R_TrackpadOn"].Value = tb_on.ToString();
             //保存配置 
             config_json.Save();
+            ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
     }
@@ -879,10 +891,10 @@ public class CalibrationManager : ModelBase
                 case HandType.None:
                     return 0;
                 case HandType.Left:
-                    float.TryParse(ConfigurationManager.AppSettings["L_TrackpadValue"], out float L_TrackpadValue);
+                    float.TryParse(ConfigurationManager.AppSettings["L_TrackpadValue"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float L_TrackpadValue);
                     return L_TrackpadValue;
                 case HandType.Right:
-                    float.TryParse(ConfigurationManager.AppSettings["R_TrackpadValue"], out float R_TrackpadValue);
+                    float.TryParse(ConfigurationManager.AppSettings["R_TrackpadValue"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float R_TrackpadValue);
                     return R_TrackpadValue;
             }
         }
@@ -902,10 +914,10 @@ public class CalibrationManager : ModelBase
                 case HandType.None:
                     return 0;
                 case HandType.Left:
-                    float.TryParse(ConfigurationManager.AppSettings["L_TrackpadValue_Max"], out float L_TrackpadValueMax);
+                    float.TryParse(ConfigurationManager.AppSettings["L_TrackpadValue_Max"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float L_TrackpadValueMax);
                     return L_TrackpadValueMax;
                 case HandType.Right:
-                    float.TryParse(ConfigurationManager.AppSettings["R_TrackpadValue_Max"], out float R_TrackpadValueMax);
+                    float.TryParse(ConfigurationManager.AppSettings["R_TrackpadValue_Max"], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float R_TrackpadValueMax);
                     return R_TrackpadValueMax;
             }
         }

@@ -209,7 +209,7 @@ namespace VelbeDor.Services
             }
             catch (Exception ex)
             {
-
+                _logger.LogError(ex.ToString());
                 // Any failure returns null, which callers can tell apart from a list of two nulls.
                 return null;
             }
@@ -310,9 +310,10 @@ namespace VelbeDor.Services
             {
                 if (single.Value != null)
                 {
-                    // Only the hand slots are cleared here.
+                    // The id is dropped too, so a later Scan opens the port again.
                     single.Value.OnDeviceRead -= this.OnDeviceRead;
                     single.Value.Dispose();
+                    _devicesByDevId.TryRemove(single.Value.DeviceIdentifier, out var removed);
                     _devices[single.Key] = null;
                 }
             }

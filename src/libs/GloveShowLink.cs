@@ -113,9 +113,10 @@ namespace VelbeDor.libs
         /// </summary>
         public void Dispose()
         {
+            // The timer goes first, so no tick sends on the stopped session.
+            this.timer_send?.Dispose();
             this._udpClient?.Stop();
             this._udpClient?.Dispose();
-            this.timer_send?.Dispose();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Globalization;
 using System.IO.Pipes;
 using System.Text.Json;
 using GloveInputLib;
@@ -213,6 +214,19 @@ namespace VelbeDor.Tests
             _manager.SetDeadZone(HandType.Right, 0.3f);
             _manager.SetGrabOn(HandType.Right, false);
             Assert.Equal(("0.90", "0.30", "False"), (Setting("R_GrabValue_Max"), Setting("R_DeadZone"), Setting("R_GrabOn")));
+            // Read back at once, under a culture that writes decimals with a comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(0.15f, _manager.GetDeadZone(HandType.Left));
+                _manager.SetDeadZone(HandType.Left, 0.3f);
+                Assert.Equal(0.3f, _manager.GetDeadZone(HandType.Left));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var glove = Glove(HandType.Right);
             Read(glove, Frame());
