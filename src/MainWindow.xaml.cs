@@ -200,7 +200,7 @@ namespace VelbeDor
         private void Notification_Update(object sender, EventArgs e)
         {
             AutoUpdater.DownloadPath = Environment.CurrentDirectory;
-            AutoUpdater.Start($"http://{ServiceCollectionExtensions.IP}/udcap/get_autoupdater_xml");
+            AutoUpdater.Start($"https://{ServiceCollectionExtensions.IP}/udcap/get_autoupdater_xml");
             Notification.Visibility = Visibility.Collapsed;
         }
 

@@ -311,7 +311,7 @@ namespace VelbeDor.Setting
         private void CheckVersion_Click(object sender, RoutedEventArgs e)
         {
             AutoUpdater.DownloadPath = Environment.CurrentDirectory;
-            AutoUpdater.Start($"http://{ServiceCollectionExtensions.IP}/udcap/get_autoupdater_xml");
+            AutoUpdater.Start($"https://{ServiceCollectionExtensions.IP}/udcap/get_autoupdater_xml");
             AutoUpdater.ReportErrors = true;
         }
         private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -413,11 +413,11 @@ namespace VelbeDor.Setting
         {
             if (sender is TextBox tb && tb.IsKeyboardFocused == false)
             {
-                if (tb.Name == "VMC_IP" || tb.Name == "VMC_Port")
+                if ((tb.Name == "VMC_IP" || tb.Name == "VMC_Port") && VMC_Check.IsChecked == true)
                 {
                     VMC_Checked(null, null);
                 }
-                else if (tb.Name == "OSC_IP" || tb.Name == "OSC_Port")
+                else if ((tb.Name == "OSC_IP" || tb.Name == "OSC_Port") && OSC_Check.IsChecked == true)
                 {
                     OSC_Checked(null, null);
                 }

@@ -38,7 +38,10 @@ namespace VelbeDor.Views
         public UpdateNotification()
         {
             InitializeComponent();
-            LanguageChanged += OnLanguageChanged;
+            Loaded += (s, e) =>
+            {
+                LanguageChanged += OnLanguageChanged;
+            };
             Unloaded += (s, e) =>
             {
                 LanguageChanged -= OnLanguageChanged;

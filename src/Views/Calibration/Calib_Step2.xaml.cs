@@ -29,6 +29,10 @@ namespace VelbeDor.Calibration
         private static double progress;
         private Services.CalibrationManager _CalibrationManager;
         private NavigationService navService;
+        /// <summary>
+        /// Set by the first queued UI callback that sees progress at 1; later ones skip the finish.
+        /// </summary>
+        private bool finished;
         public Calib_Step2()
         {
             InitializeComponent();
@@ -78,8 +82,9 @@ namespace VelbeDor.Calibration
             {
                 this.BottomMsg.Text = (string)FindResource("Calib_Keep").ToString();
                 this.CircleProgressBar.CurrentValue = progress;
-                if (progress >= 1)
+                if (progress >= 1 && !finished)
                 {
+                    finished = true;
                     navService.Navigate(new Uri("/Views/Calibration/Calib_Step3.xaml", UriKind.Relative));
                     System.Media.SoundPlayer sr = new System.Media.SoundPlayer();
                     // Index "0", "1" and "2" select the _zh, _en and _jp recordings; any other

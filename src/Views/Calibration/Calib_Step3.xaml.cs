@@ -30,6 +30,10 @@ namespace VelbeDor.Calibration
         private static double progress;
         private Services.CalibrationManager _CalibrationManager;
         private NavigationService navService;
+        /// <summary>
+        /// Set by the first queued UI callback that sees progress at 1; later ones skip the finish.
+        /// </summary>
+        private bool finished;
         public Calib_Step3()
         {
             InitializeComponent();
@@ -77,9 +81,10 @@ namespace VelbeDor.Calibration
                 this.BottomMsg.Text = (string)FindResource("Calib_Keep").ToString();
                 this.CircleProgressBar.CurrentValue = progress;
                 // This callback reads the shared progress when it runs on the UI thread, not the
-                // value it had when the callback was queued.
-                if (progress >= 1)
+                // value it had when the callback was queued, so only the first to see 1 finishes.
+                if (progress >= 1 && !finished)
                 {
+                    finished = true;
                     timer.Dispose();
                     _CalibrationManager.SetCalibrationStatus(3);
                     System.Media.SoundPlayer sr = new System.Media.SoundPlayer();

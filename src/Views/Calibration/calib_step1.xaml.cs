@@ -23,6 +23,11 @@ namespace VelbeDor.Calibration
         private static double progress;
         private CalibrationManager _CalibrationManager;
         private NavigationService navService;
+        /// <summary>
+        /// Set by the first queued UI callback that sees the hold complete; later ones skip the
+        /// finish.
+        /// </summary>
+        private bool finished;
 
         public Calib_Step1()
         {
@@ -79,8 +84,9 @@ namespace VelbeDor.Calibration
                 {
                     BottomMsg.Text = ((string)this.FindResource("Calib_Keep")).ToString();
                     this.CircleProgressBar.CurrentValue = progress;
-                    if (progress >= 1)
+                    if (progress >= 1 && !finished)
                     {
+                        finished = true;
                         navService.Navigate(
                             new Uri("/Views/Calibration/Calib_Step2.xaml", UriKind.Relative)
                             );

@@ -67,6 +67,8 @@ namespace VelbeDor.Calibration
         private void NavigationWindow_PreviewMouseLeftDown(object sender, MouseButtonEventArgs e)
         {
             _pressedPosition = e.GetPosition(this);
+            // DragMove's own loop takes the release that ends a drag, so the flag is cleared here.
+            _isDragMoved = false;
         }
 
         /// <summary>
@@ -88,8 +90,8 @@ namespace VelbeDor.Calibration
         /// </summary>
         private void NavigationWindow_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            // Swallows the release that ends a drag, so it does not reach the control under the
-            // pointer.
+            // Swallows a release that ends a drag and still arrives here, so it does not reach the
+            // control under the pointer.
             if (_isDragMoved)
             {
                 _isDragMoved = false;

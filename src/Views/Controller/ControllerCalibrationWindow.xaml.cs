@@ -32,6 +32,8 @@ namespace VelbeDor.Views.Controller
         private void NavigationWindow_PreviewMouseLeftDown(object sender, MouseButtonEventArgs e)
         {
             _pressedPosition = e.GetPosition(this);
+            // DragMove's own loop takes the release that ends a drag, so the flag is cleared here.
+            _isDragMoved = false;
         }
 
         private void NavigationWindow_PreviewMouseMove(object sender, MouseEventArgs e)

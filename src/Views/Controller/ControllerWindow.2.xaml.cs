@@ -500,14 +500,14 @@ namespace VelbeDor.Views.Controller
             if (_CalibrationManager.GetCalibrationCount() == 0)
                 return;
 
-            // IsActive is true only while that window has focus. In any other state, including
-            // hidden or closed, a new instance is created, because a closed WPF window cannot be
-            // shown again.
-            if (!_ControllerCalibrationWindow.IsActive)
+            // A window on screen is brought forward; a hidden one is replaced by a new instance,
+            // which starts again at the centre page.
+            if (!_ControllerCalibrationWindow.IsVisible)
                 _ControllerCalibrationWindow = new ControllerCalibrationWindow(_CalibrationManager);
             _ControllerCalibrationWindow.Owner = this;
             _ControllerCalibrationWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             _ControllerCalibrationWindow.Show();
+            _ControllerCalibrationWindow.Activate();
         }
 
         private void InitSettingValues()

@@ -638,7 +638,7 @@ namespace VelbeDor.Views.Controller
         private void CheckVersion_Click(object sender, RoutedEventArgs e)
         {
             AutoUpdaterDotNET.AutoUpdater.DownloadPath = Environment.CurrentDirectory;
-            AutoUpdaterDotNET.AutoUpdater.Start("http://" + ServiceCollectionExtensions.IP + "/udcap/get_autoupdater_xml");
+            AutoUpdaterDotNET.AutoUpdater.Start("https://" + ServiceCollectionExtensions.IP + "/udcap/get_autoupdater_xml");
             AutoUpdaterDotNET.AutoUpdater.ReportErrors = true;
         }
         #endregion 语言切换 检查版本 
@@ -649,17 +649,18 @@ namespace VelbeDor.Views.Controller
             if (sender is TextBox)
             {
                 var textBox = sender as TextBox;
+                // Only an output that is switched on takes the new address at once.
                 if (!textBox.IsKeyboardFocused)
                 {
                     switch (textBox.Name)
                     {
                         case "VMC_IP":
                         case "VMC_Port":
-                            VMC_Checked(null, null);
+                            if (VMC_Check.IsChecked == true) VMC_Checked(null, null);
                             break;
                         case "OSC_IP":
                         case "OSC_Port":
-                            OSC_Checked(null, null);
+                            if (OSC_Check.IsChecked == true) OSC_Checked(null, null);
                             break;
 
                     }

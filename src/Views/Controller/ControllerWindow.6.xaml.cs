@@ -16,6 +16,7 @@ using VelbeDor.Models;
 using J = Newtonsoft.Json.JsonPropertyAttribute;
 using VelbeDor.Extensions;
 using VelbeDor.Setting;
+using Microsoft.Extensions.Logging;
 
 namespace VelbeDor.Views.Controller
 {
@@ -26,11 +27,15 @@ namespace VelbeDor.Views.Controller
         /// Refreshes the four slots: 1 is the left receiver, 2 the left glove, 3 the right receiver
         /// and 4 the right glove. Glove slots are filled first from gloves on their own serial
         /// ports, then overwritten by glove data that a receiver reports. Any exception ends the
-        /// refresh in the empty catch, so controls set before the failure keep their new values and
-        /// later ones keep their old ones.
+        /// refresh in the catch, which logs it, so controls set before the failure keep their new
+        /// values and later ones keep their old ones. A refresh still waiting for a glove's reply
+        /// makes the next one return at once.
         /// </summary>
         async void UpdateDeviceInfo()
         {
+            if (_updatingDeviceInfo)
+                return;
+            _updatingDeviceInfo = true;
             try
             {
                 // Awaited before any comparison against targetVersion_Left, targetVersion_Right or
@@ -132,8 +137,7 @@ namespace VelbeDor.Views.Controller
                         // one line.
                         _SerialPort.NewLine = "\r\n";
                         _SerialPort.DtrEnable = true;
-                        // This runs on the UI thread, since the method sets controls directly.
-                        // Each ReadLine can therefore hold the window for up to 5 s. A timeout
+                        // Each ReadLine below waits, off the UI thread, up to 5 s. A timeout
                         // throws TimeoutException and ends the refresh.
                         _SerialPort.ReadTimeout = 5000;
                         GlovePort.Add(result, _SerialPort);
@@ -147,11 +151,12 @@ namespace VelbeDor.Views.Controller
                     byte[] hc = new byte[4] { 0x44, 0x59, 0x04, 0xFF };
                     GlovePort[result].Write(hc, 0, 4);
                     string version;
-                    string hb = GlovePort[result].ReadLine();
-
-                    // Read only to consume it, so that the next read gets the version line.
-                    GlovePort[result].ReadLine();
-                    version = GlovePort[result].ReadLine();
+                    var gloveSerialPort = GlovePort[result];
+                    // The second line is read only to consume it, so that the third is the
+                    // version line.
+                    var lines = await Task.Run(() => new[] { gloveSerialPort.ReadLine(), gloveSerialPort.ReadLine(), gloveSerialPort.ReadLine() });
+                    string hb = lines[0];
+                    version = lines[2];
 
                     if (hb != null)
                     {
@@ -206,9 +211,8 @@ namespace VelbeDor.Views.Controller
 
 
                                 // Expects hq as "V" then a dotted version: "V1.2.3" gives "1.2.3".
-                                // An empty hq has no element [1], so indexing throws. An
-                                // unparsable version leaves currentVersion null.
-                                Version.TryParse(hq.Split('V')[1], out Version currentVersion);
+                                // An empty or unparsable version leaves currentVersion null.
+                                Version.TryParse(hq.Split('V').ElementAtOrDefault(1), out Version currentVersion);
                                 // A null currentVersion makes the lifted comparison false, so an
                                 // unreadable version is offered the update.
                                 if (currentVersion?.CompareTo(targetVersion_Left) >= 0)
@@ -246,7 +250,7 @@ namespace VelbeDor.Views.Controller
 
                                 // Unlike the left side, an unparsable version here leaves the
                                 // label at "checking" and the button disabled.
-                                if (Version.TryParse(hq.Split('V')[1], out Version currentVersion))
+                                if (Version.TryParse(hq.Split('V').ElementAtOrDefault(1), out Version currentVersion))
                                 {
                                     if (currentVersion.CompareTo(targetVersion_Right) >= 0)
                                     {
@@ -532,7 +536,11 @@ namespace VelbeDor.Views.Controller
             }
             catch (Exception ex)
             {
-
+                _logger.LogError(ex.ToString());
+            }
+            finally
+            {
+                _updatingDeviceInfo = false;
             }
         }
 
@@ -773,7 +781,7 @@ namespace VelbeDor.Views.Controller
             System.Threading.Thread.Sleep(50);
             _deviceModels[1]?.Pc2Mcu_SetChannel((short)(ChannelSelection_Right.SelectedIndex + 1));
             _deviceModels[1].isLock = true;
-            if (_ChannelChangeWindow == null && _ChannelSettingWindow._isPairing == false)
+            if (_ChannelChangeWindow == null)
             {
                 _ChannelChangeWindow = new ChannelChangeWindow();
             }

@@ -44,7 +44,7 @@ namespace VelbeDor.Views.Controller
         private readonly BitmapImage ABtnDefaultImg = new BitmapImage(new Uri("/Icons/a-but-defualt-62x55.png", UriKind.Relative));
         private readonly BitmapImage BBtnDefaultImg = new BitmapImage(new Uri("/Icons/b-but-defualt-62x39.png", UriKind.Relative));
         private readonly BitmapImage BtnDefaultImg = new BitmapImage(new Uri("/Icons/but-defualt-132x55.png", UriKind.Relative));
-        private readonly SolidColorBrush ActiveColor = new SolidColorBrush(Color.FromScRgb(255, 255, 255, 0.8f));
+        private readonly SolidColorBrush ActiveColor = new SolidColorBrush(Color.FromScRgb(0.8f, 1f, 1f, 1f));
         private readonly SolidColorBrush DefaultColor = new SolidColorBrush(Color.FromRgb(0x66, 0x66, 0x66));
         private ILogger<ControllerWindow> _logger;
         private Timer timer;
@@ -108,6 +108,7 @@ namespace VelbeDor.Views.Controller
         private ChannelSettingWindow _ChannelSettingWindow;
         private ChannelChangeWindow _ChannelChangeWindow;
         private Timer _Timer;
+        private bool _updatingDeviceInfo;
 
         private short Glove_Channel_1;
         private short Glove_Channel_2;

@@ -94,12 +94,11 @@ namespace VelbeDor.Views.Controller
         /// </summary>
         private void ClipSlider()
         {
-            // All operands are int, so the split point is truncated before it becomes a double.
-            // Example: width 150, range 0..9, start 2, end 7 gives 150 * (2 + 5/2) / 9 = 600 / 9 =
-            // 66. Maximum must differ from Minimum, or the integer division throws.
+            // The split point is the midpoint between the thumbs. Example: width 150, range 0..9,
+            // start 2, end 7 gives 150 * (2 + 5/2.0) / 9 = 75. Maximum must differ from Minimum.
             int range = EndValue - StartValue;
             int limit = Maximum - Minimum;
-            double x = SliderWidth * (StartValue - Minimum + range/2) / limit;
+            double x = SliderWidth * (StartValue - Minimum + range / 2.0) / limit;
             // The start slider keeps 0..x and the end slider keeps x onward, so a click lands on
             // the thumb whose half it falls in.
             StartRect = new Rect(0,0, x, SliderHeight);
@@ -126,13 +125,13 @@ namespace VelbeDor.Views.Controller
         {
             // Keeps the start at least one tick below the end. Setting StartValue pushes back into
             // SL_Bat1 through the two-way binding, so this handler runs again with the clamped
-            // value.
+            // value; both runs report StartValue, which is the clamped value by then.
             if (e.NewValue >= EndValue)
             {
                 StartValue = EndValue - SliderTickFrequency;
             }
             ClipSlider();
-            StartValueChanged?.Invoke(this, e.NewValue);
+            StartValueChanged?.Invoke(this, StartValue);
         }
 
         /// <summary>
@@ -147,7 +146,7 @@ namespace VelbeDor.Views.Controller
                 EndValue = StartValue + SliderTickFrequency;
             }
             ClipSlider();
-            EndValueChanged?.Invoke(this, e.NewValue);
+            EndValueChanged?.Invoke(this, EndValue);
         }
     }
 }

@@ -97,6 +97,8 @@ namespace VelbeDor.Views.Setting
             if (_ownerWindow != null)
                 _ownerWindow.IsEnabled = true;
 
+            // The next pairing starts a new animation.
+            _animationTimer?.Stop();
             base.Hide();
         }
 

@@ -106,7 +106,7 @@ namespace VelbeDor.Views.Setting
             bool isSuccess;
             try
             {
-                byte[] firmware = await httpClient.GetByteArrayAsync($"http://{ServiceCollectionExtensions.IP}/lorritra/get_firmware_{image}");
+                byte[] firmware = await httpClient.GetByteArrayAsync($"https://{ServiceCollectionExtensions.IP}/lorritra/get_firmware_{image}");
                 // Created on the UI thread, so each report updates the controls there.
                 var progress = new Progress<int>(percent =>
                 {

@@ -342,17 +342,22 @@ namespace VelbeDor.Views.Setting
         }
 
         /// <summary>
+        /// The refresh last queued; a tick queues no other until it has finished.
+        /// </summary>
+        private Task _refresh = Task.CompletedTask;
+
+        /// <summary>
         /// Timer callback on a thread-pool thread every two seconds. It touches no control itself
         /// but queues the whole refresh on the dispatcher, and while a firmware update is running
         /// it does nothing, so no serial port or receiver is polled during the update.
         /// </summary>
         private void OnUpdateDeviceInfo(object? state)
         {
-            if (!isFirmwareUpdating)
+            if (!isFirmwareUpdating && _refresh.IsCompleted)
             {
                 // The refresh runs on the UI thread because it reads and writes controls directly;
                 // Background priority lets input and rendering go first.
-                Dispatcher.BeginInvoke(DispatcherPriority.Background, new Func<Task>(async () =>
+                _refresh = Dispatcher.InvokeAsync(async () =>
                 {
                     // Awaited first so the comparisons below use this tick's targets; within the
                     // hourly interval it returns immediately.
@@ -466,13 +471,15 @@ namespace VelbeDor.Views.Setting
                             // Sends a fixed four-byte request; the reply is expected as three CR
                             // LF terminated lines, read in order below.
                             GlovePort[portName].Write([0x44, 0x59, 0x04, 0xff], 0, 4);
-                            // ReadLine blocks the UI thread for up to ReadTimeout (5000 ms) per
+                            // ReadLine waits, off the UI thread, up to ReadTimeout (5000 ms) per
                             // line; a TimeoutException lands in the catch and the port is skipped
                             // this tick. The second line is read so that the third can be parsed
                             // as the version line.
-                            var res = GlovePort[portName].ReadLine();
-                            var ver = GlovePort[portName].ReadLine();
-                            var version = GlovePort[portName].ReadLine();
+                            var gloveSerialPort = GlovePort[portName];
+                            var lines = await Task.Run(() => new[] { gloveSerialPort.ReadLine(), gloveSerialPort.ReadLine(), gloveSerialPort.ReadLine() });
+                            var res = lines[0];
+                            var ver = lines[1];
+                            var version = lines[2];
 
                             // The first line must contain "channel"; otherwise the port is ignored
                             // this tick even though it answered.
@@ -852,7 +859,7 @@ namespace VelbeDor.Views.Setting
                     // Runs after the combo indexes were set from device data, so the disabled
                     // items follow the current channels.
                     UpdateChannelItemsState();
-                }));
+                }, DispatcherPriority.Background).Task.Unwrap();
             }
         }
         /// <summary>
@@ -958,8 +965,8 @@ namespace VelbeDor.Views.Setting
         }
 
         /// <summary>
-        /// Closes by hiding, so the window object and its open serial ports remain for reuse; Init
-        /// has to be called again to restart polling.
+        /// Closes by hiding, so the window object remains for reuse; the glove ports are closed,
+        /// and Init has to be called again to restart polling, which opens them again.
         /// </summary>
         private void Exit_Btn(object sender, MouseButtonEventArgs e)
         {
@@ -968,6 +975,9 @@ namespace VelbeDor.Views.Setting
             // opening.
             _Timer.Dispose();     // 关闭计时器
             _Timer = null;
+            foreach (var port in GlovePort.Values)
+                port.Dispose();
+            GlovePort.Clear();
             Hide();
         }
         private void Minimize_Btn(object sender, MouseButtonEventArgs e)
@@ -1174,9 +1184,8 @@ namespace VelbeDor.Views.Setting
             Thread.Sleep(50);
             _deviceModels[1]?.Pc2Mcu_SetChannel((short)(ChannelSelection_Right.SelectedIndex + 1));
             _deviceModels[1].isLock = true;
-            // The change dialog is created once, and only if no pairing is underway; once created
-            // it is shown for every later change.
-            if (_ChannelChangeWindow == null && _ChannelSettingWindow._isPairing == false)
+            // The change dialog is created once, when first needed; it also releases the lock.
+            if (_ChannelChangeWindow == null)
             {
                 _ChannelChangeWindow = new ChannelChangeWindow();
             }
