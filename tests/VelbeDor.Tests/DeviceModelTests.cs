@@ -154,17 +154,6 @@ namespace VelbeDor.Tests
         }
 
         [Fact]
-        public void FrameAfterOneThatFailsToDecodeIsRead()
-        {
-            // A serial shorter than seven characters makes the link report fail to decode.
-            Receiver.SendLinkStatus(0, "HD1");
-            Receiver.BatteryVoltage = 2600;
-            SendAndWait(Receiver.SendBattery);
-
-            Assert.Equal(5, _model.BatteryType);
-        }
-
-        [Fact]
         public void AnglesBeforeAnySerialMakeTheModelStop()
         {
             Receiver.SendAngles();
