@@ -121,14 +121,14 @@ namespace VelbeDor {
             // unelevated copy would still hold it while the elevated copy it launched starts, and
             // that copy would be turned away. The field keeps the mutex referenced for the life of
             // the app, so it is never collected and released early.
-            mutex = new Mutex(true, "Brirovan", out var ret);
-            if (!ret) {
+            mutex = new Mutex(true, "Brirovan", out var createdNew);
+            if (!createdNew) {
                 RaiseOtherProcess();
                 this.Shutdown();
                 return;
             }
 
-            var rds = new List<ResourceDictionary>()
+            var languageDictionaries = new List<ResourceDictionary>()
             {
               new ResourceDictionary() { Source = new Uri("/Languages/zh-CN.xaml", UriKind.RelativeOrAbsolute) },
               new ResourceDictionary() { Source = new Uri("/Languages/en-US.xaml", UriKind.RelativeOrAbsolute) },
@@ -165,7 +165,7 @@ namespace VelbeDor {
 
             string requestedCulture = $"/Languages/{savedLanguage}.xaml";
             var resourceDictionary =
-                rds.FirstOrDefault(d => d.Source.OriginalString.Equals(requestedCulture));
+                languageDictionaries.FirstOrDefault(d => d.Source.OriginalString.Equals(requestedCulture));
             // Each dictionary here is a new instance, so Remove has no effect on first use. Add
             // appends it last, and the last merged dictionary wins key lookups.
             if (resourceDictionary != null) {
@@ -177,19 +177,19 @@ namespace VelbeDor {
 
             // Handlers are registered before the main window is resolved, so exceptions thrown
             // while it is built are logged.
-            AppDomain.CurrentDomain.UnhandledException += (s, @do) => {
-                LogUnhandledException(@do.ExceptionObject as Exception, "AppDomain.CurrentDomain.UnhandledException");
+            AppDomain.CurrentDomain.UnhandledException += (s, args) => {
+                LogUnhandledException(args.ExceptionObject as Exception, "AppDomain.CurrentDomain.UnhandledException");
                 // The exception may come from any thread; the window is closed on its own.
                 Dispatcher.Invoke(() => MainWindow?.Close());
             };
             // Handled is not set here, so a dispatcher exception is still fatal after it is
             // logged.
-            this.Dispatcher.UnhandledException += (s, hq) => {
-                LogUnhandledException(hq.Exception, "AppDomain.CurrentDomain.UnhandledException");
+            this.Dispatcher.UnhandledException += (s, args) => {
+                LogUnhandledException(args.Exception, "AppDomain.CurrentDomain.UnhandledException");
 
             };
-            TaskScheduler.UnobservedTaskException += (s, hr) => {
-                LogUnhandledException(hr.Exception, "TaskScheduler.UnobservedTaskException");
+            TaskScheduler.UnobservedTaskException += (s, args) => {
+                LogUnhandledException(args.Exception, "TaskScheduler.UnobservedTaskException");
             };
 
             this.MainWindow = _host.Services.GetRequiredService<MainWindow>();
@@ -262,10 +262,9 @@ namespace VelbeDor {
                     } else return;
                 }
             }
-            string str = AppDomain.CurrentDomain.BaseDirectory + "udcap\\";
             // The driver path goes first in external_drivers. A missing or non-array
             // external_drivers is replaced by a new array holding only this path.
-            jArray.AddFirst(str);
+            jArray.AddFirst(AppDomain.CurrentDomain.BaseDirectory + "udcap\\");
             jObject["external_drivers"] = jArray;
             text = jObject.ToString();
             File.WriteAllText(path, text);

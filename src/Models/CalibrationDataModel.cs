@@ -122,7 +122,7 @@ namespace VelbeDor.Models
 
         public string SerialNumber { get; private set; }
         /// <summary>The glove's firmware version, as the device reports it.</summary>
-        public string _Version { get; private set; }
+        public string Version { get; private set; }
 
         public CalibrationDataModel(HandType handType)
         {
@@ -160,7 +160,7 @@ namespace VelbeDor.Models
                 lock (_sync)
                 {
                     SerialNumber = serialNum;
-                    _Version = device?.FirmwareVersionGlove;
+                    Version = device?.FirmwareVersionGlove;
                     Array.Copy(frame, _raw, FrameLength);
                     CaptureCalibration(status);
 
@@ -343,7 +343,7 @@ namespace VelbeDor.Models
         /// 0. With useParameter the bone/axis's Balance (a curve: the fraction of the travel that
         /// gives half the angle), Coefficient (scale) and Offset (degrees) are applied.
         /// </summary>
-        public float[] GetEulerAngleData1(bool useParameter)
+        public float[] GetEulerAngles(bool useParameter)
         {
             var angles = new float[15 * 3];
             lock (_sync)
@@ -373,10 +373,10 @@ namespace VelbeDor.Models
             return angles;
         }
 
-        /// <summary>GetEulerAngleData1 joined by commas.</summary>
+        /// <summary>GetEulerAngles joined by commas.</summary>
         public string GetEulerAngleData(bool useParameter)
         {
-            return string.Join(",", GetEulerAngleData1(useParameter).Select(a => a.ToString(CultureInfo.InvariantCulture)));
+            return string.Join(",", GetEulerAngles(useParameter).Select(a => a.ToString(CultureInfo.InvariantCulture)));
         }
 
         private double[] Copy(double[] source)

@@ -522,15 +522,13 @@ namespace VelbeDor.Models
                 Int16[] V = new Int16[1];
                 // Reads bytes 0–1 big-endian: 0x09 0x1A gives 2330. The byte swap is done in place
                 // in read_data.
-                ConvertByte2Int16Aarry(read_data, 0, 1, out V);
+                ConvertByte2Int16Array(read_data, 0, 1, out V);
                 Int16 battery_v = V[0];
-                sbyte rssi = 0;
 
                 if (read_data.Length >= 3)
                 {
                     // Byte 2 is read as signed: 0xC4 gives -60.
-                    rssi = (sbyte)read_data[2];
-                    this._rssiValue = rssi;
+                    this._rssiValue = (sbyte)read_data[2];
                 }
                 Int16 now_battery = 0;
 
@@ -616,7 +614,7 @@ namespace VelbeDor.Models
 
                 // Reads DataLength / 2 big-endian Int16 values: 60 bytes give 30, and an odd last
                 // byte is ignored.
-                ConvertByte2Int16Aarry(read_data, 0, buff_Analysis.DataLength / 2, out buff_Analysis.AngleDatas);
+                ConvertByte2Int16Array(read_data, 0, buff_Analysis.DataLength / 2, out buff_Analysis.AngleDatas);
                 for (int i = 0; i < buff_Analysis.AngleDatas.Length; i++)
                 {
                     str.Append(buff_Analysis.AngleDatas[i]);
@@ -658,7 +656,7 @@ namespace VelbeDor.Models
             }
         }
         //--协议解析函数
-        public void ConvertByte2Int16Aarry(Byte[] buff, int byte_index, int int_length, out Int16[] data)
+        public void ConvertByte2Int16Array(Byte[] buff, int byte_index, int int_length, out Int16[] data)
         {
             // Needs 2 × int_length bytes starting at byte_index. Each pair is swapped inside buff
             // before it is read, so the caller's array changes. A second call on the same bytes
@@ -728,7 +726,7 @@ namespace VelbeDor.Models
         {
             byte[] buff = new byte[3];
             //01 41 43 --a c
-            buff[0] = (byte)1;
+            buff[0] = 1;
             buff[1] = 0x41;
             buff[2] = 0x43;
             return SendMessage(HumanAddress.General, CommandType.ADC_IMU_16, buff);
@@ -736,7 +734,7 @@ namespace VelbeDor.Models
         /// <summary>
         /// The default address 1 is HumanAddress.General.
         /// </summary>
-        public ErrorCode Pc2Mcu_StopReceive(byte address = 1)
+        public ErrorCode Pc2Mcu_StopReceive(byte address = HumanAddress.General)
         {
             byte[] buff = new byte[1];
             buff[0] = 1;
@@ -800,13 +798,13 @@ namespace VelbeDor.Models
         public ErrorCode Pc2Mcu_GetDeviceInfo_Dongle()
         {
             byte[] buff = { 1 };
-            return SendMessage(1, CommandType.GET_DEVICE_INFO, buff);
+            return SendMessage(HumanAddress.General, CommandType.GET_DEVICE_INFO, buff);
         }
 
         public ErrorCode Pc2Mcu_GetDeviceInfo_Glove()
         {
             byte[] buff = { 2 };
-            return SendMessage(1, CommandType.GET_DEVICE_INFO, buff);
+            return SendMessage(HumanAddress.General, CommandType.GET_DEVICE_INFO, buff);
         }
 
         /// <summary>
@@ -816,13 +814,13 @@ namespace VelbeDor.Models
         public ErrorCode Pc2Mcu_EnterPairingMode()
         {
             byte[] buff = { 1 };
-            return SendMessage(1, CommandType.PAIRING_MODE, buff);
+            return SendMessage(HumanAddress.General, CommandType.PAIRING_MODE, buff);
         }
 
         public ErrorCode Pc2Mcu_ExitPairingMode()
         {
             byte[] buff = { 2 };
-            return SendMessage(1, CommandType.PAIRING_MODE, buff);
+            return SendMessage(HumanAddress.General, CommandType.PAIRING_MODE, buff);
         }
         
         /// <summary>
@@ -887,8 +885,7 @@ namespace VelbeDor.Models
             }
             // The checksum slot is still 0 here and is left out of the sum anyway.
             byte crc = Pc2McuProto.check_num(hex, hex.Length);
-            int len = hex.Length - 1;
-            hex[len] = crc;
+            hex[hex.Length - 1] = crc;
 
             if (is_closing)
                 return ErrorCode.UDE_ERROR_UNKNOW;

@@ -47,7 +47,7 @@ namespace VelbeDor.Models
             public const Byte LINK_STATUS = 7;                  // physics 的连接状态
             public const Byte SET_CHANNEL = 8;                  // 设置通道号
             public const Byte GET_CHANNEL = 9;                  // 获取通道号
-            public const Byte CalibrationState9 = 0x0A;         // 获取校准状态
+            public const Byte GET_CALIBRATION_STATE = 0x0A;     // 获取校准状态
             public const Byte GET_DEVICE_INFO = 0x0B;           // 获取固件版本  data 1手套 data 2电台
             public const Byte PAIRING_MODE = 0x0C;              // data 1 设置配对模式 data 2 退出配对模式
             public const Byte HEARTBEAT_INFO = 0x68;            //104 --心脏脉冲

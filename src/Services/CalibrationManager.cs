@@ -83,10 +83,10 @@ public class CalibrationManager : ModelBase
         // The per-hand model is created on the first read for that hand and keyed by the hand
         // named in the event args, not by the sender's HandType. Until a hand has sent a read,
         // every per-hand getter and setter takes its absent-hand path.
-        if (!_deviceCalibrationDatas.TryGetValue(e.HandType, out var _deviceCalibrationData))
+        if (!_deviceCalibrationDatas.TryGetValue(e.HandType, out var calibrationData))
         {
-            _deviceCalibrationData = new CalibrationDataModel(e.HandType);
-            _deviceCalibrationDatas.TryAdd(e.HandType, _deviceCalibrationData);
+            calibrationData = new CalibrationDataModel(e.HandType);
+            _deviceCalibrationDatas.TryAdd(e.HandType, calibrationData);
         }
         // Taken before parsing, so the event carries the arrival time rather than the time parsing
         // finished.
@@ -94,13 +94,13 @@ public class CalibrationManager : ModelBase
         // The status stored through SetCalibrationStatus when this read arrives is passed to
         // DataParse, so a change of status takes effect from the next packet on. The event carries
         // the status DataParse returns, not the stored one.
-        var status = _deviceCalibrationData.DataParse(csvData, _calibrationStatus, e.SerialNum, device);
+        var status = calibrationData.DataParse(csvData, _calibrationStatus, e.SerialNum, device);
         // Calibration is raised before GloveInputData for the same packet, and both use the
         // per-hand model as sender.
-        Calibration?.Invoke(_deviceCalibrationData, new CalibrationEventArgs(status, readTime));
+        Calibration?.Invoke(calibrationData, new CalibrationEventArgs(status, readTime));
 
-        InputData gloveInputData = _deviceCalibrationData.GetInputData();
-        GloveInputData?.Invoke(_deviceCalibrationData, new GloveInputLinkEventArgs(gloveInputData));
+        InputData gloveInputData = calibrationData.GetInputData();
+        GloveInputData?.Invoke(calibrationData, new GloveInputLinkEventArgs(gloveInputData));
     }
 
     public void SetCalibrationStatus(int status)
@@ -132,18 +132,18 @@ public class CalibrationManager : ModelBase
     public string GetCalibrationData(HandType handType)
     {
         // An absent hand gives an empty string. The array getters below give null instead.
-        if (_deviceCalibrationDatas.TryGetValue(handType, out var _deviceCalibrationData))
+        if (_deviceCalibrationDatas.TryGetValue(handType, out var calibrationData))
         {
-            return _deviceCalibrationData?.GetEulerAngleData(true);
+            return calibrationData?.GetEulerAngleData(true);
         }
         return "";
     }
 
-    public float[] GetCalibrationData1(HandType handType)
+    public float[] GetCalibrationAngles(HandType handType)
     {
-        if (_deviceCalibrationDatas.TryGetValue(handType, out var _deviceCalibrationData))
+        if (_deviceCalibrationDatas.TryGetValue(handType, out var calibrationData))
         {
-            return _deviceCalibrationData?.GetEulerAngleData1(true);
+            return calibrationData?.GetEulerAngles(true);
         }
         return null;
     }
@@ -156,9 +156,9 @@ public class CalibrationManager : ModelBase
     public CalibrationDataModel? GetDeviceCalibrationData(HandType handType)
     {
         // Null until the first read for that hand has arrived.
-        if (_deviceCalibrationDatas.TryGetValue(handType, out var _deviceCalibrationData))
+        if (_deviceCalibrationDatas.TryGetValue(handType, out var calibrationData))
         {
-            return _deviceCalibrationData;
+            return calibrationData;
         }
 
         return null;
@@ -166,9 +166,9 @@ public class CalibrationManager : ModelBase
 
     public InputData GetGloveInputData(HandType handType)
     {
-        if (_deviceCalibrationDatas.TryGetValue(handType, out var _deviceCalibrationData))
+        if (_deviceCalibrationDatas.TryGetValue(handType, out var calibrationData))
         {
-            return _deviceCalibrationData.GetInputData();
+            return calibrationData.GetInputData();
         }
 
         // A hand with no entry gives a default InputData.
@@ -182,9 +182,9 @@ public class CalibrationManager : ModelBase
     /// <returns></returns>
     public double[] GetCalibrationInfoOffset(HandType handType)
     {
-        if (_deviceCalibrationDatas.TryGetValue(handType, out var _deviceCalibrationData))
+        if (_deviceCalibrationDatas.TryGetValue(handType, out var calibrationData))
         {
-            return _deviceCalibrationData?.GetCalibrationInfoOffset();
+            return calibrationData?.GetCalibrationInfoOffset();
         }
 
         return null;
@@ -197,10 +197,10 @@ public class CalibrationManager : ModelBase
     /// <returns></returns>
     public string GetCalibrationVersion(HandType handType)
     {
-        if (_deviceCalibrationDatas.TryGetValue(handType, out var _deviceCalibrationData))
+        if (_deviceCalibrationDatas.TryGetValue(handType, out var calibrationData))
         {
             // Empty string when the hand has no entry.
-            return _deviceCalibrationData?._Version;
+            return calibrationData?.Version;
         }
         return string.Empty;
     }
@@ -212,9 +212,9 @@ public class CalibrationManager : ModelBase
     /// <returns></returns>
     public double[] GetCalibrationInfoMin(HandType handType)
     {
-        if (_deviceCalibrationDatas.TryGetValue(handType, out var _deviceCalibrationData))
+        if (_deviceCalibrationDatas.TryGetValue(handType, out var calibrationData))
         {
-            return _deviceCalibrationData?.GetCalibrationInfoMin();
+            return calibrationData?.GetCalibrationInfoMin();
         }
 
         return null;
@@ -227,9 +227,9 @@ public class CalibrationManager : ModelBase
     /// <returns></returns>
     public double[] GetCalibrationInfoMax(HandType handType)
     {
-        if (_deviceCalibrationDatas.TryGetValue(handType, out var _deviceCalibrationData))
+        if (_deviceCalibrationDatas.TryGetValue(handType, out var calibrationData))
         {
-            return _deviceCalibrationData?.GetCalibrationInfoMax();
+            return calibrationData?.GetCalibrationInfoMax();
         }
 
         return null;
@@ -242,9 +242,9 @@ public class CalibrationManager : ModelBase
     /// <returns></returns>
     public double[] GetCalibrationInfoRuntime(HandType handType)
     {
-        if (_deviceCalibrationDatas.TryGetValue(handType, out var _deviceCalibrationData))
+        if (_deviceCalibrationDatas.TryGetValue(handType, out var calibrationData))
         {
-            return _deviceCalibrationData?.GetCalibrationInfoRuntime();
+            return calibrationData?.GetCalibrationInfoRuntime();
         }
 
         return null;
@@ -339,22 +339,22 @@ public class CalibrationManager : ModelBase
             // the other setters return true on their config path.
             if (hand_type == HandType.Left)
             {
-                var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 // The key must already exist in appSettings, since the indexer yields null for a
                 // missing key. F2 with the invariant culture stores two decimals with a dot, so
                 // 0.157f is saved as "0.16". The same rounding applies to every float setting
                 // below.
-                config_json.AppSettings.Settings["L_DeadZone"].Value = dead_zone.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["L_DeadZone"].Value = dead_zone.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 //保存配置 
-                config_json.Save();
+                config.Save();
                 ConfigurationManager.RefreshSection("appSettings");
                 return true;
             }else if (hand_type == HandType.Right)
             {
-                var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                config_json.AppSettings.Settings["R_DeadZone"].Value = dead_zone.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                config.AppSettings.Settings["R_DeadZone"].Value = dead_zone.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 //保存配置 
-                config_json.Save();
+                config.Save();
                 ConfigurationManager.RefreshSection("appSettings");
                 return true;
             }
@@ -377,15 +377,15 @@ public class CalibrationManager : ModelBase
         }
         else
         {
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             // bool.ToString writes "True" or "False", and bool.TryParse in the getters accepts
             // either case.
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_ThumbOn"].Value = thumb_on.ToString();
+                config.AppSettings.Settings["L_ThumbOn"].Value = thumb_on.ToString();
             else if (hand_type == HandType.Right)
-                config_json.AppSettings.Settings["R_ThumbOn"].Value = thumb_on.ToString();
+                config.AppSettings.Settings["R_ThumbOn"].Value = thumb_on.ToString();
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -427,7 +427,7 @@ public class CalibrationManager : ModelBase
     /// </summary>
     /// <param name="hand_type"></param>
     /// <returns></returns>
-    public bool GetThumOn(HandType hand_type)
+    public bool GetThumbOn(HandType hand_type)
     {
         if (_deviceCalibrationDatas.ContainsKey(hand_type))
         {
@@ -470,13 +470,13 @@ public class CalibrationManager : ModelBase
         else
         {
             // Each absent-hand change opens the exe's config file and saves it at once.
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_TriggerValue"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["L_TriggerValue"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             else
-                config_json.AppSettings.Settings["R_TriggerValue"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["R_TriggerValue"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -491,13 +491,13 @@ public class CalibrationManager : ModelBase
         }
         else
         {
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_TriggerValue_Min"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["L_TriggerValue_Min"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             else
-                config_json.AppSettings.Settings["R_TriggerValue_Min"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["R_TriggerValue_Min"].Value = trg_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -518,13 +518,13 @@ public class CalibrationManager : ModelBase
         }
         else
         {
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_TriggerOn"].Value = trg_on.ToString();
+                config.AppSettings.Settings["L_TriggerOn"].Value = trg_on.ToString();
             else
-                config_json.AppSettings.Settings["R_TriggerOn"].Value = trg_on.ToString();
+                config.AppSettings.Settings["R_TriggerOn"].Value = trg_on.ToString();
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -624,13 +624,13 @@ public class CalibrationManager : ModelBase
         }
         else
         {
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_GrabValue"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["L_GrabValue"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             else
-                config_json.AppSettings.Settings["R_GrabValue"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["R_GrabValue"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -645,13 +645,13 @@ public class CalibrationManager : ModelBase
         }
         else
         {
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_GrabValue_Max"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["L_GrabValue_Max"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             else
-                config_json.AppSettings.Settings["R_GrabValue_Max"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["R_GrabValue_Max"].Value = grab_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -672,13 +672,13 @@ public class CalibrationManager : ModelBase
         }
         else
         {
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_GrabOn"].Value = grab_on.ToString();
+                config.AppSettings.Settings["L_GrabOn"].Value = grab_on.ToString();
             else
-                config_json.AppSettings.Settings["R_GrabOn"].Value = grab_on.ToString();
+                config.AppSettings.Settings["R_GrabOn"].Value = grab_on.ToString();
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -778,13 +778,13 @@ public class CalibrationManager : ModelBase
         }
         else
         {
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_TrackpadValue"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["L_TrackpadValue"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             else
-                config_json.AppSettings.Settings["R_TrackpadValue"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["R_TrackpadValue"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -799,13 +799,13 @@ public class CalibrationManager : ModelBase
         }
         else
         {
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_TrackpadValue_Max"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["L_TrackpadValue_Max"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             else
-                config_json.AppSettings.Settings["R_TrackpadValue_Max"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                config.AppSettings.Settings["R_TrackpadValue_Max"].Value = tb_value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -826,13 +826,13 @@ public class CalibrationManager : ModelBase
         }
         else
         {
-            var config_json = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (hand_type == HandType.Left)
-                config_json.AppSettings.Settings["L_TrackpadOn"].Value = tb_on.ToString();
+                config.AppSettings.Settings["L_TrackpadOn"].Value = tb_on.ToString();
             else
-                config_json.AppSettings.Settings["R_TrackpadOn"].Value = tb_on.ToString();
+                config.AppSettings.Settings["R_TrackpadOn"].Value = tb_on.ToString();
             //保存配置 
-            config_json.Save();
+            config.Save();
             ConfigurationManager.RefreshSection("appSettings");
             return true;
         }
@@ -990,17 +990,17 @@ public class CalibrationManager : ModelBase
     /// 设置角度计算参数
     /// </summary>
     /// <param name="hand_type"></param>
-    /// <param name="param"></param>
+    /// <param name="value"></param>
     /// <param name="bone_type"></param>
     /// <param name="euler_type"></param>
     /// <param name="param_type"></param>
-    public void SetDegreeParameter(HandType hand_type, float param, BoneType bone_type, EulerType euler_type, ParamType param_type)
+    public void SetDegreeParameter(HandType hand_type, float value, BoneType bone_type, EulerType euler_type, ParamType param_type)
     {
         // Without an entry for the hand the parameter is dropped. Unlike the controller setters,
         // nothing is written to the config file.
         if (_deviceCalibrationDatas.ContainsKey(hand_type))
         {
-            _deviceCalibrationDatas[hand_type].SetDegreeParameter(param, bone_type, euler_type, param_type);
+            _deviceCalibrationDatas[hand_type].SetDegreeParameter(value, bone_type, euler_type, param_type);
         }
     }
 

@@ -62,22 +62,22 @@ namespace VelbeDor.Services
                 StringBuilder stringBuilder = new StringBuilder();
                 // GloveNames is replaced on every Scan, so GetGloveNames returns null until the
                 // first Scan runs.
-                string[] vs = GetHarewareInfo(HardwareEnum.Win32_PnPEntity, "Name", out GloveNames);
+                string[] portNames = GetHardwareInfo(HardwareEnum.Win32_PnPEntity, "Name", out GloveNames);
                 List<string> list = new List<string>();
-                if (vs == null)
+                if (portNames == null)
                 {
                     return null;
                 }
                 else
                 {
-                    for (int i = 0; i < vs.Length; i++)
+                    for (int i = 0; i < portNames.Length; i++)
                     {
                         // Takes the text between the first '(' and the first ')', so "USB-SERIAL
                         // CH340 (COM5)" gives "COM5". A name without parentheses makes Substring
                         // throw, and Scan then returns null.
-                        int x = vs[i].IndexOf('(');
-                        int y = vs[i].IndexOf(')');
-                        string identifier = vs[i].Substring(x + 1, y - x - 1);
+                        int x = portNames[i].IndexOf('(');
+                        int y = portNames[i].IndexOf(')');
+                        string identifier = portNames[i].Substring(x + 1, y - x - 1);
                         list.Add(identifier);
                     }
                     if (list.Count > 0)
@@ -96,11 +96,10 @@ namespace VelbeDor.Services
                             {
                                 if ((d.ConnectStatus == DeviceConnectStatus.AdapterConnected) && !currentScan.Contains(d.DeviceIdentifier))
                                 {
-                                    DateTime lastScanTime = d.LastScanTime;
                                     // An adapter-connected glove missing from this scan gets a
                                     // 2-second grace period from its last sighting before it is
                                     // disposed. A brief gap in enumeration only logs.
-                                    if (lastScanTime.AddSeconds(2) < DateTime.Now)
+                                    if (d.LastScanTime.AddSeconds(2) < DateTime.Now)
                                     {
 
                                         _logger.LogDebug("Device " + d.DeviceName + " not scanned for 15s, removing now");
@@ -183,8 +182,7 @@ namespace VelbeDor.Services
 
                             if (d?.ConnectStatus == DeviceConnectStatus.AdapterConnected)
                             {
-                                DateTime lastScanTime = d.LastScanTime;
-                                if (lastScanTime.AddSeconds(2) < DateTime.Now)
+                                if (d.LastScanTime.AddSeconds(2) < DateTime.Now)
                                 {
                                     _logger.LogDebug("Device " + d.DeviceName + " not scanned for 15s");
                                     _devices[d.HandType].OnDeviceRead -= this.OnDeviceRead;
@@ -241,9 +239,9 @@ namespace VelbeDor.Services
         /// <summary>
         /// 获取系统序列号串口
         /// </summary>
-        private string[] GetHarewareInfo(HardwareEnum hardType, string propKey, out string[] device_names)
+        private string[] GetHardwareInfo(HardwareEnum hardType, string propKey, out string[] device_names)
         {
-            List<string> strs = new List<string>();
+            List<string> portNames = new List<string>();
             List<string> nameList = new List<string>();
             try
             {
@@ -251,46 +249,46 @@ namespace VelbeDor.Services
                 // "select * from Win32_PnPEntity".
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from " + hardType))
                 {
-                    foreach (ManagementObject share in searcher.Get())
+                    foreach (ManagementObject entity in searcher.Get())
                     {
-                        if (share.Properties[propKey].Value != null)
+                        if (entity.Properties[propKey].Value != null)
                         {
                             // Only entries whose DeviceID contains one of these three VID/PID
                             // strings become serial-port names returned to Scan.
-                            if (share.Properties["DeviceID"].Value.ToString().Contains("VID_1A86&PID_7523") ||
-                                share.Properties["DeviceID"].Value.ToString().Contains("VID_1A86&PID_7524") ||
-                                share.Properties["DeviceID"].Value.ToString().Contains("VID_1A86&PID_0001"))
+                            if (entity.Properties["DeviceID"].Value.ToString().Contains("VID_1A86&PID_7523") ||
+                                entity.Properties["DeviceID"].Value.ToString().Contains("VID_1A86&PID_7524") ||
+                                entity.Properties["DeviceID"].Value.ToString().Contains("VID_1A86&PID_0001"))
                             {
-                                string pna = share.Properties[propKey].Value.ToString();
-                                if (!pna.Contains("Composite"))
+                                string name = entity.Properties[propKey].Value.ToString();
+                                if (!name.Contains("Composite"))
                                 {
                                     //it is a proper serial port
-                                    strs.Add(pna);
+                                    portNames.Add(name);
                                 }
                             }
                             // This DeviceID fills the separate name list exposed through
                             // GetGloveNames, not the ports Scan opens.
-                            if (share.Properties["DeviceID"].Value.ToString().Contains("VID_1915&PID_521F"))
+                            if (entity.Properties["DeviceID"].Value.ToString().Contains("VID_1915&PID_521F"))
                             {
-                                string pna = share.Properties[propKey].Value.ToString();
-                                if (!pna.Contains("Composite") && !pna.Contains("Verbundgerät"))
+                                string name = entity.Properties[propKey].Value.ToString();
+                                if (!name.Contains("Composite") && !name.Contains("Verbundgerät"))
                                 {
                                     //it is a proper serial port
-                                    nameList.Add(pna);
+                                    nameList.Add(name);
                                 }
                             }
                         }
                     }
                 }
                 device_names = nameList.ToArray();
-                return strs.ToArray();
+                return portNames.ToArray();
             }
             catch (Exception e)
             {
                 _logger.LogError(e.ToString());
                 // On a WMI error, whatever was collected before the failure is still returned.
                 device_names = nameList.ToArray();
-                return strs.ToArray();
+                return portNames.ToArray();
             }
         }
 
@@ -336,7 +334,7 @@ namespace VelbeDor.Services
                 // always present, an empty slot still returns true and sends nothing.
                 if (hand == HandType.Left && !LeftVibration) return false;
                 if (hand == HandType.Right && !RightVibration) return false;
-                glove?.Pc2Mcu_SendVibration(1, address, time, stren);
+                glove?.Pc2Mcu_SendVibration(Pc2McuProto.HumanAddress.General, address, time, stren);
                 return true;
             }
             return false;

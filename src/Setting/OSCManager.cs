@@ -191,8 +191,8 @@ namespace VelbeDor.Setting
                 {
                     return;
                 }
-                var left = _calibrationManager.GetCalibrationData1(HandType.Left);
-                var right = _calibrationManager.GetCalibrationData1(HandType.Right);
+                var left = _calibrationManager.GetCalibrationAngles(HandType.Left);
+                var right = _calibrationManager.GetCalibrationAngles(HandType.Right);
                 if (left == null && right == null)
                 {
                     return;

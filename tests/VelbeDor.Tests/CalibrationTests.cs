@@ -66,7 +66,7 @@ namespace VelbeDor.Tests
             Read(glove, Frame());
         }
 
-        private float Angle(BoneType bone, EulerType euler) => _manager.GetCalibrationData1(HandType.Left)[(int)bone * 3 + (int)euler];
+        private float Angle(BoneType bone, EulerType euler) => _manager.GetCalibrationAngles(HandType.Left)[(int)bone * 3 + (int)euler];
 
         private static string Setting(string key) =>
             ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[key]?.Value;
@@ -149,7 +149,7 @@ namespace VelbeDor.Tests
 
             // The thumb switch turns the joystick off, and the setting is saved.
             Read(left, Frame(joyX: 3000, buttons: BitThumb));
-            Assert.False(_manager.GetThumOn(HandType.Left));
+            Assert.False(_manager.GetThumbOn(HandType.Left));
             Assert.Equal("False", Setting("L_ThumbOn"));
             Assert.Equal(0f, _manager.GetGloveInputData(HandType.Left).joyX);
         }

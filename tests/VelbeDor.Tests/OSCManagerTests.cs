@@ -53,7 +53,7 @@ namespace VelbeDor.Tests
         public void OscSendsEveryMeasuredJointAngleOfTheGlovedHand()
         {
             Start(ConnectType.OSC, ListenerPort);
-            var angles = _calibrationManager.GetCalibrationData1(HandType.Left);
+            var angles = _calibrationManager.GetCalibrationAngles(HandType.Left);
 
             var received = ReceiveFrame(21);
 
@@ -74,7 +74,7 @@ namespace VelbeDor.Tests
         public void VmcSendsEachFingerBoneAsAUnityBoneRotation()
         {
             Start(ConnectType.VMC, ListenerPort);
-            var angles = _calibrationManager.GetCalibrationData1(HandType.Left);
+            var angles = _calibrationManager.GetCalibrationAngles(HandType.Left);
 
             var received = ReceiveFrame(15);
 
@@ -101,7 +101,7 @@ namespace VelbeDor.Tests
 
             Assert.All(ReceiveFrame(21), m => Assert.Equal(0f, m.Args[0]));
             Assert.False(SendOffset);
-            Assert.Equal(_calibrationManager.GetCalibrationData1(HandType.Left)[0],
+            Assert.Equal(_calibrationManager.GetCalibrationAngles(HandType.Left)[0],
                 ReceiveFrame(21).Single(m => m.Address == "/avatar/parameters/LeftThumb1Pitch").Args[0]);
         }
 

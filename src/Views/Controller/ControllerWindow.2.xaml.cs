@@ -339,7 +339,7 @@ namespace VelbeDor.Views.Controller
                 }
                 #endregion
 
-                bool left_thumbstickPress = _CalibrationManager.GetThumOn(Models.HandType.Left);
+                bool left_thumbstickPress = _CalibrationManager.GetThumbOn(Models.HandType.Left);
                 if (CheckBox_LTb.IsChecked != left_thumbstickPress)
                 {
                     // The checkbox is still synced below even while initializing. Only the spoken
@@ -403,7 +403,7 @@ namespace VelbeDor.Views.Controller
                     return;
                 }
 
-                bool right_thumbstickPress = _CalibrationManager.GetThumOn(Models.HandType.Right);
+                bool right_thumbstickPress = _CalibrationManager.GetThumbOn(Models.HandType.Right);
                 if (CheckBox_RTb.IsChecked != right_thumbstickPress)
                 {
                     if (!_isInitializing) // 只在用户交互时触发
@@ -595,14 +595,14 @@ namespace VelbeDor.Views.Controller
             DeadZoneSlider_R.Value = setting7_r * 20;
 
             CheckBox_LTP.IsChecked = _CalibrationManager.GetTrackpadOn(Models.HandType.Left);
-            // This checkbox is seeded from the same GetThumOn value the glove poll compares
+            // This checkbox is seeded from the same GetThumbOn value the glove poll compares
             // against. The first poll therefore sees no change and plays no cue for the stored
             // state.
-            CheckBox_LTb.IsChecked = _CalibrationManager.GetThumOn(Models.HandType.Left);
+            CheckBox_LTb.IsChecked = _CalibrationManager.GetThumbOn(Models.HandType.Left);
             CheckBox_LTrg.IsChecked = _CalibrationManager.GetTriggerOn(Models.HandType.Left);
             CheckBox_LGrp.IsChecked = _CalibrationManager.GetGrabOn(Models.HandType.Left);
             CheckBox_RTP.IsChecked = _CalibrationManager.GetTrackpadOn(Models.HandType.Right);
-            CheckBox_RTb.IsChecked = _CalibrationManager.GetThumOn(Models.HandType.Right);
+            CheckBox_RTb.IsChecked = _CalibrationManager.GetThumbOn(Models.HandType.Right);
             CheckBox_RTrg.IsChecked = _CalibrationManager.GetTriggerOn(Models.HandType.Right);
             CheckBox_RGrp.IsChecked = _CalibrationManager.GetGrabOn(Models.HandType.Right);
 

@@ -140,7 +140,7 @@ namespace VelbeDor.Views.Controller
                         _CalibrationManager?.SetTrackpadOn(HandType.Left, true);
                         break;
                     case "CheckBox_LTb":
-                        if (_CalibrationManager != null && !_CalibrationManager.GetThumOn(HandType.Left))
+                        if (_CalibrationManager != null && !_CalibrationManager.GetThumbOn(HandType.Left))
                         {
 
                             _CalibrationManager?.SetThumbOn(HandType.Left, true);
@@ -168,7 +168,7 @@ namespace VelbeDor.Views.Controller
                         _CalibrationManager?.SetTrackpadOn(HandType.Right, true);
                         break;
                     case "CheckBox_RTb":
-                        if (_CalibrationManager != null && !_CalibrationManager.GetThumOn(HandType.Right))
+                        if (_CalibrationManager != null && !_CalibrationManager.GetThumbOn(HandType.Right))
                         {
 
                             _CalibrationManager?.SetThumbOn(HandType.Right, true);
@@ -209,7 +209,7 @@ namespace VelbeDor.Views.Controller
                     case "CheckBox_LTb":
                         if (_CalibrationManager != null)
                         {
-                            if (_CalibrationManager.GetThumOn(HandType.Left))
+                            if (_CalibrationManager.GetThumbOn(HandType.Left))
                             {
                                 _CalibrationManager?.SetThumbOn(HandType.Left, false);
                             }
@@ -230,7 +230,7 @@ namespace VelbeDor.Views.Controller
                     case "CheckBox_RTb":
                         if (_CalibrationManager != null)
                         {
-                            if (_CalibrationManager.GetThumOn(HandType.Right))
+                            if (_CalibrationManager.GetThumbOn(HandType.Right))
                             {
                                 _CalibrationManager?.SetThumbOn(HandType.Right, false);
                             }
