@@ -32,7 +32,7 @@ namespace VelbeDor
         /// True while a calibration started by the power key runs; the calibration pages clear it
         /// when they finish or are left.
         /// </summary>
-        public bool isCalibrated;
+        public bool isCalibrating;
 
         private readonly ILogger<MainWindow> _logger;
         private readonly DeviceManager _deviceManager;
@@ -114,9 +114,9 @@ namespace VelbeDor
             if (_calibrationManager.GetPowerKeyOn())
             {
                 _calibrationManager.SetPowerKeyOn(false);
-                if (!isCalibrated)
+                if (!isCalibrating)
                 {
-                    isCalibrated = true;
+                    isCalibrating = true;
                     _calibrationWindow.Show(true);
                 }
             }

@@ -285,11 +285,11 @@ namespace VelbeDor.Setting
         }
         private void InputCheck(object? sender, KeyboardFocusChangedEventArgs? e)
         {
-            TextBox? aw = (e as RoutedEventArgs).Source as TextBox;
-            if (aw != null && aw.Resources.Source == InputWarning)
+            TextBox? textBox = e.Source as TextBox;
+            if (textBox != null && textBox.Resources.Source == InputWarning)
             {
-                aw.Text = "";
-                aw.Resources.Source = InputNormal;
+                textBox.Text = "";
+                textBox.Resources.Source = InputNormal;
             }
             CurrentBox = sender as TextBox;
         }

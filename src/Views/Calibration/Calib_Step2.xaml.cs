@@ -120,7 +120,7 @@ namespace VelbeDor.Calibration
         {
             timer.Dispose();
             var mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
-            mainWindow.isCalibrated = false;
+            mainWindow.isCalibrating = false;
             // A finished calibration (status 3) is kept; any other last status becomes -1.
             if (_CalibrationManager.GetLastCalibrationStatus() == 3)
             {

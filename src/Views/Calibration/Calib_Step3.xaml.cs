@@ -2,8 +2,8 @@
  * Runs the last calibration step with the same timer-driven countdown and fill as Calib_Step2.
  * Standby counts down and fills the ring, then progress fills it while the user is told to keep
  * still. On completion, the UI callback stops the timer and records status 3. It also plays the
- * finish prompt, clears isCalibrated on the main window, sets SendOffset on the OSC manager and
- * hides the calibration window instead of navigating on. Exit stops the timer, clears isCalibrated,
+ * finish prompt, clears isCalibrating on the main window, sets SendOffset on the OSC manager and
+ * hides the calibration window instead of navigating on. Exit stops the timer, clears isCalibrating,
  * sets status -1, which drops this run's poses and keeps an earlier completed calibration, and
  * hides the window.
  */
@@ -105,7 +105,7 @@ namespace VelbeDor.Calibration
                     sr.Play();
 
                     var mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
-                    mainWindow.isCalibrated = false;
+                    mainWindow.isCalibrating = false;
                     // Set only here, after a completed calibration.
                     Setting.OSCManager.SendOffset= true;
                     var window = ((Window)this.Parent);
@@ -125,7 +125,7 @@ namespace VelbeDor.Calibration
         {
             timer.Dispose();
             var mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
-            mainWindow.isCalibrated = false;
+            mainWindow.isCalibrating = false;
             // -1 drops this run's poses and keeps an earlier completed calibration; status 3 here
             // would commit the poses of the cancelled run, all three being taken by now.
             _CalibrationManager.SetCalibrationStatus(-1);

@@ -120,7 +120,7 @@ namespace VelbeDor.Calibration
         private void Exit(object sender, RoutedEventArgs e)
         {
             timer.Dispose();
-            ((MainWindow)System.Windows.Application.Current.MainWindow).isCalibrated = false;
+            ((MainWindow)System.Windows.Application.Current.MainWindow).isCalibrating = false;
             NavigationWindow parentWindow = (NavigationWindow)this.Parent;
             // A last status of 3 is kept; any other state becomes -1 when the user leaves.
             if(_CalibrationManager.GetLastCalibrationStatus() == 3)

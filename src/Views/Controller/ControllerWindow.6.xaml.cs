@@ -344,7 +344,7 @@ namespace VelbeDor.Views.Controller
                             // then overwrites what the serial loop wrote into slot 2. Otherwise
                             // only the signal indicators are hidden, and slot 2 keeps its earlier
                             // text.
-                            if (_deviceModels[i].HandConnectStatus >= 0 && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
+                            if (_deviceModels[i].HandConnectStatus >= HandConnectStatus.HandConnected && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
                             {
 
                                 Text_dBm_Value_1.Visibility = Visibility.Visible;
@@ -451,7 +451,7 @@ namespace VelbeDor.Views.Controller
                             Image_Status_3.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
                             Text_dBm_Value_3.Text = $"-{_deviceModels[i].RssiValue}dBm";
 
-                            if (_deviceModels[i].HandConnectStatus >= 0 && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
+                            if (_deviceModels[i].HandConnectStatus >= HandConnectStatus.HandConnected && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
                             {
 
 
@@ -700,7 +700,7 @@ namespace VelbeDor.Views.Controller
             {
                 StartFirmwareUpdate().Init(GlovePort[portName], isLeft, false);
             }
-            else if (_deviceModels[index] != null && _deviceModels[index].HandConnectStatus >= 0)
+            else if (_deviceModels[index] != null && _deviceModels[index].HandConnectStatus >= HandConnectStatus.HandConnected)
             {
                 _deviceModels[index].isLock = true;
                 StartFirmwareUpdate().Init(_deviceModels[index].serialPort, isLeft, true);
@@ -777,7 +777,7 @@ namespace VelbeDor.Views.Controller
             }
 
             UpdateChannelItemsState();
-            _deviceModels[1]?.Pc2Mcu_StopReceive(1);
+            _deviceModels[1]?.Pc2Mcu_StopReceive(Pc2McuProto.HumanAddress.General);
             System.Threading.Thread.Sleep(50);
             _deviceModels[1]?.Pc2Mcu_SetChannel((short)(ChannelSelection_Right.SelectedIndex + 1));
             _deviceModels[1].isLock = true;
@@ -804,7 +804,7 @@ namespace VelbeDor.Views.Controller
                 SetRightChannelIndexWithoutTriggeringEvent(ChannelSelection_Left.SelectedIndex + 1);
             }
 
-            _deviceModels[0]?.Pc2Mcu_StopReceive(1);
+            _deviceModels[0]?.Pc2Mcu_StopReceive(Pc2McuProto.HumanAddress.General);
             System.Threading.Thread.Sleep(50);
             _deviceModels[0]?.Pc2Mcu_SetChannel((short)(ChannelSelection_Left.SelectedIndex + 1));
             _deviceModels[0].isLock = true;

@@ -162,7 +162,7 @@ namespace VelbeDor.Views.Setting
                 // Gives the exit command 20 ms to go out before receiving stops. This runs on the
                 // UI thread, inside Dispatcher.Invoke.
                 System.Threading.Thread.Sleep(20); // 等待指令发送完毕
-                _DeviceModel.Pc2Mcu_StopReceive(1);
+                _DeviceModel.Pc2Mcu_StopReceive(Pc2McuProto.HumanAddress.General);
 
                 Grid_Match_ZH.Visibility = Visibility.Hidden;
                 Grid_Match_JP.Visibility = Visibility.Hidden;

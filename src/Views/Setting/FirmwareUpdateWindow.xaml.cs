@@ -107,7 +107,7 @@ namespace VelbeDor.Views.Setting
         private const int VERSION_CHECK_INTERVAL = 3600;
 
         /// <summary>
-        /// Members are spelled as WMI class names because GetHarewareInfo puts the member's name
+        /// Members are spelled as WMI class names because GetHardwareInfo puts the member's name
         /// straight into its WQL query; this window queries only Win32_PnPEntity.
         /// </summary>
         public enum HardwareEnum
@@ -369,7 +369,7 @@ namespace VelbeDor.Views.Setting
                     // Each entry is the Name of a PnP device whose DeviceID contains the given ID
                     // fragment, with names containing "Composite" dropped; the loop below expects
                     // a "(COMx)" part in each name.
-                    var ports = GetHarewareInfo(HardwareEnum.Win32_PnPEntity, "Name", "VID_1915&PID_521F");
+                    var ports = GetHardwareInfo(HardwareEnum.Win32_PnPEntity, "Name", "VID_1915&PID_521F");
                     // No matching port means no glove is attached directly, so both glove panels
                     // are reset; the receiver loop further down may fill them again from relayed
                     // data.
@@ -442,9 +442,9 @@ namespace VelbeDor.Views.Setting
                             // The COM name lies between the first "(" and the first ")": for "USB
                             // Serial Device (COM5)" the indexes are 18 and 23, giving
                             // Substring(19, 4) = "COM5".
-                            var porLeftIndex = port.IndexOf('(');
+                            var portLeftIndex = port.IndexOf('(');
                             var portRightIndex = port.IndexOf(')');
-                            var portName = port.Substring(porLeftIndex + 1, portRightIndex - porLeftIndex - 1);
+                            var portName = port.Substring(portLeftIndex + 1, portRightIndex - portLeftIndex - 1);
                             if (!GlovePort.ContainsKey(portName))
                             {
                                 // Fixed link settings: 115200 baud, 8 data bits, no parity, one
@@ -477,32 +477,31 @@ namespace VelbeDor.Views.Setting
                             // as the version line.
                             var gloveSerialPort = GlovePort[portName];
                             var lines = await Task.Run(() => new[] { gloveSerialPort.ReadLine(), gloveSerialPort.ReadLine(), gloveSerialPort.ReadLine() });
-                            var res = lines[0];
-                            var ver = lines[1];
-                            var version = lines[2];
+                            var channelLine = lines[0];
+                            var versionLine = lines[2];
 
                             // The first line must contain "channel"; otherwise the port is ignored
                             // this tick even though it answered.
-                            if (res != null && res.Contains("channel"))
+                            if (channelLine != null && channelLine.Contains("channel"))
                             {
-                                var ss = res.Split(",");
+                                var fields = channelLine.Split(",");
                                 // The line is split on commas and then on "=": field 0 gives the
                                 // channel value and field 3 the ID, so a line with fewer than four
                                 // fields or no "=" throws and is skipped.
-                                var sschannel = ss[0].Split('=')[1];
-                                var ssid = ss[3].Split('=')[1];
+                                var channelText = fields[0].Split('=')[1];
+                                var gloveId = fields[3].Split('=')[1];
                                 // The name is "UDST" plus five characters of the ID ending one
                                 // before its last character. For an ID "XY1234L0" (length 8),
                                 // Substring(2, 5) is "1234L", giving "UDST1234L".
                                 var deviceName = "UDST" + 
-                                                 ssid.Substring(ssid.Length - 6, 5);
+                                                 gloveId.Substring(gloveId.Length - 6, 5);
                                 string strVersion = string.Empty;
-                                if (version != null && version.Contains("Version"))
+                                if (versionLine != null && versionLine.Contains("Version"))
                                 {
                                     // Takes the text between the first ":" and the first "," of
                                     // the version line, for example "Version:V1.2.3,..." gives
                                     // "V1.2.3"; without "Version" it stays empty.
-                                    strVersion = version.Split(",")[0].Split(":")[1];
+                                    strVersion = versionLine.Split(",")[0].Split(":")[1];
                                 }
 
                                 // The name's last character, which is the ID's second-to-last
@@ -514,9 +513,9 @@ namespace VelbeDor.Views.Setting
                                     // use this port even if short.Parse then throws on a
                                     // non-numeric channel and the panel is not updated this tick.
                                     Glove_Port_Name_L = portName;
-                                    Glove_Channel_1 = short.Parse(sschannel);
+                                    Glove_Channel_1 = short.Parse(channelText);
                                     Text_Name_2.Text = $"{FindResource("FirmwareUpdate_VRName")}{deviceName}";//名称：
-                                    Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{ssid}";//SN：
+                                    Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{gloveId}";//SN：
                                     Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}{strVersion}";//固件版本：
                                     Text_CheckUpdate_2.Visibility = Visibility.Visible;
                                     Text_CheckUpdate_2.Text = $"{FindResource("Setting_Checking")}";//检测中...
@@ -528,13 +527,13 @@ namespace VelbeDor.Views.Setting
                                     // Split('V')[1] is the text after the first 'V': "V1.2.3"
                                     // yields "1.2.3". An empty strVersion has no 'V', so the index
                                     // throws and the catch skips the rest; a failed parse leaves
-                                    // cVersion_left null.
-                                    var hasVersion = System.Version.TryParse(strVersion.Split('V')[1], out var cVersion_left);
-                                    // The lifted comparison is false when cVersion_left is null,
+                                    // leftGloveVersion null.
+                                    System.Version.TryParse(strVersion.Split('V')[1], out var leftGloveVersion);
+                                    // The lifted comparison is false when leftGloveVersion is null,
                                     // so an unparsable version shows as upgradable. Example: 1.2.3
                                     // against target 1.3.0 gives a negative result and enables
                                     // Btn_Update_2.
-                                    if (cVersion_left?.CompareTo(targetVersion_Left) >= 0)
+                                    if (leftGloveVersion?.CompareTo(targetVersion_Left) >= 0)
                                     {
                                         Btn_Update_2.IsEnabled = false;
                                         Text_CheckUpdate_2.Visibility = Visibility.Visible;
@@ -557,9 +556,9 @@ namespace VelbeDor.Views.Setting
                                     // Mirrors the left branch, but fills panel 4 and
                                     // Glove_Channel_2.
                                     Glove_Port_Name_R = portName;
-                                    Glove_Channel_2 = short.Parse(sschannel);
+                                    Glove_Channel_2 = short.Parse(channelText);
                                     Text_Name_4.Text = $"{FindResource("FirmwareUpdate_VRName")}{deviceName}";//名称：
-                                    Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{ssid}";//SN：
+                                    Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{gloveId}";//SN：
                                     Text_FirmwareVersion_4.Text = $"{FindResource("FirmwareUpdate_Version")}{strVersion}";//固件版本：
                                     Text_CheckUpdate_4.Visibility = Visibility.Visible;
                                     Text_CheckUpdate_4.Foreground = new BrushConverter().ConvertFromString("#F2C55C") as Brush;
@@ -570,11 +569,11 @@ namespace VelbeDor.Views.Setting
                                     Image_Status_4.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
                                     // A failed parse here moves on to the next port and leaves
                                     // panel 4 showing "checking" with its button disabled.
-                                    if (!System.Version.TryParse(strVersion.Split('V')[1], out var cVersion_R))
+                                    if (!System.Version.TryParse(strVersion.Split('V')[1], out var rightGloveVersion))
                                     {
                                         continue;
                                     }
-                                    if (cVersion_R.CompareTo(targetVersion_Right) >= 0)
+                                    if (rightGloveVersion.CompareTo(targetVersion_Right) >= 0)
                                     {
                                         Btn_Update_4.IsEnabled = false;
                                         Text_CheckUpdate_4.Visibility = Visibility.Visible;
@@ -665,7 +664,7 @@ namespace VelbeDor.Views.Setting
                                 // non-negative and the glove version is not "0.0.5"; then it
                                 // overwrites panel 2, otherwise only the RSSI row is hidden and
                                 // panel 2 keeps what the serial loop wrote.
-                                if (_deviceModels[i].HandConnectStatus >= 0 && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
+                                if (_deviceModels[i].HandConnectStatus >= HandConnectStatus.HandConnected && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
                                 {
                                     Text_dBm_Value_1.Visibility = Visibility.Visible;
                                     Text_dBm_1.Visibility = Visibility.Visible;
@@ -679,10 +678,10 @@ namespace VelbeDor.Views.Setting
 
                                     Image_Status_2.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
                                     Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}V{_deviceModels[i].FirmwareVersionGlove}";//固件版本：
-                                    var hasVersion1 = System.Version.TryParse(_deviceModels[i].FirmwareVersionGlove, out var cVersion_left1);
+                                    System.Version.TryParse(_deviceModels[i].FirmwareVersionGlove, out var relayedLeftGloveVersion);
                                     // Same rule as the serial path: an unparsable glove version
                                     // shows as upgradable, a null target shows as latest.
-                                    if (cVersion_left1?.CompareTo(targetVersion_Left) >= 0)
+                                    if (relayedLeftGloveVersion?.CompareTo(targetVersion_Left) >= 0)
                                     {
                                         Btn_Update_2.IsEnabled = false;
                                         Text_CheckUpdate_2.Visibility = Visibility.Visible;
@@ -724,13 +723,13 @@ namespace VelbeDor.Views.Setting
                                 // continue skips the receiver comparison and the line that enables
                                 // Btn_Match_1, so an unparsable receiver version leaves pairing
                                 // disabled for this tick.
-                                if (!System.Version.TryParse(_deviceModels[i].FirmwareVersion, out var cVersion_receiver))
+                                if (!System.Version.TryParse(_deviceModels[i].FirmwareVersion, out var leftReceiverVersion))
                                 {
                                     continue;
                                 }
                                 // At or above targetVersion_Receiver, or with no target fetched,
                                 // the receiver's update button stays disabled.
-                                if (cVersion_receiver.CompareTo(targetVersion_Receiver) >= 0)
+                                if (leftReceiverVersion.CompareTo(targetVersion_Receiver) >= 0)
                                 {
                                     Btn_Update_1.IsEnabled = false;
                                     Text_CheckUpdate_1.Visibility = Visibility.Visible;
@@ -772,7 +771,7 @@ namespace VelbeDor.Views.Setting
                                 Text_dBm_Value_3.Text = $"-{_deviceModels[i].RssiValue}dBm";
                                 // Same relay condition as for the left receiver, applied to panel
                                 // 4.
-                                if (_deviceModels[i].HandConnectStatus >= 0 && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
+                                if (_deviceModels[i].HandConnectStatus >= HandConnectStatus.HandConnected && _deviceModels[i].FirmwareVersionGlove != "0.0.5")
                                 {
                                     Text_dBm_Value_3.Visibility = Visibility.Visible;
                                     Text_dBm_3.Visibility = Visibility.Visible;
@@ -786,14 +785,14 @@ namespace VelbeDor.Views.Setting
                                     // This continue also skips the RSSI icon and the receiver
                                     // version check for index 1, leaving Btn_Update_3 disabled and
                                     // its text at "checking".
-                                    if (!System.Version.TryParse(_deviceModels[i].FirmwareVersionGlove, out var cVersion_Right1))
+                                    if (!System.Version.TryParse(_deviceModels[i].FirmwareVersionGlove, out var relayedRightGloveVersion))
                                     {
                                         continue;
                                     }
                                     // Besides reaching the target, the glove version must be at
                                     // least 0.0.5 to count as latest; for example 0.0.4 shows as
                                     // upgradable even when the target is null.
-                                    if (cVersion_Right1.CompareTo(targetVersion_Right) >= 0 && cVersion_Right1.CompareTo(new System.Version("0.0.5")) >= 0)
+                                    if (relayedRightGloveVersion.CompareTo(targetVersion_Right) >= 0 && relayedRightGloveVersion.CompareTo(new System.Version("0.0.5")) >= 0)
                                     {
                                         Btn_Update_4.IsEnabled = false;
                                         Text_CheckUpdate_4.Visibility = Visibility.Visible;
@@ -830,14 +829,14 @@ namespace VelbeDor.Views.Setting
 
                                 // A receiver version that fails to parse leaves panel 3 at
                                 // "checking" with its update button disabled.
-                                if (!System.Version.TryParse(_deviceModels[i].FirmwareVersion, out var cVersion_Right))
+                                if (!System.Version.TryParse(_deviceModels[i].FirmwareVersion, out var rightReceiverVersion))
                                 {
                                     continue;
                                 }
 
                                 // Both receivers are compared with the same target,
                                 // targetVersion_Receiver.
-                                if (cVersion_Right.CompareTo(targetVersion_Receiver) >= 0)
+                                if (rightReceiverVersion.CompareTo(targetVersion_Receiver) >= 0)
                                 {
                                     Btn_Update_3.IsEnabled = false;
                                     Text_CheckUpdate_3.Visibility = Visibility.Visible;
@@ -868,7 +867,7 @@ namespace VelbeDor.Views.Setting
         /// <param name="hardType"></param>
         /// <param name="propKey"></param>
         /// <returns></returns>
-        private string[] GetHarewareInfo(HardwareEnum hardType, string propKey, string PID_VID)
+        private string[] GetHardwareInfo(HardwareEnum hardType, string propKey, string PID_VID)
         {
             // Values are collected as they are found, so both the normal return and the catch
             // return whatever matched so far; an exception part-way, such as a null DeviceID
@@ -1017,7 +1016,7 @@ namespace VelbeDor.Views.Setting
             else
             {
 
-                if (_deviceModels[0] != null && _deviceModels[0].HandConnectStatus >= 0)
+                if (_deviceModels[0] != null && _deviceModels[0].HandConnectStatus >= HandConnectStatus.HandConnected)
                 {
                     _deviceModels[0].isLock = true;
                     _FirmwareUpdateSubWindow = new FirmwareUpdateSubWindow();
@@ -1055,7 +1054,7 @@ namespace VelbeDor.Views.Setting
             else
             {
 
-                if (_deviceModels[1] != null && _deviceModels[1].HandConnectStatus >= 0)
+                if (_deviceModels[1] != null && _deviceModels[1].HandConnectStatus >= HandConnectStatus.HandConnected)
                 {
                     _deviceModels[1].isLock = true;
                     _FirmwareUpdateSubWindow = new FirmwareUpdateSubWindow();
@@ -1180,7 +1179,7 @@ namespace VelbeDor.Views.Setting
 
             // Stops reception, waits 50 ms on the UI thread, then sends index + 1 as the channel,
             // so index 3 sends channel 4; the receiver is marked locked afterwards.
-            _deviceModels[1]?.Pc2Mcu_StopReceive(1);
+            _deviceModels[1]?.Pc2Mcu_StopReceive(Pc2McuProto.HumanAddress.General);
             Thread.Sleep(50);
             _deviceModels[1]?.Pc2Mcu_SetChannel((short)(ChannelSelection_Right.SelectedIndex + 1));
             _deviceModels[1].isLock = true;
@@ -1257,7 +1256,7 @@ namespace VelbeDor.Views.Setting
 
             // Same sequence as the right side: stop reception, pause 50 ms, send index + 1 as the
             // channel, then lock the receiver.
-            _deviceModels[0]?.Pc2Mcu_StopReceive(1);
+            _deviceModels[0]?.Pc2Mcu_StopReceive(Pc2McuProto.HumanAddress.General);
             Thread.Sleep(50);
             _deviceModels[0]?.Pc2Mcu_SetChannel((short)(ChannelSelection_Left.SelectedIndex + 1));
             _deviceModels[0].isLock = true;
