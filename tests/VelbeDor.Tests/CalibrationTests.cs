@@ -37,7 +37,7 @@ namespace VelbeDor.Tests
             return device;
         }
 
-        /// <summary>A frame in the layout of job 4: bends by finger, spreads, stick, buttons.</summary>
+        /// <summary>A glove frame as CalibrationDataModel parses it: bends by finger, spreads, stick, buttons.</summary>
         private static string Frame(int thumb = Open, int index = Open, int others = Open, int spread = Together,
             int joyX = Centre, int joyY = Centre, int buttons = 0)
         {

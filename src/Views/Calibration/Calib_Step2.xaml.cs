@@ -41,10 +41,10 @@ namespace VelbeDor.Calibration
             // Starts ticking at once, before the page is loaded, on a thread-pool thread. Ticks
             // return early until the page has a parent.
             timer = new Timer(StartProgressCountDown, null, 0, 16);
-            this.Loaded += Sign_Loaded;
+            this.Loaded += Page_Loaded;
         }
 
-        private void Sign_Loaded(object sender, RoutedEventArgs e)
+        private void Page_Loaded(object sender, RoutedEventArgs e)
         {
             // Fetched on Loaded because the navigation service is only found once the page sits in
             // a navigation host. The finishing tick needs it.
@@ -80,29 +80,29 @@ namespace VelbeDor.Calibration
             progress += 0.01665;
             Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
             {
-                this.BottomMsg.Text = (string)FindResource("Calib_Keep").ToString();
+                this.BottomMsg.Text = FindResource("Calib_Keep").ToString();
                 this.CircleProgressBar.CurrentValue = progress;
                 if (progress >= 1 && !finished)
                 {
                     finished = true;
                     navService.Navigate(new Uri("/Views/Calibration/Calib_Step3.xaml", UriKind.Relative));
-                    System.Media.SoundPlayer sr = new System.Media.SoundPlayer();
+                    System.Media.SoundPlayer player = new System.Media.SoundPlayer();
                     // Index "0", "1" and "2" select the _zh, _en and _jp recordings; any other
                     // value leaves SoundLocation unset.
                     switch (Setting.OSCManager.LanguageIndex)
                     {
                         case "0":
-                            sr.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Step3_zh.wav";//音源数据文件路径
+                            player.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Step3_zh.wav";//音源数据文件路径
                             break;
                         case "1":
-                            sr.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Step3_en.wav";//音源数据文件路径
+                            player.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Step3_en.wav";//音源数据文件路径
                             break;
                         case "2":
-                            sr.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Step3_jp.wav";//音源数据文件路径
+                            player.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Step3_jp.wav";//音源数据文件路径
                             break;
                     }
-                    sr.LoadAsync();
-                    sr.Play();
+                    player.LoadAsync();
+                    player.Play();
                 }
             }));
             // Also checked on the timer thread, so the timer stops and status 2 is recorded

@@ -42,10 +42,10 @@ namespace VelbeDor.Calibration
             // Ticks every 16 ms on a thread-pool thread from construction; ticks do nothing until
             // the page has a parent.
             timer = new Timer(StartProgressCountDown, null, 0, 16);
-            this.Loaded += Sign_Loaded;
+            this.Loaded += Page_Loaded;
         }
 
-        private void Sign_Loaded(object sender, RoutedEventArgs e)
+        private void Page_Loaded(object sender, RoutedEventArgs e)
         {
             this.navService = NavigationService.GetNavigationService(this);
         }
@@ -78,7 +78,7 @@ namespace VelbeDor.Calibration
             progress += 0.01665;
             Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
             {
-                this.BottomMsg.Text = (string)FindResource("Calib_Keep").ToString();
+                this.BottomMsg.Text = FindResource("Calib_Keep").ToString();
                 this.CircleProgressBar.CurrentValue = progress;
                 // This callback reads the shared progress when it runs on the UI thread, not the
                 // value it had when the callback was queued, so only the first to see 1 finishes.
@@ -87,22 +87,22 @@ namespace VelbeDor.Calibration
                     finished = true;
                     timer.Dispose();
                     _CalibrationManager.SetCalibrationStatus(3);
-                    System.Media.SoundPlayer sr = new System.Media.SoundPlayer();
+                    System.Media.SoundPlayer player = new System.Media.SoundPlayer();
                     // Index "0", "1" and "2" select the _zh, _en and _jp finish recordings.
                     switch (Setting.OSCManager.LanguageIndex)
                     {
                         case "0":
-                            sr.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Fin_zh.wav";//音源数据文件路径
+                            player.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Fin_zh.wav";//音源数据文件路径
                             break;
                         case "1":
-                            sr.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Fin_en.wav";//音源数据文件路径
+                            player.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Fin_en.wav";//音源数据文件路径
                             break;
                         case "2":
-                            sr.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Fin_jp.wav";//音源数据文件路径
+                            player.SoundLocation = AppDomain.CurrentDomain.BaseDirectory + "/Icons/Media/Calib_Fin_jp.wav";//音源数据文件路径
                             break;
                     }
-                    sr.LoadAsync();
-                    sr.Play();
+                    player.LoadAsync();
+                    player.Play();
 
                     var mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
                     mainWindow.isCalibrating = false;

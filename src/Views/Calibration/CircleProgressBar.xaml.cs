@@ -27,10 +27,10 @@ namespace VelbeDor.Calibration
         {
             set
             {
-                this.SetValue(value);
+                this.DrawArc(value);
             }
         }
-        private void SetValue(double percentValue)
+        private void DrawArc(double percentValue)
         {
             // Maps 0.25 to 90°, 0.5 to 180° and 1 to 360°, with angles running clockwise from the
             // top.
@@ -39,9 +39,9 @@ namespace VelbeDor.Calibration
             double circleCenterX = 17;
             // This is the top of the circle, not its centre. The real centre is (17, 3 + 14) =
             // (17, 17), which each branch restores by adding circleRadius.
-            double circleCenterY = 3;
-            double offsetX = 0;
-            double offsetY = 0;
+            double circleTopY = 3;
+            double endX = 0;
+            double endY = 0;
             bool isOverHalf = false;
             // Each quadrant measures its angle from its own axis. 90° gives temp 0 and the point
             // (31,17) on the right, 180° gives (17,31) at the bottom, and 270° gives (3,17) on the
@@ -49,14 +49,14 @@ namespace VelbeDor.Calibration
             if (degRate <= 90)
             {
                 var temp = (90 - degRate) * Math.PI / 180;
-                offsetX = circleCenterX + (Math.Cos(temp) * circleRadius);
-                offsetY = circleCenterY + circleRadius - (Math.Sin(temp) * circleRadius);
+                endX = circleCenterX + (Math.Cos(temp) * circleRadius);
+                endY = circleTopY + circleRadius - (Math.Sin(temp) * circleRadius);
             }
             else if (degRate <= 180)
             {
                 var temp = (degRate - 90) * Math.PI / 180;
-                offsetX = circleCenterX + (Math.Cos(temp) * circleRadius);
-                offsetY = circleCenterY + circleRadius + (Math.Sin(temp) * circleRadius);
+                endX = circleCenterX + (Math.Cos(temp) * circleRadius);
+                endY = circleTopY + circleRadius + (Math.Sin(temp) * circleRadius);
             }
             else if (degRate <= 270)
             {
@@ -64,25 +64,25 @@ namespace VelbeDor.Calibration
                 // set; otherwise the ArcSegment would take the shorter way round.
                 isOverHalf = true;
                 var temp = (degRate - 180) * Math.PI / 180;
-                offsetX = circleCenterX - (Math.Sin(temp) * circleRadius);
-                offsetY = circleCenterY + circleRadius + (Math.Cos(temp) * circleRadius);
+                endX = circleCenterX - (Math.Sin(temp) * circleRadius);
+                endY = circleTopY + circleRadius + (Math.Cos(temp) * circleRadius);
             }
             else if (degRate < 360)
             {
                 isOverHalf = true;
                 var temp = (degRate - 270) * Math.PI / 180;
-                offsetX = circleCenterX - (Math.Cos(temp) * circleRadius);
-                offsetY = circleCenterY + circleRadius - (Math.Sin(temp) * circleRadius);
+                endX = circleCenterX - (Math.Cos(temp) * circleRadius);
+                endY = circleTopY + circleRadius - (Math.Sin(temp) * circleRadius);
             }
             else
             {
                 // An arc that ends at its own start point draws nothing, so the end is moved 0.001
                 // left of the top. Values above 1 also land in this branch.
                 isOverHalf = true;
-                offsetX = circleCenterX - 0.001;
-                offsetY = circleCenterY;
+                endX = circleCenterX - 0.001;
+                endY = circleTopY;
             }
-            Point p = new Point(offsetX, offsetY);
+            Point p = new Point(endX, endY);
             Size size = new Size(circleRadius, circleRadius);
             SweepDirection direction = SweepDirection.Clockwise;
             // Uses radius 14 on both axes, no rotation, and is stroked.
@@ -90,7 +90,7 @@ namespace VelbeDor.Calibration
             PathSegmentCollection segments = new PathSegmentCollection();
             segments.Add(arc);
             PathFigure figure = new PathFigure();
-            figure.StartPoint = new Point(circleCenterX, circleCenterY);
+            figure.StartPoint = new Point(circleCenterX, circleTopY);
             figure.Segments = segments;
             PathFigureCollection figures = new PathFigureCollection();
             figures.Add(figure);

@@ -18,10 +18,10 @@ namespace VelbeDor.Calibration
         public Calib_MainPage()
         {
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(Sign_Loaded);
+            this.Loaded += new RoutedEventHandler(Page_Loaded);
         }
 
-        private void Sign_Loaded(object sender, RoutedEventArgs e)
+        private void Page_Loaded(object sender, RoutedEventArgs e)
         {
             // Captured on Loaded. ButtonCalibration_Click uses it, so the window's space key and
             // AutoCalibrate must call it only after the page has loaded.

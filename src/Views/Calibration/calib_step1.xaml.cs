@@ -37,10 +37,10 @@ namespace VelbeDor.Calibration
             // Ticks every 16 ms on a thread-pool thread from construction onward, before the page
             // is hosted.
             timer = new Timer(StartProgressCountDown, null, 0, 16);
-            this.Loaded += new RoutedEventHandler(Sign_Loaded);
+            this.Loaded += new RoutedEventHandler(Page_Loaded);
         }
 
-        private void Sign_Loaded(object sender, RoutedEventArgs e)
+        private void Page_Loaded(object sender, RoutedEventArgs e)
         {
             navService = NavigationService.GetNavigationService(this);
         }

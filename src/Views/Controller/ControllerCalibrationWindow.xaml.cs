@@ -65,9 +65,9 @@ namespace VelbeDor.Views.Controller
             _CalibrationManager.CalibrationCenterData();
         }
 
-        public void JoyCalibRange(bool control)
+        public void JoyCalibRange(bool start)
         {
-            if (control) _CalibrationManager.StartCalibrationRangeData();
+            if (start) _CalibrationManager.StartCalibrationRangeData();
             else _CalibrationManager.StopCalibrationRangeData();
         }
 

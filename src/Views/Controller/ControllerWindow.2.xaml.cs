@@ -339,14 +339,14 @@ namespace VelbeDor.Views.Controller
                 }
                 #endregion
 
-                bool left_thumbstickPress = _CalibrationManager.GetThumbOn(Models.HandType.Left);
-                if (CheckBox_LTb.IsChecked != left_thumbstickPress)
+                bool left_thumbstickOn = _CalibrationManager.GetThumbOn(Models.HandType.Left);
+                if (CheckBox_LTb.IsChecked != left_thumbstickOn)
                 {
                     // The checkbox is still synced below even while initializing. Only the spoken
                     // cue is suppressed.
                     if (!_isInitializing) // 只在用户交互时触发
                     {
-                        if (left_thumbstickPress)
+                        if (left_thumbstickOn)
                         {
                             SoundPlayer LTH_Player = new SoundPlayer();
                             // Only language indexes "0", "1" and "2" assign a sound file. Any
@@ -396,19 +396,19 @@ namespace VelbeDor.Views.Controller
                             LTH_Player.Play();
                         }
                     }
-                    CheckBox_LTb.IsChecked = left_thumbstickPress;
+                    CheckBox_LTb.IsChecked = left_thumbstickOn;
                     // Returning here skips the right-hand thumbstick check for this call. When
                     // both hands toggle in the same poll, the right cue and checkbox update wait
                     // for the next call.
                     return;
                 }
 
-                bool right_thumbstickPress = _CalibrationManager.GetThumbOn(Models.HandType.Right);
-                if (CheckBox_RTb.IsChecked != right_thumbstickPress)
+                bool right_thumbstickOn = _CalibrationManager.GetThumbOn(Models.HandType.Right);
+                if (CheckBox_RTb.IsChecked != right_thumbstickOn)
                 {
                     if (!_isInitializing) // 只在用户交互时触发
                     {
-                        if (right_thumbstickPress)
+                        if (right_thumbstickOn)
                         {
                             SoundPlayer RTH_Player = new SoundPlayer();
                             switch (OSCManager.LanguageIndex)
@@ -454,7 +454,7 @@ namespace VelbeDor.Views.Controller
                             RTH_Player.Play();
                         }
                     }
-                    CheckBox_RTb.IsChecked = right_thumbstickPress;
+                    CheckBox_RTb.IsChecked = right_thumbstickOn;
                 }
             }));
         }
@@ -518,81 +518,81 @@ namespace VelbeDor.Views.Controller
             bool.TryParse(ConfigurationManager.AppSettings["Controller_Module"], out bool Module_Checker);
             CheckBox_Module.IsChecked = Module_Checker;
 
-            float setting = 0.5f;
-            float setting2 = 1f;
-            float setting3 = 0.25f;
-            float setting4 = 0.5f;
-            float setting5 = 0.5f;
-            float setting6 = 1f;
-            float setting7 = 0.15f;
-            setting = _CalibrationManager.GetTrackpadValue(Models.HandType.Left);
-            setting2 = _CalibrationManager.GetTrackpadValueMax(Models.HandType.Left);
-            setting3 = _CalibrationManager.GetTriggerValueMin(Models.HandType.Left);
-            setting4 = _CalibrationManager.GetTriggerValue(Models.HandType.Left);
-            setting5 = _CalibrationManager.GetGrabValue(Models.HandType.Left);
-            setting6 = _CalibrationManager.GetGrabValueMax(Models.HandType.Left);
-            setting7 = _CalibrationManager.GetDeadZone(Models.HandType.Left);
+            float leftTrackpadMin = 0.5f;
+            float leftTrackpadMax = 1f;
+            float leftTriggerMin = 0.25f;
+            float leftTriggerMax = 0.5f;
+            float leftGrabMin = 0.5f;
+            float leftGrabMax = 1f;
+            float leftDeadZone = 0.15f;
+            leftTrackpadMin = _CalibrationManager.GetTrackpadValue(Models.HandType.Left);
+            leftTrackpadMax = _CalibrationManager.GetTrackpadValueMax(Models.HandType.Left);
+            leftTriggerMin = _CalibrationManager.GetTriggerValueMin(Models.HandType.Left);
+            leftTriggerMax = _CalibrationManager.GetTriggerValue(Models.HandType.Left);
+            leftGrabMin = _CalibrationManager.GetGrabValue(Models.HandType.Left);
+            leftGrabMax = _CalibrationManager.GetGrabValueMax(Models.HandType.Left);
+            leftDeadZone = _CalibrationManager.GetDeadZone(Models.HandType.Left);
 
             //trigger threshold
-            TriggerRate_LTP.Text = (Convert.ToInt32(Math.Round(setting, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(setting2, 2) * 100)).ToString() + "%";
+            TriggerRate_LTP.Text = (Convert.ToInt32(Math.Round(leftTrackpadMin, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(leftTrackpadMax, 2) * 100)).ToString() + "%";
             // This converts a 0..1 threshold to a slider step with (int)(v * 10 - 1), truncating
             // toward zero, so step k stands for (k + 1) / 10. For example, 0.5 gives 4, 1.0 gives
             // 9 and 0.25 gives 1. Any value of 0.1 or less clamps to step 0.
-            int tmp = (int)(setting * 10 - 1);
-            SliderArrange_LTP.StartValue = (tmp > 0) ? tmp : 0;
-            int tmp2 = (int)(setting2 * 10 - 1);
-            SliderArrange_LTP.EndValue = (tmp2 > 0) ? tmp2 : 0;
-            TriggerRate_LTrg.Text = (Convert.ToInt32(Math.Round(setting3, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(setting4, 2) * 100)).ToString() + "%";
-            tmp = (int)(setting3 * 10 - 1);
-            SliderArrange_LTrg.StartValue = (tmp > 0) ? tmp : 0;
-            tmp2 = (int)(setting4 * 10 - 1);
-            SliderArrange_LTrg.EndValue = (tmp2 > 0) ? tmp2 : 0;
-            TriggerRate_LGrp.Text = (Convert.ToInt32(Math.Round(setting5, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(setting6, 2) * 100)).ToString() + "%";
-            tmp = (int)(setting5 * 10 - 1);
-            SliderArrange_LGrp.StartValue = (tmp > 0) ? tmp : 0;
-            tmp2 = (int)(setting6 * 10 - 1);
-            SliderArrange_LGrp.EndValue = (tmp2 > 0) ? tmp2 : 0;
+            int startStep = (int)(leftTrackpadMin * 10 - 1);
+            SliderArrange_LTP.StartValue = (startStep > 0) ? startStep : 0;
+            int endStep = (int)(leftTrackpadMax * 10 - 1);
+            SliderArrange_LTP.EndValue = (endStep > 0) ? endStep : 0;
+            TriggerRate_LTrg.Text = (Convert.ToInt32(Math.Round(leftTriggerMin, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(leftTriggerMax, 2) * 100)).ToString() + "%";
+            startStep = (int)(leftTriggerMin * 10 - 1);
+            SliderArrange_LTrg.StartValue = (startStep > 0) ? startStep : 0;
+            endStep = (int)(leftTriggerMax * 10 - 1);
+            SliderArrange_LTrg.EndValue = (endStep > 0) ? endStep : 0;
+            TriggerRate_LGrp.Text = (Convert.ToInt32(Math.Round(leftGrabMin, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(leftGrabMax, 2) * 100)).ToString() + "%";
+            startStep = (int)(leftGrabMin * 10 - 1);
+            SliderArrange_LGrp.StartValue = (startStep > 0) ? startStep : 0;
+            endStep = (int)(leftGrabMax * 10 - 1);
+            SliderArrange_LGrp.EndValue = (endStep > 0) ? endStep : 0;
 
-            DeadZone_L.Text = (Convert.ToInt32(Math.Round(setting7, 2) * 100)).ToString() + "%";
+            DeadZone_L.Text = (Convert.ToInt32(Math.Round(leftDeadZone, 2) * 100)).ToString() + "%";
             // The stored dead zone is 0..1 and the slider works in steps of 0.05, so 0.15 sets the
             // slider to 3. This must stay in step with the / 20 and * 5 in the ValueChanged
             // handler.
-            DeadZoneSlider_L.Value = setting7 * 20;
+            DeadZoneSlider_L.Value = leftDeadZone * 20;
 
-            float setting_r = 0.5f;
-            float setting2_r = 1f;
-            float setting3_r = 0.25f;
-            float setting4_r = 0.5f;
-            float setting5_r = 0.5f;
-            float setting6_r = 1f;
-            float setting7_r = 0.15f;
-            setting_r = _CalibrationManager.GetTrackpadValue(Models.HandType.Right);
-            setting2_r = _CalibrationManager.GetTrackpadValueMax(Models.HandType.Right);
-            setting3_r = _CalibrationManager.GetTriggerValueMin(Models.HandType.Right);
-            setting4_r = _CalibrationManager.GetTriggerValue(Models.HandType.Right);
-            setting5_r = _CalibrationManager.GetGrabValue(Models.HandType.Right);
-            setting6_r = _CalibrationManager.GetGrabValueMax(Models.HandType.Right);
-            setting7_r = _CalibrationManager.GetDeadZone(Models.HandType.Right);
+            float rightTrackpadMin = 0.5f;
+            float rightTrackpadMax = 1f;
+            float rightTriggerMin = 0.25f;
+            float rightTriggerMax = 0.5f;
+            float rightGrabMin = 0.5f;
+            float rightGrabMax = 1f;
+            float rightDeadZone = 0.15f;
+            rightTrackpadMin = _CalibrationManager.GetTrackpadValue(Models.HandType.Right);
+            rightTrackpadMax = _CalibrationManager.GetTrackpadValueMax(Models.HandType.Right);
+            rightTriggerMin = _CalibrationManager.GetTriggerValueMin(Models.HandType.Right);
+            rightTriggerMax = _CalibrationManager.GetTriggerValue(Models.HandType.Right);
+            rightGrabMin = _CalibrationManager.GetGrabValue(Models.HandType.Right);
+            rightGrabMax = _CalibrationManager.GetGrabValueMax(Models.HandType.Right);
+            rightDeadZone = _CalibrationManager.GetDeadZone(Models.HandType.Right);
 
             //trigger threshold
-            TriggerRate_RTP.Text = (Convert.ToInt32(Math.Round(setting_r, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(setting2_r, 2) * 100)).ToString() + "%";
-            tmp = (int)(setting_r * 10 - 1);
-            SliderArrange_RTP.StartValue = (tmp > 0) ? tmp : 0;
-            tmp2 = (int)(setting2_r * 10 - 1);
-            SliderArrange_RTP.EndValue = (tmp2 > 0) ? tmp2 : 0;
-            TriggerRate_RTrg.Text = (Convert.ToInt32(Math.Round(setting3_r, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(setting4_r, 2) * 100)).ToString() + "%";
-            tmp = (int)(setting3_r * 10 - 1);
-            SliderArrange_RTrg.StartValue = (tmp > 0) ? tmp : 0;
-            tmp2 = (int)(setting4_r * 10 - 1);
-            SliderArrange_RTrg.EndValue = (tmp2 > 0) ? tmp2 : 0;
-            TriggerRate_RGrp.Text = (Convert.ToInt32(Math.Round(setting5_r, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(setting6_r, 2) * 100)).ToString() + "%";
-            tmp = (int)(setting5_r * 10 - 1);
-            SliderArrange_RGrp.StartValue = (tmp > 0) ? tmp : 0;
-            tmp2 = (int)(setting6_r * 10 - 1);
-            SliderArrange_RGrp.EndValue = (tmp2 > 0) ? tmp2 : 0;
+            TriggerRate_RTP.Text = (Convert.ToInt32(Math.Round(rightTrackpadMin, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(rightTrackpadMax, 2) * 100)).ToString() + "%";
+            startStep = (int)(rightTrackpadMin * 10 - 1);
+            SliderArrange_RTP.StartValue = (startStep > 0) ? startStep : 0;
+            endStep = (int)(rightTrackpadMax * 10 - 1);
+            SliderArrange_RTP.EndValue = (endStep > 0) ? endStep : 0;
+            TriggerRate_RTrg.Text = (Convert.ToInt32(Math.Round(rightTriggerMin, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(rightTriggerMax, 2) * 100)).ToString() + "%";
+            startStep = (int)(rightTriggerMin * 10 - 1);
+            SliderArrange_RTrg.StartValue = (startStep > 0) ? startStep : 0;
+            endStep = (int)(rightTriggerMax * 10 - 1);
+            SliderArrange_RTrg.EndValue = (endStep > 0) ? endStep : 0;
+            TriggerRate_RGrp.Text = (Convert.ToInt32(Math.Round(rightGrabMin, 2) * 100)).ToString() + "%" + "-" + (Convert.ToInt32(Math.Round(rightGrabMax, 2) * 100)).ToString() + "%";
+            startStep = (int)(rightGrabMin * 10 - 1);
+            SliderArrange_RGrp.StartValue = (startStep > 0) ? startStep : 0;
+            endStep = (int)(rightGrabMax * 10 - 1);
+            SliderArrange_RGrp.EndValue = (endStep > 0) ? endStep : 0;
 
-            DeadZone_R.Text = (Convert.ToInt32(Math.Round(setting7_r, 2) * 100)).ToString() + "%";
-            DeadZoneSlider_R.Value = setting7_r * 20;
+            DeadZone_R.Text = (Convert.ToInt32(Math.Round(rightDeadZone, 2) * 100)).ToString() + "%";
+            DeadZoneSlider_R.Value = rightDeadZone * 20;
 
             CheckBox_LTP.IsChecked = _CalibrationManager.GetTrackpadOn(Models.HandType.Left);
             // This checkbox is seeded from the same GetThumbOn value the glove poll compares

@@ -257,7 +257,7 @@ namespace VelbeDor.Views.Controller
             Configuration cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (_DeviceManager == null)
                 return;
-            ((DeviceManager)_DeviceManager).SetVibrationEnable(HandType.Left, true);
+            _DeviceManager.SetVibrationEnable(HandType.Left, true);
             cfg.AppSettings.Settings["L_Vibartion_Enable"].Value = "true";
             cfg.Save();
         }
@@ -267,7 +267,7 @@ namespace VelbeDor.Views.Controller
             Configuration cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (_DeviceManager == null)
                 return;
-            ((DeviceManager)_DeviceManager)?.SetVibrationEnable(HandType.Right, true);
+            _DeviceManager.SetVibrationEnable(HandType.Right, true);
             cfg.AppSettings.Settings["R_Vibartion_Enable"].Value = "true";
             cfg.Save();
         }
@@ -277,7 +277,7 @@ namespace VelbeDor.Views.Controller
             Configuration cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (_DeviceManager == null)
                 return;
-            ((DeviceManager)_DeviceManager)?.SetVibrationEnable(HandType.Left, false);
+            _DeviceManager.SetVibrationEnable(HandType.Left, false);
             cfg.AppSettings.Settings["L_Vibartion_Enable"].Value = "false";
             cfg.Save();
         }
@@ -287,7 +287,7 @@ namespace VelbeDor.Views.Controller
             Configuration cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (_DeviceManager == null)
                 return;
-            ((DeviceManager)_DeviceManager)?.SetVibrationEnable(HandType.Right, false);
+            _DeviceManager.SetVibrationEnable(HandType.Right, false);
             cfg.AppSettings.Settings["R_Vibartion_Enable"].Value = "false";
             cfg.Save();
         }
@@ -340,10 +340,10 @@ namespace VelbeDor.Views.Controller
             Text_CheckVersion.Visibility = Visibility.Visible;
             Text_CheckVersion.Text = (string)FindResource("Setting_Checking");
             Text_Version.Text = "v" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            string json = GetVersion("http://" + ServiceCollectionExtensions.IP + "/udcap/get_version");
-            if (!string.IsNullOrEmpty(json))
+            string versionText = GetVersion("http://" + ServiceCollectionExtensions.IP + "/udcap/get_version");
+            if (!string.IsNullOrEmpty(versionText))
             {
-                var version = new Version(json);
+                var version = new Version(versionText);
                 var clientVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
                 if (clientVersion.CompareTo(version) < 0)
                 {
@@ -495,11 +495,11 @@ namespace VelbeDor.Views.Controller
 
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
         {
-            var textBox = e.Text;
-            for (int i = 0; i < textBox.Length; i++)
+            var text = e.Text;
+            for (int i = 0; i < text.Length; i++)
             {
                 //  判断输入的字符是否为数字
-                if (!char.IsDigit(textBox[i]))
+                if (!char.IsDigit(text[i]))
                 {
                     //  不是数字
                     e.Handled = true;

@@ -34,8 +34,7 @@ namespace VelbeDor.Views.Controller
         /// Current can become null, because the cast gives null when the sender is not a TextBox.
         /// </summary>
         private void GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) {
-            TextBox input = sender as TextBox;
-            Current = input;
+            Current = sender as TextBox;
         }
 
         /// <summary>
@@ -89,42 +88,42 @@ namespace VelbeDor.Views.Controller
                 // Custom layout: 0 to 2 are right position X, Y, Z; 3 to 5 are right rotation X,
                 // Y, Z; 6 to 8 are left position; 9 to 11 are left rotation. Text that does not
                 // parse keeps the preset value copied above.
-                switch ((sender as TextBox).Name) {
+                switch (input.Name) {
                     case "RXPos":
-                        Custom[0] = float.TryParse(RXPos.Text, out float X) ? X : Custom[0];
+                        Custom[0] = float.TryParse(RXPos.Text, out float rxPos) ? rxPos : Custom[0];
                         break;
                     case "RYPos":
-                        Custom[1] = float.TryParse(RYPos.Text, out float Y) ? Y : Custom[1];
+                        Custom[1] = float.TryParse(RYPos.Text, out float ryPos) ? ryPos : Custom[1];
                         break;
                     case "RZPos":
-                        Custom[2] = float.TryParse(RZPos.Text, out float Z) ? Z : Custom[2];
+                        Custom[2] = float.TryParse(RZPos.Text, out float rzPos) ? rzPos : Custom[2];
                         break;
                     case "RXDeg":
-                        Custom[3] = float.TryParse(RXDeg.Text, out float RX) ? RX : Custom[3];
+                        Custom[3] = float.TryParse(RXDeg.Text, out float rxDeg) ? rxDeg : Custom[3];
                         break;
                     case "RYDeg":
-                        Custom[4] = float.TryParse(RYDeg.Text, out float RY) ? RY : Custom[4];
+                        Custom[4] = float.TryParse(RYDeg.Text, out float ryDeg) ? ryDeg : Custom[4];
                         break;
                     case "RZDeg":
-                        Custom[5] = float.TryParse(RZDeg.Text, out float RZ) ? RZ : Custom[5];
+                        Custom[5] = float.TryParse(RZDeg.Text, out float rzDeg) ? rzDeg : Custom[5];
                         break;
                     case "LXPos":
-                        Custom[6] = float.TryParse(LXPos.Text, out float LX) ? LX : Custom[6];
+                        Custom[6] = float.TryParse(LXPos.Text, out float lxPos) ? lxPos : Custom[6];
                         break;
                     case "LYPos":
-                        Custom[7] = float.TryParse(LYPos.Text, out float LY) ? LY : Custom[7];
+                        Custom[7] = float.TryParse(LYPos.Text, out float lyPos) ? lyPos : Custom[7];
                         break;
                     case "LZPos":
-                        Custom[8] = float.TryParse(LZPos.Text, out float LZ) ? LZ : Custom[8];
+                        Custom[8] = float.TryParse(LZPos.Text, out float lzPos) ? lzPos : Custom[8];
                         break;
                     case "LXDeg":
-                        Custom[9] = float.TryParse(LXDeg.Text, out float LRX) ? LRX : Custom[9];
+                        Custom[9] = float.TryParse(LXDeg.Text, out float lxDeg) ? lxDeg : Custom[9];
                         break;
                     case "LYDeg":
-                        Custom[10] = float.TryParse(LYDeg.Text, out float LRY) ? LRY : Custom[10];
+                        Custom[10] = float.TryParse(LYDeg.Text, out float lyDeg) ? lyDeg : Custom[10];
                         break;
                     case "LZDeg":
-                        Custom[11] = float.TryParse(LZDeg.Text, out float LRZ) ? LRZ : Custom[11];
+                        Custom[11] = float.TryParse(LZDeg.Text, out float lzDeg) ? lzDeg : Custom[11];
                         break;
                 }
                 // Custom is complete before this switch, which raises Plan_SelectionChanged and

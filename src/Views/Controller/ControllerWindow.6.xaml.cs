@@ -117,88 +117,88 @@ namespace VelbeDor.Views.Controller
 
                 for (int i = 0; i < gloveNames.Length; i++)
                 {
-                    string s = gloveNames[i];
-                    int startIndex = s.IndexOf('(');
-                    int endIndex = s.IndexOf(')');
+                    string gloveName = gloveNames[i];
+                    int startIndex = gloveName.IndexOf('(');
+                    int endIndex = gloveName.IndexOf(')');
                     // Takes the text between the first '(' and the first ')'. For example, "USB
                     // Serial Device (COM5)" gives "COM5". A name without both brackets makes
                     // Substring throw, which ends the whole refresh.
-                    string result = s.Substring(startIndex + 1, endIndex - startIndex - 1);
+                    string portName = gloveName.Substring(startIndex + 1, endIndex - startIndex - 1);
                     // Ports are cached by name across refreshes. An existing entry is reused and
                     // only reopened if it has been closed.
-                    if (!GlovePort.ContainsKey(result))
+                    if (!GlovePort.ContainsKey(portName))
                     {
-                        SerialPort _SerialPort = new SerialPort(result);
-                        _SerialPort.BaudRate = 115200;
-                        _SerialPort.Parity = Parity.None;
-                        _SerialPort.StopBits = StopBits.One;
-                        _SerialPort.DataBits = 8;
+                        SerialPort serialPort = new SerialPort(portName);
+                        serialPort.BaudRate = 115200;
+                        serialPort.Parity = Parity.None;
+                        serialPort.StopBits = StopBits.One;
+                        serialPort.DataBits = 8;
                         // ReadLine splits replies on CRLF, so each of the three reads below takes
                         // one line.
-                        _SerialPort.NewLine = "\r\n";
-                        _SerialPort.DtrEnable = true;
+                        serialPort.NewLine = "\r\n";
+                        serialPort.DtrEnable = true;
                         // Each ReadLine below waits, off the UI thread, up to 5 s. A timeout
                         // throws TimeoutException and ends the refresh.
-                        _SerialPort.ReadTimeout = 5000;
-                        GlovePort.Add(result, _SerialPort);
+                        serialPort.ReadTimeout = 5000;
+                        GlovePort.Add(portName, serialPort);
                     }
-                    if (!GlovePort[result].IsOpen)
+                    if (!GlovePort[portName].IsOpen)
                     {
-                        GlovePort[result].Open();
+                        GlovePort[portName].Open();
                     }
                     // The code expects three lines in reply to this 4-byte request: an info line,
                     // a line it ignores, then the version line.
-                    byte[] hc = new byte[4] { 0x44, 0x59, 0x04, 0xFF };
-                    GlovePort[result].Write(hc, 0, 4);
-                    string version;
-                    var gloveSerialPort = GlovePort[result];
+                    byte[] infoRequest = new byte[4] { 0x44, 0x59, 0x04, 0xFF };
+                    GlovePort[portName].Write(infoRequest, 0, 4);
+                    string versionLine;
+                    var gloveSerialPort = GlovePort[portName];
                     // The second line is read only to consume it, so that the third is the
                     // version line.
                     var lines = await Task.Run(() => new[] { gloveSerialPort.ReadLine(), gloveSerialPort.ReadLine(), gloveSerialPort.ReadLine() });
-                    string hb = lines[0];
-                    version = lines[2];
+                    string channelLine = lines[0];
+                    versionLine = lines[2];
 
-                    if (hb != null)
+                    if (channelLine != null)
                     {
                         // Only an info line containing "channel" is parsed. Otherwise neither
                         // glove slot is touched for this port.
-                        if (hb.Contains("channel") == true)
+                        if (channelLine.Contains("channel") == true)
                         {
                             // Needs at least four comma-separated fields, each holding '='. Field
                             // 0 gives the channel and field 3 the serial number.
-                            string[] hd = hb.Split(',');
+                            string[] fields = channelLine.Split(',');
 
-                            string he = hd[0].Split('=')[1];
-                            string hf = hd[3].Split('=')[1];
+                            string channelText = fields[0].Split('=')[1];
+                            string serialNumber = fields[3].Split('=')[1];
                             // Takes the 5 characters that end just before the last one. For a
-                            // 12-character serial these are characters 6 to 10, so hg ends with
+                            // 12-character serial these are characters 6 to 10, so deviceName ends with
                             // the next-to-last character. The serial must have at least 6
                             // characters.
-                            string hg = "UDST" + hf.Substring(hf.Length - 6, 5);
-                            string hq = string.Empty;
-                            if (version != null)
+                            string deviceName = "UDST" + serialNumber.Substring(serialNumber.Length - 6, 5);
+                            string firmwareVersion = string.Empty;
+                            if (versionLine != null)
                             {
-                                if (version.Contains("Version") == true)
+                                if (versionLine.Contains("Version") == true)
                                 {
                                     // For a line like "Version:V1.2.3,x", this gives "V1.2.3". If
-                                    // the line lacks "Version", hq stays empty.
-                                    hq = version.Split(',')[0].Split(':')[1];
+                                    // the line lacks "Version", firmwareVersion stays empty.
+                                    firmwareVersion = versionLine.Split(',')[0].Split(':')[1];
                                 }
                             }
 
-                            // The side comes from the last character of hg. 'L' fills slot 2, and
+                            // The side comes from the last character of deviceName. 'L' fills slot 2, and
                             // anything else fills slot 4.
-                            if (hg.Last() == 'L')
+                            if (deviceName.Last() == 'L')
                             {
                                 // Remembered so that the next refresh can tell, in the
                                 // single-glove case, which side is missing.
-                                this.Glove_Port_Name_L = result;
+                                this.Glove_Port_Name_L = portName;
                                 // short.Parse throws on a non-numeric channel, which ends the
                                 // refresh.
-                                this.Glove_Channel_1 = short.Parse(he);
-                                Text_Name_2.Text = $"{FindResource("FirmwareUpdate_VRName")}{hg}";
-                                Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{hf}";
-                                Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}{hq}";
+                                this.Glove_Channel_1 = short.Parse(channelText);
+                                Text_Name_2.Text = $"{FindResource("FirmwareUpdate_VRName")}{deviceName}";
+                                Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{serialNumber}";
+                                Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}{firmwareVersion}";
                                 Text_CheckUpdate_2.Visibility = Visibility.Visible;
                                 Text_CheckUpdate_2.Text = $"{FindResource("Setting_Checking")}";
                                 Text_CheckUpdate_2.Foreground = new BrushConverter().ConvertFromString("#F2C55C") as Brush;
@@ -210,9 +210,9 @@ namespace VelbeDor.Views.Controller
                                 Image_Status_2.Source = new BitmapImage(new Uri("pack://application:,,,/Icons/link-icon-conect-30x230@1x.png"));
 
 
-                                // Expects hq as "V" then a dotted version: "V1.2.3" gives "1.2.3".
+                                // Expects firmwareVersion as "V" then a dotted version: "V1.2.3" gives "1.2.3".
                                 // An empty or unparsable version leaves currentVersion null.
-                                Version.TryParse(hq.Split('V').ElementAtOrDefault(1), out Version currentVersion);
+                                Version.TryParse(firmwareVersion.Split('V').ElementAtOrDefault(1), out Version currentVersion);
                                 // A null currentVersion makes the lifted comparison false, so an
                                 // unreadable version is offered the update.
                                 if (currentVersion?.CompareTo(targetVersion_Left) >= 0)
@@ -235,11 +235,11 @@ namespace VelbeDor.Views.Controller
                             }
                             else
                             {
-                                this.Glove_Port_Name_R = result;
-                                this.Glove_Channel_2 = short.Parse(he);
-                                Text_Name_4.Text = $"{FindResource("FirmwareUpdate_VRName")}{hg}";
-                                Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{hf}";
-                                Text_FirmwareVersion_4.Text = $"{FindResource("FirmwareUpdate_Version")}{hq}";
+                                this.Glove_Port_Name_R = portName;
+                                this.Glove_Channel_2 = short.Parse(channelText);
+                                Text_Name_4.Text = $"{FindResource("FirmwareUpdate_VRName")}{deviceName}";
+                                Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{serialNumber}";
+                                Text_FirmwareVersion_4.Text = $"{FindResource("FirmwareUpdate_Version")}{firmwareVersion}";
                                 this.Text_CheckUpdate_4.Visibility = Visibility.Visible;
                                 this.Text_CheckUpdate_4.Foreground = new BrushConverter().ConvertFromString("#F2C55C") as Brush;
                                 this.Text_CheckUpdate_4.Text = $"{FindResource("Setting_Checking")}";
@@ -250,7 +250,7 @@ namespace VelbeDor.Views.Controller
 
                                 // Unlike the left side, an unparsable version here leaves the
                                 // label at "checking" and the button disabled.
-                                if (Version.TryParse(hq.Split('V').ElementAtOrDefault(1), out Version currentVersion))
+                                if (Version.TryParse(firmwareVersion.Split('V').ElementAtOrDefault(1), out Version currentVersion))
                                 {
                                     if (currentVersion.CompareTo(targetVersion_Right) >= 0)
                                     {

@@ -34,7 +34,7 @@ namespace VelbeDor.Views.Controller
         private ControllerCalibrationWindow _ControllerCalibrationWindow;
         private CalibrationManager _CalibrationManager;
         private IDeviceManager _DeviceManager;
-        private Timer timer_;
+        private Timer _gloveDataTimer;
         private bool _isInitializing = true;
         private readonly BitmapImage JoyActiveImg = new BitmapImage(new Uri("/Icons/circle-but-active-132x132.png", UriKind.Relative));
         private readonly BitmapImage ABtnActiveImg = new BitmapImage(new Uri("/Icons/a-but-active-62x55.png", UriKind.Relative));
@@ -146,7 +146,7 @@ namespace VelbeDor.Views.Controller
             _aboutUs = aboutUs;
             // A 16 ms period gives about 62 calls per second. The timer starts at once, before the
             // fields below are assigned.
-            timer_ = new Timer(StartGloveDataGet, null, 0, 16); //60hz
+            _gloveDataTimer = new Timer(StartGloveDataGet, null, 0, 16); //60hz
 
             // Sets en-US only on the thread running the constructor.
             CultureInfo ci = new CultureInfo("en-US");
@@ -164,7 +164,7 @@ namespace VelbeDor.Views.Controller
             ConfigurationManager.RefreshSection("appSettings");
 
             // A missing or unparsable value parses as false and selects stream index 0.
-            var result = bool.TryParse(ConfigurationManager.AppSettings["Controller_Priority"], out bool priorityValue);
+            bool.TryParse(ConfigurationManager.AppSettings["Controller_Priority"], out bool priorityValue);
             StreamSelection.SelectedIndex = priorityValue ? 1 : 0;
             // Both branches send Priority true. CurrentRecipient follows the saved
             // Controller_Priority value.
@@ -197,7 +197,7 @@ namespace VelbeDor.Views.Controller
             }
 
             // A missing or unparsable value leaves the checkbox unchecked.
-            var moudle_result = bool.TryParse(ConfigurationManager.AppSettings["Controller_Module"], out bool module_value);
+            bool.TryParse(ConfigurationManager.AppSettings["Controller_Module"], out bool module_value);
             CheckBox_Module.IsChecked = module_value;
 
             FirmwareSetting_Constructor();

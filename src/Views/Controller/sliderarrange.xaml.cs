@@ -96,9 +96,9 @@ namespace VelbeDor.Views.Controller
         {
             // The split point is the midpoint between the thumbs. Example: width 150, range 0..9,
             // start 2, end 7 gives 150 * (2 + 5/2.0) / 9 = 75. Maximum must differ from Minimum.
-            int range = EndValue - StartValue;
-            int limit = Maximum - Minimum;
-            double x = SliderWidth * (StartValue - Minimum + range / 2.0) / limit;
+            int thumbGap = EndValue - StartValue;
+            int valueRange = Maximum - Minimum;
+            double x = SliderWidth * (StartValue - Minimum + thumbGap / 2.0) / valueRange;
             // The start slider keeps 0..x and the end slider keeps x onward, so a click lands on
             // the thumb whose half it falls in.
             StartRect = new Rect(0,0, x, SliderHeight);

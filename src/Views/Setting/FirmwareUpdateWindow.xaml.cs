@@ -489,12 +489,12 @@ namespace VelbeDor.Views.Setting
                                 // channel value and field 3 the ID, so a line with fewer than four
                                 // fields or no "=" throws and is skipped.
                                 var channelText = fields[0].Split('=')[1];
-                                var gloveId = fields[3].Split('=')[1];
+                                var serialNumber = fields[3].Split('=')[1];
                                 // The name is "UDST" plus five characters of the ID ending one
                                 // before its last character. For an ID "XY1234L0" (length 8),
                                 // Substring(2, 5) is "1234L", giving "UDST1234L".
                                 var deviceName = "UDST" + 
-                                                 gloveId.Substring(gloveId.Length - 6, 5);
+                                                 serialNumber.Substring(serialNumber.Length - 6, 5);
                                 string strVersion = string.Empty;
                                 if (versionLine != null && versionLine.Contains("Version"))
                                 {
@@ -515,7 +515,7 @@ namespace VelbeDor.Views.Setting
                                     Glove_Port_Name_L = portName;
                                     Glove_Channel_1 = short.Parse(channelText);
                                     Text_Name_2.Text = $"{FindResource("FirmwareUpdate_VRName")}{deviceName}";//名称：
-                                    Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{gloveId}";//SN：
+                                    Text_SN_2.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{serialNumber}";//SN：
                                     Text_FirmwareVersion_2.Text = $"{FindResource("FirmwareUpdate_Version")}{strVersion}";//固件版本：
                                     Text_CheckUpdate_2.Visibility = Visibility.Visible;
                                     Text_CheckUpdate_2.Text = $"{FindResource("Setting_Checking")}";//检测中...
@@ -558,7 +558,7 @@ namespace VelbeDor.Views.Setting
                                     Glove_Port_Name_R = portName;
                                     Glove_Channel_2 = short.Parse(channelText);
                                     Text_Name_4.Text = $"{FindResource("FirmwareUpdate_VRName")}{deviceName}";//名称：
-                                    Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{gloveId}";//SN：
+                                    Text_SN_4.Text = $"{FindResource("FirmwareUpdate_SerialNum")}{serialNumber}";//SN：
                                     Text_FirmwareVersion_4.Text = $"{FindResource("FirmwareUpdate_Version")}{strVersion}";//固件版本：
                                     Text_CheckUpdate_4.Visibility = Visibility.Visible;
                                     Text_CheckUpdate_4.Foreground = new BrushConverter().ConvertFromString("#F2C55C") as Brush;
